@@ -1,0 +1,7 @@
+namespace LanneTo.Models
+{
+    public class RecipientModel : CommsRecipientDBModel
+    {
+        public string Name { get; set; }
+    }
+}

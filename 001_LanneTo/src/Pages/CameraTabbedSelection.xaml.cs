@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using LanneTo.Models;
+using LanneTo.Models.ViewModels;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using System.Linq;
+
+namespace LanneTo.Pages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class CameraTabbedSelection : TabbedPage
+    {
+        public IList<CameraViewModel> Cameras { get; set; } = new System.Collections.ObjectModel.ObservableCollection<CameraViewModel>();
+
+        public CameraTabbedSelection(VehicleViewModel vehicle)
+        {
+            this.Cameras.Add(new CameraViewModel { CameraName = "One" });
+            this.Cameras.Add(new CameraViewModel { CameraName = "Two" });
+            this.Cameras.Add(new CameraViewModel { CameraName = "Three" });
+
+            // Each item becomes one tab through the XAML template, titled by CameraName.
+            ItemsSource = Cameras;
+        }
+
+        private async void GetVehicleCameras(VehicleViewModel vehicle)
+        {
+            MainController.ShowLoading();
+
+            var cameras = await Helper.ApiHelper.Current.GetVehicleCamerasAsync(vehicle.VehicleID);
+            foreach (CameraViewModel camera in cameras)
+            {
+                var storedFrame = await Helper.ApiHelper.Current.GetLastStoredCameraFrameAsync(camera.ID, 99999);
+                // A camera with no stored frame still gets a tab, just without an image.
+                if (storedFrame != null)
+                {
+                    var frame = storedFrame.Frames.First();
+                    // ImageData arrives as Base64 text, so it is decoded to raw bytes before being
+                    // wrapped in a stream.
+                    MemoryStream imageStream = new MemoryStream(Convert.FromBase64String(frame.ImageData));
+                    camera.ImageSource = ImageSource.FromStream(() => imageStream);
+                }
+
+                // Cameras is the page's ItemsSource and an observable collection, so each add here
+                // shows its tab right away.
+                Cameras.Add(camera);
+            }
+
+            MainController.HideLoading();
+        }
+    }
+}

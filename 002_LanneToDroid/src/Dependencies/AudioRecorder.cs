@@ -1,0 +1,105 @@
+using LanneTo.Dependencies;
+using Android.Media;
+using System.Linq;
+using System.Threading;
+
+namespace LanneTo.Droid.Dependencies
+{
+    /// <summary>
+    /// Records 8 kHz mono 16-bit PCM from the microphone on a background thread, collecting raw
+    /// samples in memory.
+    /// </summary>
+    public class AudioRecorder : IAudioRecorder
+    {
+        Thread recordingThread;
+        bool isRecording = false;
+        public void RecordAudio()
+        {
+            var myAudioSource = AudioSource.Mic;
+            var myRecordingSampleRate = 8000;
+            var myChannelCount = ChannelIn.Mono;
+            var myAudioEncoding = Android.Media.Encoding.Pcm16bit;
+            bufferSizeInBytes = AudioRecord.GetMinBufferSize(myRecordingSampleRate, myChannelCount, myAudioEncoding);
+            // A zero or negative minimum buffer size means the device does not support this
+            // configuration, so recording is not started.
+            if (bufferSizeInBytes < 1) return;
+            AudioData = null;
+            _recorder = new AudioRecord(myAudioSource, myRecordingSampleRate, myChannelCount, myAudioEncoding, bufferSizeInBytes);
+            if (_recorder.State == State.Initialized) _recorder.StartRecording();
+            isRecording = true;
+            recordingThread = new Thread(new ThreadStart(WriteAudioDataToFile));
+            recordingThread.Start();
+
+        }
+
+        void WriteAudioDataToFile()
+        {
+
+            byte[] myBuffer = new byte[bufferSizeInBytes];
+            int read = 0;
+          
+            // Each chunk is appended by copying the whole array, so memory and time grow with
+            // recording length.
+            while (isRecording)
+            {
+               
+                read = _recorder.Read(myBuffer, 0, bufferSizeInBytes);
+                // Failed reads are skipped; other negative error codes are not checked here.
+                if (AudioRecord.ErrorInvalidOperation != read)
+                {
+                    if (AudioData == null)
+                    {
+                        AudioData = myBuffer.Take(read).ToArray();
+                    }
+                    else
+                    {
+                        AudioData = AudioData.Concat(myBuffer.Take(read)).ToArray();
+                    }
+                }
+
+            }
+
+        }
+
+        /// <summary>
+        /// Returns raw PCM with no header, or null if nothing was read. Throws if no recording is
+        /// active.
+        /// </summary>
+        public byte[] StopRecording()
+        {
+            isRecording = false;
+            _recorder.Stop();
+            _recorder.Release();
+            _recorder = null;
+            recordingThread = null;
+            return AudioData;
+        }
+
+        public void CancelRecording()
+        {
+            if (_recorder != null)
+            {
+                isRecording = false;
+                _recorder.Stop();
+                _recorder.Release();
+                _recorder = null;
+                recordingThread = null;
+            }
+        }
+
+        public bool IsRecording()
+        {
+            if (_recorder?.RecordingState == RecordState.Recording)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        AudioRecord _recorder;
+        int bufferSizeInBytes;
+        byte[] AudioData;
+    }
+
+
+}

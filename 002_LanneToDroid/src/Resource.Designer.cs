@@ -1,0 +1,16 @@
+#pragma warning disable 1591
+
+namespace LanneTo.Droid {
+    
+    
+    /// <summary>
+    ///  Wrapper getters for Android resources defined in Java.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.1.111")]
+    public partial class Resource {
+        
+        static Resource() {
+            global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+        }
+    }
+}
