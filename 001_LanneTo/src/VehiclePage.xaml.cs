@@ -3,7 +3,6 @@ using LanneTo.Models;
 using LanneTo.Models.ViewModels;
 using LanneTo.Resx;
 using Acr.UserDialogs;
-using Microsoft.AppCenter.Analytics;
 using Plugin.DeviceInfo;
 using System;
 using System.Collections.Generic;

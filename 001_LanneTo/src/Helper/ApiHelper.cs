@@ -12,7 +12,6 @@ using LanneTo.Models;
 using LanneTo.Models.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LanneTo.Services;
 using LanneTo.Helpers;
 using System.Net;
 using LanneTo.Dependencies;
@@ -286,7 +285,7 @@ namespace LanneTo.Helper
 
                 // Products are ordered by DisplayOrder so the UI lists them in the server's chosen
                 // sequence.
-                return new User(userName, userToken, productCollection.OrderBy(x => x.DisplayOrder).ToList());
+                return new User(userName, userToken, productCollection.OrderBy(x => x.DisplayOrder).ToList()) { UserID = loginResult.Products.FirstOrDefault()?.userID ?? 0 };
             }
 
             return null;
@@ -997,6 +996,22 @@ namespace LanneTo.Helper
             }
 
             return latest;
+        }
+
+        /// <summary>
+        /// Reports a change of a communication, such as a listen-in that stopped.
+        /// </summary>
+        public async Task UpdateCommunication(string type, string action, long communicationID)
+        {
+            await APIRequest($"/Communicator/UpdateCommunication/{type}/{action}/{communicationID}", null, true);
+        }
+
+        /// <summary>
+        /// Reports a change of a voice message's playback, such as playback that stopped.
+        /// </summary>
+        public async Task UpdateVoicePost(string type, string action, long commsDataID)
+        {
+            await APIRequest($"/Communicator/UpdateVoicePost/{type}/{action}/{commsDataID}", null, true);
         }
 
         /// <summary>

@@ -47,6 +47,7 @@ namespace LanneTo.Models
         public static User Current { get; set; }
 
         public string UserName { get; set; }
+        public int UserID { get; set; }
         public string UserToken { get; set; }
         /// <summary>
         /// The password is kept in the object and so in the stored JSON too.

@@ -4,25 +4,16 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using LanneTo.Utils;
-using Models.Ft;
-using Sellalia.Coding;
-using static Utils.StringUtils;
 
 using Xamarin.Forms.Internals;
-using LanneTo.Modules;
 using MediaManager;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Net.Http;
-using NodaTime;
 using Acr.UserDialogs;
-using LanneTo.Services;
-using Microsoft.AppCenter.Analytics;
 
 namespace LanneTo.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CommunicatorPage : ContentPage, INotifyPropertyChanged
     {
         private static readonly Color ActionButtonColor = Color.FromHex("#4472C4");

@@ -1,15 +1,13 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using LanneTo.Components;
 using System.Linq;
 using MediaManager;
 using LanneTo.Models;
-using LanneTo.ViewModels;
+using LanneTo.Models.ViewModels;
 using LanneTo.API;
 using Acr.UserDialogs;
 using LanneTo.Client;
-using MediaManager.Playback;
 
 using System.ComponentModel;
 
@@ -238,6 +236,94 @@ namespace LanneTo.Pages
         void TapGestureRecognizer_Tapped(object sender, System.EventArgs e)
         {
             popupListView.IsVisible = true;
+        }
+
+        readonly GroupModel group;
+        readonly long commsDataID;
+
+        /// <summary>
+        /// The listen-in of this page's user to the group's vehicle communicator; null until one
+        /// is known.
+        /// </summary>
+        Communication currentCommunication;
+
+        string counterText = "Hold to Speak";
+        public string CounterText { get { return counterText; } set { counterText = value; OnPropertyChanged(); } }
+
+        Color _listenBackgroundColor = Color.FromHex("#4472C4");
+        public Color listenBackgroundColor { get { return _listenBackgroundColor; } set { _listenBackgroundColor = value; OnPropertyChanged(); } }
+
+        ImageSource _listenStatus;
+        public ImageSource listenStatus { get { return _listenStatus; } set { _listenStatus = value; OnPropertyChanged(); } }
+
+        string recordingText = "Hold to Speak";
+        public string RecordingText { get { return recordingText; } set { recordingText = value; OnPropertyChanged(); } }
+
+        ImageSource recordingImage;
+        public ImageSource RecordingImage { get { return recordingImage; } set { recordingImage = value; OnPropertyChanged(); } }
+
+        /// <summary>
+        /// Opens the group's messages; commsDataID names a message to bring into view, 0 for none.
+        /// </summary>
+        public CommunicatorPage(GroupModel group, long commsDataID) : this()
+        {
+            this.group = group;
+            this.commsDataID = commsDataID;
+            Title = group.Name;
+            BindingContext = this;
+        }
+
+        object LoadListItemTemplate()
+        {
+            return CreateMessageCell();
+        }
+
+        object LoadRecipientItemTemplate()
+        {
+            var cell = new TextCell { TextColor = Color.White, DetailColor = Color.LightGray };
+            cell.SetBinding(TextCell.TextProperty, "Name");
+            cell.SetBinding(TextCell.DetailProperty, "Status");
+            return cell;
+        }
+
+        void DisplayAction(string action, long communicationID)
+        {
+        }
+
+        void Button_Record_Held(object sender, EventArgs e)
+        {
+        }
+
+        void Button_Record_Released(object sender, EventArgs e)
+        {
+        }
+
+        void PlayPause_Clicked(object sender, EventArgs e)
+        {
+        }
+
+        void Slider_DragCompleted(object sender, EventArgs e)
+        {
+        }
+
+        void Slider_ValueChanged(object sender, ValueChangedEventArgs e)
+        {
+        }
+
+        void OnSwipeButtonRight(object sender, EventArgs e)
+        {
+        }
+
+        void Save_Audio_Clicked(object sender, EventArgs e)
+        {
+        }
+
+        void Status_Clicked(object sender, EventArgs e)
+        {
+        }
+
+        void Delete_Clicked(object sender, EventArgs e)
+        {
         }
     }
 

@@ -3,9 +3,6 @@ using System.IO;
 using System.Linq;
 using Acr.UserDialogs;
 using LanneTo.Models;
-using LanneTo.ModelsRequests;
-using LanneTo.Resources;
-using LanneTo.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

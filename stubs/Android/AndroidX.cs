@@ -1,0 +1,46 @@
+// Stand-in for the Android host: the AndroidX pieces (AppCompatActivity, NotificationCompat).
+using Android.App;
+using Android.Content;
+
+namespace AndroidX.AppCompat.App
+{
+    public partial class AppCompatActivity : Android.App.Activity { }
+}
+
+namespace AndroidX.Core.App
+{
+    public static partial class NotificationCompat
+    {
+        public partial class Builder : Java.Lang.Object
+        {
+            readonly string channelId;
+            string title, text;
+            int defaults, icon, color;
+            bool autoCancel;
+            PendingIntent intent;
+
+            public Builder(Context context, string channelId) => this.channelId = channelId;
+            public Builder SetContentTitle(string title) { this.title = title; return this; }
+            public Builder SetContentText(string text) { this.text = text; return this; }
+            public Builder SetDefaults(int defaults) { this.defaults = defaults; return this; }
+            public Builder SetAutoCancel(bool autoCancel) { this.autoCancel = autoCancel; return this; }
+            public Builder SetContentIntent(PendingIntent intent) { this.intent = intent; return this; }
+            public Builder SetSmallIcon(int icon) { this.icon = icon; return this; }
+            public Builder SetColor(int argb) { color = argb; return this; }
+            public Notification Build() => new Notification
+            {
+                ChannelId = channelId, Title = title, Text = text, Defaults = defaults, AutoCancel = autoCancel,
+                ContentIntent = intent, SmallIcon = icon, Color = color,
+            };
+        }
+    }
+
+    public sealed class NotificationManagerCompat : Java.Lang.Object
+    {
+        readonly NotificationManager manager;
+        NotificationManagerCompat(NotificationManager manager) => this.manager = manager;
+        public static NotificationManagerCompat From(Context context) => new NotificationManagerCompat((NotificationManager)context.GetSystemService(Context.NotificationService));
+        public void Notify(int id, Notification notification) => manager.Notify(id, notification);
+        public void Cancel(int id) => manager.Cancel(id);
+    }
+}
