@@ -15,6 +15,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(CustomMap), typeof(LanneTo.Droid.CustomMapRenderer))]
 namespace LanneTo.Droid
 {
     /// <summary>

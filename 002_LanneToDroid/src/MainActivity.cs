@@ -26,6 +26,12 @@ namespace LanneTo.Droid
             base.OnCreate(bundle);
 
             DependencyService.Register<IReadWritePermission, ReadWriteStoragePermission>();
+            DependencyService.Register<IRecordPermission, RecordPermission>();
+            DependencyService.Register<IAudioPlayer, AudioPlayer>();
+            DependencyService.Register<IAudioRecorder, AudioRecorder>();
+            DependencyService.Register<IBuildNumber, BuildNumber>();
+            DependencyService.Register<IGallery, Gallery>();
+            DependencyService.Register<IKeepScreenOn, KeepScreenOn>();
 
             Forms.SetFlags(new string[] { "CollectionView_Experimental" });
 

@@ -9,7 +9,6 @@ using Android;
 using Android.OS;
 using LanneTo;
 using Android.Views;
-using LanneTo.Views;
 [assembly: ExportRenderer(typeof(StreetViewPage), typeof(StreetViewPageRenderer))]
 namespace LanneTo.Droid
 {

@@ -153,11 +153,11 @@ namespace Acr.UserDialogs
         public static IUserDialogs Instance { get; set; }
 
         /// <summary>
-        /// Called by the Android activity; dialogs are available from then on.
+        /// Called by the Android activity; its dialogs are shown from then on.
         /// </summary>
         public static void Init(Android.App.Activity activity)
         {
-            Instance = Instance ?? new UserDialogsImplementation();
+            Instance = new UserDialogsImplementation();
         }
     }
 }

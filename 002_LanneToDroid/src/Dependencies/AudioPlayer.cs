@@ -4,7 +4,6 @@ using Android.Media;
 using System.IO;
 using System.Timers;
 using Xamarin.Essentials;
-using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using System.Drawing;
 
