@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Acr.UserDialogs;
+using LanneTo.Models.ViewModels;
 using Android.StandIn;
 using Page = Xamarin.Forms.Page;
 
@@ -19,9 +20,11 @@ namespace LanneTo.Tests
 
         /// <summary>
         /// A fresh install and start; keepSettings starts again on the settings left by the last
-        /// run, as a restart of the app on the same phone does.
+        /// run, as a restart of the app on the same phone does. Unless firstLoad is asked for, the
+        /// quick-start guide counts as offered already, so that no offer from an earlier test's
+        /// app turns up later.
         /// </summary>
-        public static void Start(IDictionary<string, string> extras = null, bool keepSettings = false)
+        public static void Start(IDictionary<string, string> extras = null, bool keepSettings = false, bool firstLoad = false)
         {
             if (Device.AppAssembly != null)
                 Device.Reset();
@@ -30,6 +33,7 @@ namespace LanneTo.Tests
             {
                 Environment.SetEnvironmentVariable("PLUGIN_SETTINGS_FILE", Path.Combine(Folder, Guid.NewGuid() + ".json"));
                 Device.StorageRoot = Path.Combine(Folder, Guid.NewGuid().ToString());
+                Models.User.InitialLoad = firstLoad;
             }
             Models.User.Current = null;
             App.MainController = null;
@@ -58,5 +62,49 @@ namespace LanneTo.Tests
         public static T Page<T>() where T : Page => Main(() => Screen.VisiblePages.OfType<T>().LastOrDefault());
 
         public static UserDialogsImplementation Dialogs => (UserDialogsImplementation)UserDialogs.Instance;
+
+        /// <summary>
+        /// Types the name and password into the login form and taps Login.
+        /// </summary>
+        public static void Login(string userName, string password)
+        {
+            WaitFor(() => Page<LoginPage>()?.BindingContext is LoginPageViewModel, "the login form");
+            Main(() =>
+            {
+                var form = (LoginPageViewModel)Page<LoginPage>().BindingContext;
+                form.UserName = userName;
+                form.Password = password;
+                form.LoginCommand.Execute(null);
+            });
+        }
+
+        /// <summary>
+        /// A fresh start signed in as demo, on the main page.
+        /// </summary>
+        public static MainController SignedIn(string userName = "demo", string password = "demo123", bool firstLoad = false)
+        {
+            Start(firstLoad: firstLoad);
+            Login(userName, password);
+            WaitFor(() => App.MainController != null && Screen.VisiblePages.Contains(App.MainController.MasterPage), "the main page");
+            return App.MainController;
+        }
+
+        /// <summary>
+        /// The user taps the view.
+        /// </summary>
+        public static void Tap(Xamarin.Forms.View view)
+        {
+            foreach (var tap in view.GestureRecognizers.OfType<Xamarin.Forms.TapGestureRecognizer>())
+                tap.SendTapped(view);
+        }
+
+        /// <summary>
+        /// Waits for the alert with this message and answers it.
+        /// </summary>
+        public static void AnswerAlert(string message, bool accept = true)
+        {
+            WaitFor(() => Screen.PendingAlert?.Message == message, "the alert " + message);
+            Main(() => Screen.Answer(accept));
+        }
     }
 }

@@ -171,8 +171,14 @@ namespace Android.StandIn
                 AttachRenderers(page);
         }
 
+        /// <summary>
+        /// Puts each element of a shown page on the platform (which also lets a page's waiting
+        /// alerts show) and attaches the renderers registered for them.
+        /// </summary>
         static void AttachRenderers(Element element)
         {
+            if (element is VisualElement enabled)
+                enabled.IsPlatformEnabled = true;
             if (element is VisualElement visual && !renderers.ContainsKey(visual))
             {
                 var type = Registrar.Registered.GetHandlerType(visual.GetType());
