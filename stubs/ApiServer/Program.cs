@@ -28,6 +28,8 @@ var Eq = StringComparer.OrdinalIgnoreCase;
 app.UseResponseCompression();
 app.Use(async (c, next) =>
 {
+    // A phone never has its answer at once: the network's delay is kept.
+    await Task.Delay(20);
     await gate.WaitAsync();
     try
     {

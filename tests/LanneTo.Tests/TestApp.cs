@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Acr.UserDialogs;
+using LanneTo.Models;
 using LanneTo.Models.ViewModels;
 using Android.StandIn;
 using Page = Xamarin.Forms.Page;
@@ -88,6 +89,23 @@ namespace LanneTo.Tests
             WaitFor(() => App.MainController != null && Screen.VisiblePages.Contains(App.MainController.MasterPage), "the main page");
             return App.MainController;
         }
+
+        public static VehiclePageViewModel VehicleMenu => Main(() => (VehiclePageViewModel)App.MainController.VehiclePage.BindingContext);
+
+        public static List<T> Rows<T>() => Main(() => VehicleMenu.MenuItems.OfType<T>().ToList());
+
+        /// <summary>
+        /// The user taps a row of the menu.
+        /// </summary>
+        public static void TapRow(MenuViewModel row) => TapRow((Xamarin.Forms.ListView)App.MainController.VehiclePage.FindByName("lstVehicles"), row);
+
+        /// <summary>
+        /// The user taps the list's row that shows this item.
+        /// </summary>
+        public static void TapRow(Xamarin.Forms.ListView list, object item) =>
+            Main(() => list.NotifyRowTapped(((System.Collections.IList)list.ItemsSource).IndexOf(item), null));
+
+        public static Controls.CustomMap Map => Main(() => (Controls.CustomMap)App.MainController.MapPage.FindByName("map"));
 
         /// <summary>
         /// The user taps the view.
