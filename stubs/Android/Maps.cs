@@ -174,6 +174,9 @@ public class MapView : FrameLayout
 
     public MapView(Context context) : base(context) { }
 
+    /// <summary>Stand-in extra: the map this view shows, for tests.</summary>
+    public GoogleMap Map => map;
+
     public void OnCreate(Bundle savedInstanceState)
     {
         GoogleMap.CheckMain();
@@ -207,6 +210,9 @@ public class StreetViewPanoramaView : FrameLayout
     StreetViewPanorama panorama;
 
     public StreetViewPanoramaView(Context context) : base(context) { }
+
+    /// <summary>Stand-in extra: the panorama this view shows, for tests.</summary>
+    public StreetViewPanorama Panorama => panorama;
 
     public void OnCreate(Bundle savedInstanceState)
     {

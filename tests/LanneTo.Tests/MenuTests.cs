@@ -17,19 +17,6 @@ namespace LanneTo.Tests
     /// </summary>
     public class MenuTests
     {
-        static VehicleMenuViewModel Vehicle(int id) => Rows<VehicleMenuViewModel>().Single(v => v.Vehicle.VehicleID == id);
-
-        static RootMenuItem Root(string action) => Rows<RootMenuItem>().Single(r => r.Action == action);
-
-        static void WaitForVehicles(int count) => WaitFor(() => VehicleMenu.MenuItems.OfType<VehicleMenuViewModel>().Count() == count, count + " vehicle rows");
-
-        /// <summary>
-        /// Waits until no row of the menu is loading any more.
-        /// </summary>
-        static void Settle() => WaitFor(() => !VehicleMenu.MenuItems.Any(m => m.Loading), "the menu to load");
-
-        static void Search(string text) => Main(() => App.MainController.VehiclePage.FindByName<SearchBar>("searchBar").Text = text);
-
         [Fact]
         public void VehiclesShowTheirControlsAndRowsCollapseOnASecondTap()
         {

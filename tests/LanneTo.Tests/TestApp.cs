@@ -105,6 +105,19 @@ namespace LanneTo.Tests
         public static void TapRow(Xamarin.Forms.ListView list, object item) =>
             Main(() => list.NotifyRowTapped(((System.Collections.IList)list.ItemsSource).IndexOf(item), null));
 
+        public static VehicleMenuViewModel Vehicle(int id) => Rows<VehicleMenuViewModel>().Single(v => v.Vehicle.VehicleID == id);
+
+        public static RootMenuItem Root(string action) => Rows<RootMenuItem>().Single(r => r.Action == action);
+
+        public static void WaitForVehicles(int count) => WaitFor(() => VehicleMenu.MenuItems.OfType<VehicleMenuViewModel>().Count() == count, count + " vehicle rows");
+
+        /// <summary>
+        /// Waits until no row of the menu is loading any more.
+        /// </summary>
+        public static void Settle() => WaitFor(() => !VehicleMenu.MenuItems.Any(m => m.Loading), "the menu to load");
+
+        public static void Search(string text) => Main(() => ((Xamarin.Forms.SearchBar)App.MainController.VehiclePage.FindByName("searchBar")).Text = text);
+
         public static Controls.CustomMap Map => Main(() => (Controls.CustomMap)App.MainController.MapPage.FindByName("map"));
 
         /// <summary>

@@ -34,9 +34,9 @@ namespace LanneTo.Models.ViewModels
         public bool AutoRefresh
         {
             get { return autoRefresh; }
-            // Enabling restarts the countdown at 30 and raises AutoRefreshText, so the toggle
-            // label switches between the enable and disable texts.
-            set { autoRefresh = value; if (autoRefresh) { ResetAutoRefreshTimerCounter(); OnPropertyChanged("AutoRefreshText"); OnPropertyChanged("AutoRefresh"); } }
+            // Enabling restarts the countdown at 30. Either change raises AutoRefreshText, so the
+            // toggle label switches between the enable and disable texts.
+            set { autoRefresh = value; if (autoRefresh) { ResetAutoRefreshTimerCounter(); } OnPropertyChanged("AutoRefreshText"); OnPropertyChanged("AutoRefresh"); }
         }
         #endregion
 
@@ -70,7 +70,7 @@ namespace LanneTo.Models.ViewModels
         {
             get
             {
-                return AppResources.Menu;
+                return AppResources.CreateWaypoint;
             }
         }
         public string WaypointNameText
