@@ -65,8 +65,10 @@ namespace LanneTo.Droid
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)
         {
-            // Forwards the result so Plugin.Permissions can finish its pending requests.
+            // Forwards the result so Plugin.Permissions and Xamarin.Essentials can finish their
+            // pending requests.
             PermissionsImplementation.Current.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
 
         public override void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)

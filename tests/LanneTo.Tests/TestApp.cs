@@ -92,7 +92,7 @@ namespace LanneTo.Tests
 
         public static VehiclePageViewModel VehicleMenu => Main(() => (VehiclePageViewModel)App.MainController.VehiclePage.BindingContext);
 
-        public static List<T> Rows<T>() => Main(() => VehicleMenu.MenuItems.OfType<T>().ToList());
+        public static List<T> Rows<T>() => Main(() => App.MainController == null ? new List<T>() : VehicleMenu.MenuItems.OfType<T>().ToList());
 
         /// <summary>
         /// The user taps a row of the menu.
