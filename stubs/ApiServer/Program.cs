@@ -372,16 +372,17 @@ app.MapGet("Communicator/CheckIfAutoCommActive/{memberID:long}", object (long me
 app.MapPost("Communicator/CheckIfListenInActive", (CommsBody b) =>
     LastRequest(b.senderMember_ID, b.recipientMember_ID) is CommsRequest q && q.Status is 2 or 3 && (DateTime.UtcNow - q.At).TotalSeconds <= 60);
 
-// Added to ApiHelper later: a listen-in (comms request) report; "stop"/"cancel" makes it CANCELLED (4).
+// A listen-in report naming the member listened to: "stop"/"cancel" makes the caller's last comms
+// request to that member CANCELLED (4).
 app.MapGet("Communicator/UpdateCommunication/{type}/{action}/{id:long}", object (HttpContext c, string type, string action, long id) =>
 {
-    if (S.CommsRequests.FirstOrDefault(q => q.ID == id && MyMember(c, q.Sender) is not null) is not CommsRequest q) return NF;
+    if (S.CommsRequests.LastOrDefault(q => q.Recipient == id && MyMember(c, q.Sender) is not null) is not CommsRequest q) return NF;
     if (action is "stop" or "cancel") q.Status = 4;
     q.LastUpdate = $"{type}/{action}";
     return new { q.ID, q.Status };
 });
 
-// Added to ApiHelper later: a playback report for a stored clip, kept on the message.
+// A playback report for a stored clip, kept on the message.
 app.MapGet("Communicator/UpdateVoicePost/{type}/{action}/{id:long}", object (HttpContext c, string type, string action, long id) =>
 {
     if (MyMessage(c, id) is not Message m) return NF;

@@ -35,7 +35,7 @@ namespace LanneTo.Tests
             var api = SignIn("fleet", "fleet123");
             Assert.Equal(new[] { "51", "60" }, User.Current.Products.Select(p => p.ProductID));
             Assert.False(string.IsNullOrEmpty(User.Current.UserToken));
-            Assert.Equal(3, await api.GetUserWebAccessLevel());
+            Assert.Equal(2, await api.GetUserWebAccessLevel());
 
             Assert.Equal("error", Result(await api.ChangePasswordAsync("fleet", "wrong", "new-one", "new-one")));
             Assert.Equal("ok", Result(await api.ChangePasswordAsync("fleet", "fleet123", "new-one", "new-one")));

@@ -78,16 +78,17 @@ namespace LanneTo.Tests
 
             Main(() =>
             {
-                // The refresh for "202" is still waiting for the server when the user clears the
-                // search and opens the vehicles afresh, so its answer is older than the filter.
+                // The refresh for "202" still waits for the server when the search is cleared and
+                // the menu is built afresh, as a change of language does; its answer is then stale.
                 Search("202");
                 Search("");
-                TapRow(Root("Vehicles"));
-                TapRow(Root("Vehicles"));
+                App.MainController.VehiclePage.Init();
             });
 
-            WaitFor(() => !Root("Vehicles").Loading && Rows<VehicleMenuViewModel>().Count == 3, "all vehicles");
+            WaitFor(() => Rows<VehicleMenuViewModel>().Count == 3, "the vehicles");
+            Settle();
             Assert.Single(Rows<DepartmentMenuViewModel>());
+            Assert.Equal(3, Rows<VehicleMenuViewModel>().Count);
         }
 
         [Fact]

@@ -58,6 +58,20 @@ namespace LanneTo.Tests
         }
 
         /// <summary>
+        /// Waits, off the main thread, until the condition (such as a server's answer) holds.
+        /// </summary>
+        public static void Eventually(Func<bool> condition, string what, int timeoutMs = 20000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                    throw new TimeoutException("Waited in vain for " + what);
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>
         /// The last shown page of that type.
         /// </summary>
         public static T Page<T>() where T : Page => Main(() => Screen.VisiblePages.OfType<T>().LastOrDefault());

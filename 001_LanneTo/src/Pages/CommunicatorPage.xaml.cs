@@ -8,6 +8,12 @@ using LanneTo.Models.ViewModels;
 using LanneTo.API;
 using Acr.UserDialogs;
 using LanneTo.Client;
+using LanneTo.Dependencies;
+using LanneTo.Helper;
+using LanneTo.Helpers;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using Xamarin.Essentials;
 
 using System.ComponentModel;
 
@@ -209,6 +215,7 @@ namespace LanneTo.Pages
         protected async override void OnDisappearing()
         {
             CrossMediaManager.Current.Stop();
+            audioPlayer.Stop();
             if (currentCommunication != null)
             {
 
@@ -233,17 +240,24 @@ namespace LanneTo.Pages
             }
         }
 
+        /// <summary>
+        /// A tap outside the recipient list closes the status popup.
+        /// </summary>
         void TapGestureRecognizer_Tapped(object sender, System.EventArgs e)
         {
-            popupListView.IsVisible = true;
+            popupListView.IsVisible = false;
         }
 
         readonly GroupModel group;
         readonly long commsDataID;
+        readonly IAudioPlayer audioPlayer = DependencyService.Get<IAudioPlayer>(DependencyFetchTarget.NewInstance);
+        readonly IAudioRecorder audioRecorder = DependencyService.Get<IAudioRecorder>(DependencyFetchTarget.NewInstance);
+        readonly ObservableCollection<VoicePost> messages = new ObservableCollection<VoicePost>();
+        DateTime recordingStart;
 
         /// <summary>
-        /// The listen-in of this page's user to the group's vehicle communicator; null until one
-        /// is known.
+        /// The listen-in of this page's user to the group's vehicle communicator; null when the
+        /// group has none.
         /// </summary>
         Communication currentCommunication;
 
@@ -253,13 +267,13 @@ namespace LanneTo.Pages
         Color _listenBackgroundColor = Color.FromHex("#4472C4");
         public Color listenBackgroundColor { get { return _listenBackgroundColor; } set { _listenBackgroundColor = value; OnPropertyChanged(); } }
 
-        ImageSource _listenStatus;
+        ImageSource _listenStatus = IconImage("speechicon");
         public ImageSource listenStatus { get { return _listenStatus; } set { _listenStatus = value; OnPropertyChanged(); } }
 
         string recordingText = "Hold to Speak";
         public string RecordingText { get { return recordingText; } set { recordingText = value; OnPropertyChanged(); } }
 
-        ImageSource recordingImage;
+        ImageSource recordingImage = IconImage("microphone");
         public ImageSource RecordingImage { get { return recordingImage; } set { recordingImage = value; OnPropertyChanged(); } }
 
         /// <summary>
@@ -270,7 +284,83 @@ namespace LanneTo.Pages
             this.group = group;
             this.commsDataID = commsDataID;
             Title = group.Name;
+            listview.ItemsSource = messages;
+            audioPlayer.PositionChanged += (s, e) => Device.BeginInvokeOnMainThread(() => ShowPosition(e.Position));
             BindingContext = this;
+            LoadAsync();
+        }
+
+        static ImageSource IconImage(string name) => ImageSource.FromResource($"LanneTo.Images.Icons.{name}.png", typeof(CommunicatorPage).Assembly);
+
+        static string Clock(double seconds) => TimeSpan.FromSeconds(Math.Max(0, seconds)).ToString(@"m\:ss");
+
+        async void LoadAsync()
+        {
+            MainController.ShowLoading();
+            if (user != null)
+                user.ProfileInformation.post_role_id = await ApiHelper.Current.GetUserWebAccessLevel();
+
+            var vehicle = (await ApiHelper.Current.GetGroupMembers(group.ID)).FirstOrDefault(m => m.Type == CommsGroupMemberDbModel.MemberType.VEHCOMM);
+            if (vehicle != null)
+            {
+                var listening = await ApiHelper.Current.CheckIfListenInActive(group.MemberID, vehicle.MemberId);
+                currentCommunication = new Communication
+                {
+                    communication_id = vehicle.MemberId,
+                    status = listening ? "active" : "inactive",
+                    user_id = listening ? user?.ProfileInformation.user_id ?? 0 : 0,
+                    recipient_user_id = vehicle.CommunicatorId
+                };
+            }
+
+            var list = await ApiHelper.Current.GetMessagesByGroupID(group.ID, false);
+            foreach (var message in (list.Messages ?? new List<MessageModel>()).OrderBy(m => m.Datetime))
+                messages.Add(ToVoicePost(message));
+            MainController.HideLoading();
+
+            var opened = messages.FirstOrDefault(m => m.dataID == commsDataID);
+            if (opened != null)
+                listview.ScrollTo(opened, ScrollToPosition.MakeVisible, false);
+        }
+
+        VoicePost ToVoicePost(MessageModel message)
+        {
+            var rows = message.Recipients ?? new List<RecipientModel>();
+            var sender = rows.FirstOrDefault(r => r.Status == CommsRecipientDBModel.RecipientStatus.SENDER);
+            return new VoicePost
+            {
+                dataID = message.ID,
+                data = message.Data,
+                datetime = message.Datetime,
+                duration = Clock(message.Duration),
+                TypeOf = message.TypeOf,
+                sender = sender?.Name,
+                Member_id = sender?.CommsGroupMember_ID ?? 0,
+                RecipientStatus = rows.FirstOrDefault(r => r.CommsGroupMember_ID == group.MemberID)?.Status ?? CommsRecipientDBModel.RecipientStatus.NOT_SENT,
+                ShowCorruptMessage = message.IsCorrupt,
+                ShowElement = !message.IsCorrupt,
+                ButtonVisible = !message.IsCorrupt,
+                ImageSource = IconImage("play"),
+                SliderMax = Math.Max(1, message.Duration),
+                TimerText = Clock(0),
+                statusImage = StatusIcon(rows),
+                SwipeEnabled = true,
+                SwipeButtonText = "Delete",
+                SwipeButtonBackgroundColor = Color.DarkRed
+            };
+        }
+
+        /// <summary>
+        /// The icon of the least advanced state among the message's recipients.
+        /// </summary>
+        static ImageSource StatusIcon(List<RecipientModel> rows)
+        {
+            var states = rows.Where(r => r.Status != CommsRecipientDBModel.RecipientStatus.SENDER).Select(r => r.Status).ToList();
+            if (states.Any(x => x == CommsRecipientDBModel.RecipientStatus.FAILED || x == CommsRecipientDBModel.RecipientStatus.NOT_SENT))
+                return IconImage("statusfailed");
+            if (states.All(x => x == CommsRecipientDBModel.RecipientStatus.READ))
+                return IconImage("statusread");
+            return IconImage(states.All(x => x == CommsRecipientDBModel.RecipientStatus.READ || x == CommsRecipientDBModel.RecipientStatus.DELIVERED) ? "statusdelivered" : "statussent");
         }
 
         object LoadListItemTemplate()
@@ -280,50 +370,223 @@ namespace LanneTo.Pages
 
         object LoadRecipientItemTemplate()
         {
-            var cell = new TextCell { TextColor = Color.White, DetailColor = Color.LightGray };
-            cell.SetBinding(TextCell.TextProperty, "Name");
-            cell.SetBinding(TextCell.DetailProperty, "Status");
-            return cell;
+            return CreateGroupHeaderTemplate().CreateContent();
         }
 
-        void DisplayAction(string action, long communicationID)
+        /// <summary>
+        /// Starts or stops listening in to the vehicle's communicator and tells the server.
+        /// </summary>
+        async void DisplayAction(string action, long communicationID)
         {
+            if (action == "startlisteningnow")
+            {
+                currentCommunication.status = "pending";
+                if (await ApiHelper.Current.CreateCommsRequest(group.MemberID, communicationID))
+                {
+                    currentCommunication.status = "active";
+                    currentCommunication.user_id = user.ProfileInformation.user_id;
+                    listenBackgroundColor = Color.DarkGreen;
+                }
+                else
+                    currentCommunication.status = "inactive";
+            }
+            else if (action == "stoplisteningnow")
+            {
+                currentCommunication.status = "stopped";
+                currentCommunication.user_id = 0;
+                listenBackgroundColor = Color.FromHex("#4472C4");
+                await APIRequestHelper.UpdateCommunication("listening-now", "stop", communicationID);
+            }
         }
 
-        void Button_Record_Held(object sender, EventArgs e)
+        /// <summary>
+        /// Recording starts once the microphone may be used; the counter runs while it lasts.
+        /// </summary>
+        async void Button_Record_Held(object sender, EventArgs e)
         {
+            var permission = DependencyService.Get<IRecordPermission>();
+            if (await permission.CheckStatusAsync() != PermissionStatus.Granted && await permission.RequestAsync() != PermissionStatus.Granted)
+            {
+                await DisplayAlert("Error", "Please allow the microphone to record a message", Resx.AppResources.OK);
+                return;
+            }
+            if (!recordbutton.IsPressed)
+                return;
+
+            currentRecording = new VoicePost { TypeOf = MessageModel.MessageType.MESSAGE };
+            recordingStart = DateTime.Now;
+            DependencyService.Get<IKeepScreenOn>()?.SetKeepScreenOn(true);
+            audioRecorder.RecordAudio();
+            RecordingText = "Recording";
+            CounterText = Clock(0);
+            Device.StartTimer(TimeSpan.FromSeconds(1), () =>
+            {
+                if (currentRecording == null)
+                    return false;
+                CounterText = Clock((DateTime.Now - recordingStart).TotalSeconds);
+                return true;
+            });
         }
 
-        void Button_Record_Released(object sender, EventArgs e)
+        /// <summary>
+        /// Sends what was recorded as a WAV message; a release with nothing recorded sends nothing.
+        /// </summary>
+        async void Button_Record_Released(object sender, EventArgs e)
         {
+            var recording = currentRecording;
+            if (recording == null)
+                return;
+            currentRecording = null;
+            var samples = audioRecorder.StopRecording();
+            DependencyService.Get<IKeepScreenOn>()?.SetKeepScreenOn(false);
+            RecordingText = "Hold to Speak";
+            CounterText = "Hold to Speak";
+            if (samples == null || samples.Length == 0)
+                return;
+
+            var wav = WaveHeader.WriteWaveHeaderToStream(samples, 8000, 16, 1);
+            var sent = await ApiHelper.Current.SendAudio(new SendAudioBody { Audio = Convert.ToBase64String(wav), SenderCommsGroupMemberID = (int)group.MemberID, CommsGroupID = (int)group.ID });
+            if (sent.CommsData_ID == 0)
+                return;
+            var seconds = (int)Math.Ceiling(samples.Length / 16000.0);
+            messages.Add(ToVoicePost(new MessageModel
+            {
+                ID = sent.CommsData_ID,
+                Data = wav,
+                Datetime = sent.Datetime,
+                Duration = seconds,
+                TypeOf = recording.TypeOf,
+                Recipients = new List<RecipientModel> { new RecipientModel { CommsGroupMember_ID = group.MemberID, Name = Models.User.Current?.UserName, Status = CommsRecipientDBModel.RecipientStatus.SENDER } }
+            }));
+            listview.ScrollTo(messages.Last(), ScrollToPosition.MakeVisible, false);
         }
 
-        void PlayPause_Clicked(object sender, EventArgs e)
+        /// <summary>
+        /// Plays a message (fetching its audio first when the list holds none), pauses it on a
+        /// second tap and resumes it on a third; playing marks it read.
+        /// </summary>
+        async void PlayPause_Clicked(object sender, EventArgs e)
         {
+            var post = (VoicePost)((BindableObject)sender).BindingContext;
+            if (post == playingVoicePost && post.isPlaying)
+            {
+                audioPlayer.Pause();
+                post.isPlaying = false;
+                post.ImageSource = IconImage("play");
+                return;
+            }
+            if (post == playingVoicePost && post.SliderValue > 0)
+                audioPlayer.ResumePlay();
+            else
+            {
+                if (playingVoicePost != null)
+                    StopPlaying(playingVoicePost);
+                if (post.data == null)
+                    post.data = (await ApiHelper.Current.GetCommsDataByID(post.dataID)).Data;
+                if (post.data == null)
+                    return;
+                playingVoicePost = post;
+                audioPlayer.PlayAudioFile(post.data);
+            }
+            post.isPlaying = true;
+            post.ImageSource = IconImage("pause");
+
+            if (post.Member_id != group.MemberID && post.RecipientStatus != CommsRecipientDBModel.RecipientStatus.READ)
+            {
+                post.RecipientStatus = CommsRecipientDBModel.RecipientStatus.READ;
+                await ApiHelper.Current.MarkAsRead(group.MemberID, post.dataID);
+            }
         }
 
+        void StopPlaying(VoicePost post)
+        {
+            audioPlayer.Stop();
+            post.isPlaying = false;
+            post.ImageSource = IconImage("play");
+            post.SliderValue = 0;
+            post.TimerText = Clock(0);
+        }
+
+        /// <summary>
+        /// Moves the playing message's slider and timer; -1 means playback stopped or paused.
+        /// </summary>
+        void ShowPosition(int position)
+        {
+            var post = playingVoicePost;
+            if (post == null)
+                return;
+            if (position >= 0)
+            {
+                post.SliderValue = Math.Min(post.SliderMax, position / 1000.0);
+                return;
+            }
+            if (post.isPlaying)
+                StopPlaying(post);
+        }
+
+        /// <summary>
+        /// Dragging the playing message's slider seeks there, which plays on from that point.
+        /// </summary>
         void Slider_DragCompleted(object sender, EventArgs e)
         {
+            var slider = (Slider)sender;
+            if (slider.BindingContext != playingVoicePost)
+                return;
+            audioPlayer.SeekTo((int)(slider.Value * 1000));
+            playingVoicePost.isPlaying = true;
+            playingVoicePost.ImageSource = IconImage("pause");
         }
 
         void Slider_ValueChanged(object sender, ValueChangedEventArgs e)
         {
+            if (((BindableObject)sender).BindingContext is VoicePost post)
+                post.TimerText = Clock(e.NewValue);
         }
 
         void OnSwipeButtonRight(object sender, EventArgs e)
         {
+            Delete_Clicked(sender, e);
         }
 
-        void Save_Audio_Clicked(object sender, EventArgs e)
+        /// <summary>
+        /// Writes the message's audio to the device's storage.
+        /// </summary>
+        async void Save_Audio_Clicked(object sender, EventArgs e)
         {
+            var post = (VoicePost)((BindableObject)sender).BindingContext;
+            var permission = DependencyService.Get<IReadWritePermission>();
+            if (await permission.CheckStatusAsync() != PermissionStatus.Granted)
+                await permission.RequestAsync();
+            if (post.data == null)
+                post.data = (await ApiHelper.Current.GetCommsDataByID(post.dataID)).Data;
+            if (post.data == null)
+                return;
+            DependencyService.Get<IGallery>().SaveImageToGallery($"{post.datetime:yyyyMMddHHmmss}_{group.Name.Replace(" ", "_")}.wav", group.Name, post.data);
+            await DisplayAlert("Save Successful", "Message saved to the device", Resx.AppResources.OK);
         }
 
-        void Status_Clicked(object sender, EventArgs e)
+        /// <summary>
+        /// Opens the popup with the message's recipients and their states.
+        /// </summary>
+        async void Status_Clicked(object sender, EventArgs e)
         {
+            var post = (VoicePost)((BindableObject)sender).BindingContext;
+            var statuses = await ApiHelper.Current.GetMessageStatuses(new[] { post.dataID });
+            recipientList.ItemsSource = statuses.TryGetValue(post.dataID, out var rows)
+                ? rows.Where(r => r.Status != CommsRecipientDBModel.RecipientStatus.SENDER).ToList() : new List<RecipientModel>();
+            popupListView.IsVisible = true;
         }
 
-        void Delete_Clicked(object sender, EventArgs e)
+        /// <summary>
+        /// Marks the message removed for this member and takes it off the list.
+        /// </summary>
+        async void Delete_Clicked(object sender, EventArgs e)
         {
+            var post = (VoicePost)((BindableObject)sender).BindingContext;
+            if (post == playingVoicePost)
+                StopPlaying(post);
+            messages.Remove(post);
+            await ApiHelper.Current.MarkAsRemoved(group.MemberID, post.dataID);
         }
     }
 

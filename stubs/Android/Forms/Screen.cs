@@ -39,6 +39,13 @@ namespace Android.StandIn
 
         public static IVisualElementRenderer RendererFor(VisualElement element) => renderers.TryGetValue(element, out var r) ? r : null;
 
+        static readonly Dictionary<ListView, object> scrolledTo = new Dictionary<ListView, object>();
+
+        /// <summary>
+        /// The item a list was last asked to bring into view, null when none was.
+        /// </summary>
+        public static object ScrolledTo(ListView list) => scrolledTo.TryGetValue(list, out var item) ? item : null;
+
         internal static bool IsMainThread => Looper.MainLooper?.IsCurrentThread == true;
         internal static void Post(Action action) => new Handler(Looper.MainLooper).Post(action);
         internal static void PostDelayed(Action action, TimeSpan delay) => new Handler(Looper.MainLooper).PostDelayed(action, (long)delay.TotalMilliseconds);
@@ -177,8 +184,12 @@ namespace Android.StandIn
         /// </summary>
         static void AttachRenderers(Element element)
         {
-            if (element is VisualElement enabled)
+            if (element is VisualElement enabled && !enabled.IsPlatformEnabled)
+            {
+                if (element is ListView list)
+                    list.ScrollToRequested += (s, e) => scrolledTo[list] = ((ITemplatedItemsListScrollToRequestedEventArgs)e).Item;
                 enabled.IsPlatformEnabled = true;
+            }
             if (element is VisualElement visual && !renderers.ContainsKey(visual))
             {
                 var type = Registrar.Registered.GetHandlerType(visual.GetType());
