@@ -104,12 +104,12 @@ namespace LanneTo.Tests
             SignedIn();
             var page = OpenCameras(1001);
             var front = Camera(page, "Front road camera");
-            var shown = front.CameraImageDateTime;
+            var shown = front.ImageSource;
 
             Main(() => front.RequestLatestCameraImageCommand.Execute(null));
             WaitFor(() => front.IsBusy, "the request");
             WaitFor(() => !front.IsBusy, "the new frame", 30000);
-            Assert.NotEqual(shown, front.CameraImageDateTime);
+            Assert.NotSame(shown, front.ImageSource);
             Assert.Equal(front.CameraImageDateTime, "Image date: " + Tools.DateTimeDisplay(ApiHelper.Current.GetLastStoredCameraFrameAsync(501).Result.Frames.Single().DateTime));
 
             var requests = new System.Net.Http.HttpClient().GetStringAsync("https://api.sellalialive.example/StandIn/State").Result;

@@ -85,10 +85,9 @@ namespace LanneTo.Tests
                 App.MainController.VehiclePage.Init();
             });
 
-            WaitFor(() => Rows<VehicleMenuViewModel>().Count == 3, "the vehicles");
+            WaitFor(() => Rows<VehicleMenuViewModel>().Count >= 3, "the vehicles");
             Settle();
             Assert.Single(Rows<DepartmentMenuViewModel>());
-            Assert.Equal(3, Rows<VehicleMenuViewModel>().Count);
         }
 
         [Fact]

@@ -102,6 +102,8 @@ namespace Android.StandIn
         /// <summary>
         /// Works out the pages on screen after a change and tells those that came and went.
         /// </summary>
+        static bool updating, changedMeanwhile;
+
         static void Update()
         {
             if (!IsMainThread)
@@ -109,6 +111,30 @@ namespace Android.StandIn
                 Post(Update);
                 return;
             }
+            // A page may navigate while it is told it appears; that change is worked out next.
+            if (updating)
+            {
+                changedMeanwhile = true;
+                return;
+            }
+            updating = true;
+            try
+            {
+                do
+                {
+                    changedMeanwhile = false;
+                    UpdateOnce();
+                }
+                while (changedMeanwhile);
+            }
+            finally
+            {
+                updating = false;
+            }
+        }
+
+        static void UpdateOnce()
+        {
             var root = modals.ModalStack.LastOrDefault() ?? application.MainPage;
             var now = new List<Page>();
             Collect(root, now);
@@ -121,9 +147,9 @@ namespace Android.StandIn
             }
             var appeared = now.Except(visible).ToList();
             visible = now;
+            appeared.ForEach(Watch);
             foreach (var page in appeared)
             {
-                Watch(page);
                 Print($"Page: {page.GetType().Name} {page.Title}".TrimEnd());
                 page.SendAppearing();
             }
