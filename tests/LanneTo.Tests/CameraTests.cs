@@ -57,8 +57,7 @@ namespace LanneTo.Tests
         {
             Start();
             Login("fleet", "fleet123");
-            WaitFor(() => Page<ProductSelectionPage>() != null, "the product choice");
-            Main(() => Tap((Xamarin.Forms.View)((Xamarin.Forms.StackLayout)Page<ProductSelectionPage>().FindByName("ImageStack")).Children[0]));
+            PickProduct(0);
             WaitFor(() => Rows<DepartmentMenuViewModel>().Count == 2, "the departments");
             TapRow(Rows<DepartmentMenuViewModel>().Single(d => d.Name == "Pretoria"));
             var camera = Camera(OpenCameras(2001), "Front road camera", false);

@@ -25,8 +25,7 @@ namespace LanneTo.Tests
             {
                 Start();
                 Login(userName, password);
-                WaitFor(() => Page<ProductSelectionPage>() != null, "the product choice");
-                Main(() => Tap((View)((StackLayout)Page<ProductSelectionPage>().FindByName("ImageStack")).Children[1]));
+                PickProduct(1);
             }
             else
                 SignedIn(userName, password);

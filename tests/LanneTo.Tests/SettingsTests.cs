@@ -58,8 +58,7 @@ namespace LanneTo.Tests
         {
             Start();
             Login("fleet", "fleet123");
-            WaitFor(() => Page<ProductSelectionPage>() != null, "the product choice");
-            Main(() => Tap((View)((StackLayout)Page<ProductSelectionPage>().FindByName("ImageStack")).Children[0]));
+            PickProduct(0);
             WaitFor(() => App.MainController != null && Screen.VisiblePages.Contains(App.MainController.MasterPage), "the main page");
             var menu = (VehiclePageViewModel)Main(() => App.MainController.VehiclePage.BindingContext);
             WaitFor(() => menu.MenuItems.OfType<DepartmentMenuViewModel>().Count() == 2, "the product's two departments");
@@ -67,8 +66,7 @@ namespace LanneTo.Tests
             Main(() => menu.SettingsCommand.Execute(null));
             WaitFor(() => Page<SettingsPage>() != null, "the settings page");
             Main(() => ((SettingsViewModel)Page<SettingsPage>().BindingContext).ChangeProductCommand.Execute(null));
-            WaitFor(() => Page<ProductSelectionPage>() != null, "the product choice");
-            Main(() => Tap((View)((StackLayout)Page<ProductSelectionPage>().FindByName("ImageStack")).Children[1]));
+            PickProduct(1);
 
             WaitFor(() => Page<SettingsPage>() == null && menu.MenuItems.OfType<DepartmentMenuViewModel>().Count() == 1, "the other product's menu");
             Assert.Equal("60", User.Current.Product.ProductID);

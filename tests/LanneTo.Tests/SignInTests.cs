@@ -28,10 +28,9 @@ namespace LanneTo.Tests
         {
             Start();
             Login("fleet", "fleet123");
-            WaitFor(() => Page<ProductSelectionPage>() != null, "the product choice");
 
             // The second logo is the second product in display order.
-            Main(() => Tap((View)((StackLayout)Page<ProductSelectionPage>().FindByName("ImageStack")).Children[1]));
+            PickProduct(1);
             WaitFor(() => App.MainController != null && Screen.VisiblePages.Contains(App.MainController.MasterPage), "the main page");
             Assert.Equal("60", User.Current.Product.ProductID);
             Assert.Equal("60", User.RetrieveStoredUser().Product.ProductID);

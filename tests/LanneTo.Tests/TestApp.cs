@@ -135,6 +135,15 @@ namespace LanneTo.Tests
         public static Controls.CustomMap Map => Main(() => (Controls.CustomMap)App.MainController.MapPage.FindByName("map"));
 
         /// <summary>
+        /// The user taps the logo of the product at this place on the product page.
+        /// </summary>
+        public static void PickProduct(int index)
+        {
+            WaitFor(() => Page<Pages.ProductSelectionPage>() != null, "the product choice");
+            Main(() => Tap((Xamarin.Forms.View)((Xamarin.Forms.StackLayout)Page<Pages.ProductSelectionPage>().FindByName("ImageStack")).Children[index]));
+        }
+
+        /// <summary>
         /// The user taps the view.
         /// </summary>
         public static void Tap(Xamarin.Forms.View view)

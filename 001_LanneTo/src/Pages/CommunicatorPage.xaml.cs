@@ -13,6 +13,7 @@ using LanneTo.Helper;
 using LanneTo.Helpers;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Threading.Tasks;
 using Xamarin.Essentials;
 
 using System.ComponentModel;
@@ -481,9 +482,7 @@ namespace LanneTo.Pages
             {
                 if (playingVoicePost != null)
                     StopPlaying(playingVoicePost);
-                if (post.data == null)
-                    post.data = (await ApiHelper.Current.GetCommsDataByID(post.dataID)).Data;
-                if (post.data == null)
+                if (!await FetchAudioAsync(post))
                     return;
                 playingVoicePost = post;
                 audioPlayer.PlayAudioFile(post.data);
@@ -496,6 +495,16 @@ namespace LanneTo.Pages
                 post.RecipientStatus = CommsRecipientDBModel.RecipientStatus.READ;
                 await ApiHelper.Current.MarkAsRead(group.MemberID, post.dataID);
             }
+        }
+
+        /// <summary>
+        /// Fetches the message's audio when the list holds none; false when the server has none.
+        /// </summary>
+        static async Task<bool> FetchAudioAsync(VoicePost post)
+        {
+            if (post.data == null)
+                post.data = (await ApiHelper.Current.GetCommsDataByID(post.dataID)).Data;
+            return post.data != null;
         }
 
         void StopPlaying(VoicePost post)
@@ -557,9 +566,7 @@ namespace LanneTo.Pages
             var permission = DependencyService.Get<IReadWritePermission>();
             if (await permission.CheckStatusAsync() != PermissionStatus.Granted)
                 await permission.RequestAsync();
-            if (post.data == null)
-                post.data = (await ApiHelper.Current.GetCommsDataByID(post.dataID)).Data;
-            if (post.data == null)
+            if (!await FetchAudioAsync(post))
                 return;
             DependencyService.Get<IGallery>().SaveImageToGallery($"{post.datetime:yyyyMMddHHmmss}_{group.Name.Replace(" ", "_")}.wav", group.Name, post.data);
             await DisplayAlert("Save Successful", "Message saved to the device", Resx.AppResources.OK);

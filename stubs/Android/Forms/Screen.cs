@@ -99,11 +99,11 @@ namespace Android.StandIn
             sheet.SetResult(button);
         }
 
+        static bool updating, changedMeanwhile;
+
         /// <summary>
         /// Works out the pages on screen after a change and tells those that came and went.
         /// </summary>
-        static bool updating, changedMeanwhile;
-
         static void Update()
         {
             if (!IsMainThread)
@@ -210,28 +210,30 @@ namespace Android.StandIn
         /// </summary>
         static void AttachRenderers(Element element)
         {
-            if (element is VisualElement enabled && !enabled.IsPlatformEnabled)
+            if (element is VisualElement visual)
             {
-                if (element is ListView list)
-                    list.ScrollToRequested += (s, e) => scrolledTo[list] = ((ITemplatedItemsListScrollToRequestedEventArgs)e).Item;
-                enabled.IsPlatformEnabled = true;
-            }
-            if (element is VisualElement visual && !renderers.ContainsKey(visual))
-            {
-                var type = Registrar.Registered.GetHandlerType(visual.GetType());
-                if (type != null && typeof(IVisualElementRenderer).IsAssignableFrom(type))
+                if (!visual.IsPlatformEnabled)
                 {
-                    var renderer = (IVisualElementRenderer)Activator.CreateInstance(type);
-                    renderers[visual] = renderer;
-                    renderer.SetElement(visual);
+                    if (visual is ListView list)
+                        list.ScrollToRequested += (s, e) => scrolledTo[list] = ((ITemplatedItemsListScrollToRequestedEventArgs)e).Item;
+                    visual.IsPlatformEnabled = true;
                 }
-            }
-            if (element is VisualElement laidOut && renderers.TryGetValue(laidOut, out var attached))
-            {
-                var density = Xamarin.Forms.Device.Info.ScalingFactor;
-                var width = laidOut.Width > 0 ? laidOut.Width : Xamarin.Forms.Device.Info.ScaledScreenSize.Width;
-                var height = laidOut.Height > 0 ? laidOut.Height : Xamarin.Forms.Device.Info.ScaledScreenSize.Height;
-                attached.View.Layout(0, 0, (int)(width * density), (int)(height * density));
+                if (!renderers.TryGetValue(visual, out var renderer))
+                {
+                    var type = Registrar.Registered.GetHandlerType(visual.GetType());
+                    if (type != null && typeof(IVisualElementRenderer).IsAssignableFrom(type))
+                    {
+                        renderer = renderers[visual] = (IVisualElementRenderer)Activator.CreateInstance(type);
+                        renderer.SetElement(visual);
+                    }
+                }
+                if (renderer != null)
+                {
+                    var density = Xamarin.Forms.Device.Info.ScalingFactor;
+                    var width = visual.Width > 0 ? visual.Width : Xamarin.Forms.Device.Info.ScaledScreenSize.Width;
+                    var height = visual.Height > 0 ? visual.Height : Xamarin.Forms.Device.Info.ScaledScreenSize.Height;
+                    renderer.View.Layout(0, 0, (int)(width * density), (int)(height * density));
+                }
             }
             foreach (var child in ((IElementController)element).LogicalChildren)
                 if (!(child is Page))
