@@ -41,6 +41,5 @@ namespace AndroidX.Core.App
         NotificationManagerCompat(NotificationManager manager) => this.manager = manager;
         public static NotificationManagerCompat From(Context context) => new NotificationManagerCompat((NotificationManager)context.GetSystemService(Context.NotificationService));
         public void Notify(int id, Notification notification) => manager.Notify(id, notification);
-        public void Cancel(int id) => manager.Cancel(id);
     }
 }

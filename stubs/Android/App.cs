@@ -35,7 +35,6 @@ public sealed partial class IntentFilterAttribute : Attribute
 
 public partial class Application : ContextWrapper
 {
-    public Application() : base(null) { }
     /// <summary>The application context of the running app process.</summary>
     public static Context Context => AppProcess.Current?.Application;
     public virtual void OnCreate() { }
@@ -54,28 +53,18 @@ public partial class Activity : Android.Views.ContextThemeWrapper
     Android.Views.LayoutInflater inflater;
 
     public Intent Intent { get; set; }
-    public bool IsFinishing { get; private set; }
     public bool IsDestroyed => LifeState == State.Destroyed;
     public bool IsResumed => LifeState == State.Resumed;
     public Android.Views.LayoutInflater LayoutInflater => inflater ??= new Android.Views.LayoutInflater(this);
 
     protected virtual void OnCreate(Bundle savedInstanceState) => superCalled = true;
     protected virtual void OnStart() => superCalled = true;
-    protected virtual void OnRestart() => superCalled = true;
     protected virtual void OnResume() => superCalled = true;
     protected virtual void OnPause() => superCalled = true;
     protected virtual void OnStop() => superCalled = true;
     protected virtual void OnDestroy() => superCalled = true;
     public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults) { }
     public virtual void OnConfigurationChanged(Configuration newConfig) { }
-
-    /// <summary>Queues the end of this activity; the one below comes back.</summary>
-    public virtual void Finish()
-    {
-        if (IsFinishing) return;
-        IsFinishing = true;
-        Proc.Looper.Post(() => Proc.FinishActivity(this));
-    }
 
     /// <summary>Queues the stand-in user's answers (Device.PermissionAnswer), then OnRequestPermissionsResult.
     /// A permission the manifest does not declare is denied.</summary>
@@ -102,11 +91,10 @@ public partial class Activity : Android.Views.ContextThemeWrapper
 
     internal void PerformCreate() => Perform(State.Created, () => OnCreate(null), "onCreate");
     internal void PerformStart() => Perform(State.Started, OnStart, "onStart");
-    internal void PerformRestart() => Perform(LifeState, OnRestart, "onRestart");
     internal void PerformResume() => Perform(State.Resumed, OnResume, "onResume");
     internal void PerformPause() => Perform(State.Paused, OnPause, "onPause");
     internal void PerformStop() => Perform(State.Stopped, OnStop, "onStop");
-    internal void PerformDestroy() { IsFinishing = true; Perform(State.Destroyed, OnDestroy, "onDestroy"); }
+    internal void PerformDestroy() => Perform(State.Destroyed, OnDestroy, "onDestroy");
 
     public override string ToString() => $"{GetType().Name}[{LifeState}]";
 }
@@ -118,7 +106,6 @@ public enum StartCommandResult { NotSticky = 2, Sticky = 1 }
 public abstract partial class Service : ContextWrapper
 {
     internal int LastStartId;
-    protected Service() : base(null) { }
     public virtual void OnCreate() { }
     public virtual StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
     public virtual void OnDestroy() { }
@@ -196,7 +183,6 @@ public class NotificationManager : Java.Lang.Object
     internal NotificationManager() { }
     public void CreateNotificationChannel(NotificationChannel channel) => Device.CreateChannel(channel ?? throw new Java.Lang.NullPointerException());
     public void Notify(int id, Notification notification) => Device.Post(id, notification ?? throw new Java.Lang.IllegalArgumentException("notification cannot be null"));
-    public void Cancel(int id) => Device.CancelNotification(id);
 }
 
 /// <summary>A captured intent the system can start later for the app, also after its process died.</summary>
@@ -228,6 +214,4 @@ public sealed class PendingIntent : Java.Lang.Object
         }
         Device.StartFromSystem(new Intent(Intent).AddFlags(ActivityFlags.NewTask));
     }
-
-    public void Cancel() { lock (this) canceled = true; }
 }

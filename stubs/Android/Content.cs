@@ -20,7 +20,6 @@ namespace Android.Content
         public virtual string PackageName => Proc.Package.Name;
         public virtual PackageManager PackageManager => Proc.PackageManager;
         public virtual Resources Resources => Proc.Resources;
-        public virtual Context ApplicationContext => Proc.Application;
 
         public virtual Java.Lang.Object GetSystemService(string name) => name switch
         {
@@ -31,17 +30,13 @@ namespace Android.Content
 
         /// <summary>Queues the start of one of the app's [Service] classes; null when it has none such.</summary>
         public virtual ComponentName StartService(Intent service) => Proc.StartService(service ?? throw new Java.Lang.IllegalArgumentException("Service Intent must be explicit"));
-        public virtual void SendBroadcast(Intent intent) => Device.RecordBroadcast(new Intent(intent));
+        public virtual void SendBroadcast(Intent intent) { }
         public virtual Permission CheckSelfPermission(string permission) =>
             Device.IsGranted(permission ?? throw new Java.Lang.IllegalArgumentException("permission is null")) ? Permission.Granted : Permission.Denied;
         public virtual void StartActivity(Intent intent) => Proc.StartActivity(intent ?? throw new Java.Lang.NullPointerException());
     }
 
-    public partial class ContextWrapper : Context
-    {
-        public ContextWrapper(Context @base) => BaseContext = @base;
-        public Context BaseContext { get; }
-    }
+    public partial class ContextWrapper : Context { }
 
     public sealed class ComponentName : Java.Lang.Object
     {
@@ -147,7 +142,6 @@ namespace Android.Net
     {
         readonly string text;
         Uri(string text) => this.text = text;
-        public static Uri Parse(string uriString) => new Uri(uriString ?? throw new Java.Lang.NullPointerException());
         public static Uri FromFile(Java.IO.File file) => new Uri("file://" + string.Join("/", file.AbsolutePath.Split('/').Select(System.Uri.EscapeDataString)));
         public override string ToString() => text;
     }

@@ -1,6 +1,6 @@
 // Stand-in for the Android host: Android.StandIn.Device is NOT an Android API. It is the control
 // surface a host program and tests use to boot, drive and watch the stand-in device, and it keeps
-// the system-side state (permissions, notifications, FCM, logcat) that outlives the app process.
+// the system-side state (permissions, notifications, FCM) that outlives the app process.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Gms.Maps.Model;
@@ -34,8 +33,7 @@ public static class Device
     static readonly HashSet<string> granted = new HashSet<string>(), topics = new HashSet<string>();
     static readonly List<PostedNotification> notifications = new List<PostedNotification>();
     static readonly List<NotificationChannel> channels = new List<NotificationChannel>();
-    static readonly List<Intent> services = new List<Intent>(), broadcasts = new List<Intent>();
-    static readonly List<string> log = new List<string>();
+    static readonly List<Intent> services = new List<Intent>();
     static bool installed;
     static string storageRoot, token;
 
@@ -43,14 +41,10 @@ public static class Device
 
     /// <summary>API level (Build.VERSION.SdkInt). Set before Boot.</summary>
     public static int SdkInt { get; set; } = 33;
-    /// <summary>What GoogleApiAvailability reports (a ConnectionResult code); non-zero also stops FCM and maps.</summary>
-    public static int PlayServicesResult { get; set; }
     /// <summary>The user's answer to a runtime permission prompt (true = allow).</summary>
     public static Func<string, bool> PermissionAnswer { get; set; } = _ => true;
-    public static string MicrophoneFile { get; set; }
     /// <summary>Where Street View imagery exists (found within 50 m). Lock it to change it while the app runs.</summary>
     public static List<LatLng> StreetViewPanoramas { get; } = new List<LatLng>();
-    public static bool EchoLog { get; set; } = true;
 
     /// <summary>Folder of the external storage: set, else $ANDROID_STANDIN_STORAGE, else a temp folder. Created on demand.</summary>
     public static string StorageRoot
@@ -69,10 +63,6 @@ public static class Device
 
     public static Assembly AppAssembly { get; private set; }
     public static bool IsRunning => AppProcess.Current is { Killed: false };
-    /// <summary>How often the app process has ended (KillProcess, a revoked permission, Reset).</summary>
-    public static int KillCount { get; private set; }
-    /// <summary>Raised on a pool thread after the app process ended.</summary>
-    public static event EventHandler ProcessKilled;
 
     /// <summary>Installs the app the first time (manifest read, install-time permissions granted, FCM token
     /// made) and starts its process (main looper, Application.Context). No-op while it runs.</summary>
@@ -135,10 +125,9 @@ public static class Device
             lock (granted) granted.Clear();
             lock (topics) topics.Clear();
             lock (notifications) { notifications.Clear(); channels.Clear(); }
-            lock (services) { services.Clear(); broadcasts.Clear(); }
-            lock (log) log.Clear();
+            lock (services) services.Clear();
             lock (StreetViewPanoramas) StreetViewPanoramas.Clear();
-            SdkInt = 33; PlayServicesResult = 0; PermissionAnswer = _ => true; MicrophoneFile = null; EchoLog = true; KillCount = 0;
+            SdkInt = 33; PermissionAnswer = _ => true;
         }
     }
 
@@ -165,30 +154,15 @@ public static class Device
         return result;
     }
 
-    /// <summary>Starts func on the main thread (its awaits resume there); completes when func's task does.</summary>
-    public static Task RunOnMainAsync(Func<Task> func)
-    {
-        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        RunOnMain(() => func().ContinueWith(t =>
-        {
-            if (t.IsFaulted) tcs.TrySetException(t.Exception.InnerExceptions);
-            else if (t.IsCanceled) tcs.TrySetCanceled();
-            else tcs.TrySetResult(true);
-        }, TaskContinuationOptions.ExecuteSynchronously));
-        return tcs.Task;
-    }
-
     // ---- what can be seen ----
 
     public static IReadOnlyList<Activity> Activities => IsRunning ? AppProcess.Current.Activities : new List<Activity>();
     public static Activity CurrentActivity => Activities.LastOrDefault() is { IsResumed: true } a ? a : null;
     public static IReadOnlyList<Intent> StartedServices { get { lock (services) return services.ToList(); } }
-    public static IReadOnlyList<Intent> Broadcasts { get { lock (services) return broadcasts.ToList(); } }
     public static IReadOnlyList<PostedNotification> Notifications { get { lock (notifications) return notifications.ToList(); } }
     public static IReadOnlyList<NotificationChannel> NotificationChannels { get { lock (notifications) return channels.ToList(); } }
     public static IReadOnlyCollection<string> Topics { get { lock (topics) return topics.ToList(); } }
     public static IReadOnlyCollection<string> GrantedPermissions { get { lock (granted) return granted.ToList(); } }
-    public static IReadOnlyList<string> Logcat { get { lock (log) return log.ToList(); } }
     /// <summary>The app's FCM registration token (made at install, changed by RefreshToken).</summary>
     public static string FcmToken => token;
 
@@ -205,22 +179,10 @@ public static class Device
         posted.Notification.ContentIntent?.Send();
     }
 
-    /// <summary>The user changes a permission in Settings. Revoking one kills a running app, as on Android.</summary>
-    public static void SetPermission(string permission, bool isGranted)
-    {
-        bool revoked;
-        lock (granted)
-        {
-            revoked = !isGranted && granted.Remove(permission);
-            if (isGranted) granted.Add(permission);
-        }
-        if (revoked && IsRunning) AppProcess.Current.Kill();
-    }
-
     /// <summary>An FCM message arrives: every [Service] FirebaseMessagingService class of the app gets a fresh
     /// instance (OnCreate; OnMessageReceived on a worker thread; OnDestroy). Starts the process if needed and
-    /// waits. False (nothing delivered) when Play services are unavailable. Call from a host thread.</summary>
-    public static bool DeliverPush(RemoteMessage message) =>
+    /// waits. Call from a host thread.</summary>
+    public static void DeliverPush(RemoteMessage message) =>
         Dispatch(s => s.OnMessageReceived(message ?? throw new ArgumentNullException(nameof(message))));
 
     /// <summary>FCM rotates the token; OnNewToken is delivered like a push. Returns the new token.</summary>
@@ -231,31 +193,16 @@ public static class Device
         return token;
     }
 
-    static bool Dispatch(Action<FirebaseMessagingService> work)
+    static void Dispatch(Action<FirebaseMessagingService> work)
     {
         if (Android.OS.Looper.MainLooper?.IsCurrentThread == true) throw new InvalidOperationException("Call from a host thread: this waits for the main thread.");
-        if (PlayServicesResult != 0) { Log.Warn("FirebaseMessaging", "Google Play services unavailable: nothing delivered"); return false; }
         Boot(AppAssembly ?? throw new InvalidOperationException("Call Boot(appAssembly) first."));
         FirebaseMessagingService.Dispatch(AppProcess.Current, work);
-        return true;
     }
 
     // ---- system side, for the stand-in classes ----
 
-    internal static void AppendLog(string line)
-    {
-        lock (log) { log.Add(line); if (log.Count > 10000) log.RemoveRange(0, 1000); }
-        if (EchoLog) Console.Out.WriteLine(line);
-    }
-
-    internal static void OnProcessKilled()
-    {
-        KillCount++;
-        if (ProcessKilled is { } handler) ThreadPool.QueueUserWorkItem(_ => handler(null, EventArgs.Empty));
-    }
-
     internal static void RecordService(Intent i) { lock (services) services.Add(i); }
-    internal static void RecordBroadcast(Intent i) { lock (services) broadcasts.Add(i); }
 
     static bool IsRuntime(string p) => p.StartsWith("android.permission.") && RuntimePermissions.Contains(p.Substring(19));
     static bool Exists(string p) => p != Android.Manifest.Permission.PostNotifications || SdkInt >= 33;
@@ -300,8 +247,6 @@ public static class Device
         if (SdkInt >= 33 && !IsGranted(Android.Manifest.Permission.PostNotifications))
             Log.Warn("NotificationService", $"{pkg} lacks POST_NOTIFICATIONS: a real Android 13+ device would not show notification {id}");
     }
-
-    internal static void CancelNotification(int id) { lock (notifications) notifications.RemoveAll(x => x.Id == id); }
 
     internal static void StartFromSystem(Intent intent)
     {

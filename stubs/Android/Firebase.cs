@@ -13,12 +13,8 @@ namespace Android.Gms.Tasks
     /// <summary>A Play services task; the stand-in's are complete when returned.</summary>
     public sealed class Task : Java.Lang.Object
     {
-        readonly Java.Lang.Object result;
-        internal Task(Java.Lang.Object result, Java.Lang.Exception error) { this.result = result; Exception = error; }
-        public bool IsComplete => true;
-        public bool IsSuccessful => Exception == null;
-        public Java.Lang.Exception Exception { get; }
-        public Java.Lang.Object Result => Exception == null ? result : throw new Java.Lang.RuntimeException(Exception.Message, Exception);
+        internal Task(Java.Lang.Object result) => Result = result;
+        public Java.Lang.Object Result { get; }
     }
 }
 
@@ -26,20 +22,17 @@ namespace Android.Gms.Common
 {
     public static class ConnectionResult
     {
-        public const int Success = 0, ServiceMissing = 1, ServiceVersionUpdateRequired = 2, ServiceDisabled = 3, ServiceInvalid = 9;
+        public const int Success = 0;
     }
 
     public sealed class GoogleApiAvailability : Java.Lang.Object
     {
         GoogleApiAvailability() { }
         public static GoogleApiAvailability Instance { get; } = new GoogleApiAvailability();
-        public int IsGooglePlayServicesAvailable(Android.Content.Context context) => Device.PlayServicesResult;
+        /// <summary>Play services are always available on the stand-in device.</summary>
+        public int IsGooglePlayServicesAvailable(Android.Content.Context context) => ConnectionResult.Success;
         public bool IsUserResolvableError(int errorCode) => errorCode is 1 or 2 or 3 or 9;
-        public string GetErrorString(int errorCode) => errorCode switch
-        {
-            0 => "SUCCESS", 1 => "SERVICE_MISSING", 2 => "SERVICE_VERSION_UPDATE_REQUIRED", 3 => "SERVICE_DISABLED",
-            7 => "NETWORK_ERROR", 8 => "INTERNAL_ERROR", 9 => "SERVICE_INVALID", 18 => "SERVICE_UPDATING", _ => $"UNKNOWN_ERROR_CODE({errorCode})",
-        };
+        public string GetErrorString(int errorCode) => errorCode.ToString();
     }
 }
 
@@ -102,18 +95,16 @@ namespace Firebase.Messaging
         FirebaseMessaging() { }
         public static FirebaseMessaging Instance { get; } = new FirebaseMessaging();
 
-        static Java.Lang.Exception Unavailable() => Device.PlayServicesResult == 0 ? null : new Java.IO.IOException("SERVICE_NOT_AVAILABLE");
-
         /// <summary>A finished task whose Result's ToString() is the registration token.</summary>
-        public Task GetToken() => new Task(Unavailable() == null ? new Java.Lang.String(Device.FcmToken) : null, Unavailable());
+        public Task GetToken() => new Task(new Java.Lang.String(Device.FcmToken));
 
         public Task SubscribeToTopic(string topic)
         {
             if (topic?.StartsWith("/topics/") == true) topic = topic.Substring(8);
             if (topic == null || !Regex.IsMatch(topic, "^[a-zA-Z0-9-_.~%]{1,900}$"))
                 throw new Java.Lang.IllegalArgumentException($"Invalid topic name: {topic} does not match the allowed format [a-zA-Z0-9-_.~%]{{1,900}}.");
-            if (Unavailable() == null) Device.Subscribe(topic);
-            return new Task(null, Unavailable());
+            Device.Subscribe(topic);
+            return new Task(null);
         }
     }
 }

@@ -18,7 +18,6 @@ namespace Android.Graphics
         public byte R => (byte)(argb >> 16);
         public byte G => (byte)(argb >> 8);
         public byte B => (byte)argb;
-        public int ToArgb() => argb;
         public static Color Black => new Color(unchecked((int)0xFF000000));
         public static Color White => new Color(-1);
         public static Color Transparent => new Color(0);
@@ -37,26 +36,24 @@ namespace Android.Graphics
         {
             Config() { }
             public static Config Argb8888 { get; } = new Config();
-            public static Config Rgb565 { get; } = new Config();
         }
 
         internal readonly List<string> texts = new List<string>();
 
-        Bitmap(int width, int height, bool mutable, string source) { Width = width; Height = height; IsMutable = mutable; SourceName = source; }
+        Bitmap(int width, int height, bool mutable) { Width = width; Height = height; IsMutable = mutable; }
 
         public static Bitmap CreateBitmap(int width, int height, Config config) =>
-            width > 0 && height > 0 ? new Bitmap(width, height, true, null) : throw new Java.Lang.IllegalArgumentException("width and height must be > 0");
-        internal static Bitmap Decoded(int width, int height, string source) => new Bitmap(width, height, false, source);
+            width > 0 && height > 0 ? new Bitmap(width, height, true) : throw new Java.Lang.IllegalArgumentException("width and height must be > 0");
+        internal static Bitmap Decoded(int width, int height) => new Bitmap(width, height, false);
 
         public int Width { get; }
         public int Height { get; }
         public bool IsMutable { get; }
         public IReadOnlyList<string> Texts => texts.ToList();
-        public string SourceName { get; }
 
         public Bitmap Copy(Config config, bool isMutable)
         {
-            var copy = new Bitmap(Width, Height, isMutable, SourceName);
+            var copy = new Bitmap(Width, Height, isMutable);
             copy.texts.AddRange(texts);
             return copy;
         }
@@ -109,7 +106,7 @@ namespace Android.Graphics
             using (var s = File.OpenRead(file)) if (s.Read(head, 0, 24) < 24) return null;
             if (!head.Take(8).SequenceEqual(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A })) return null;
             int BigEndian(int o) => head[o] << 24 | head[o + 1] << 16 | head[o + 2] << 8 | head[o + 3];
-            return BigEndian(16) > 0 && BigEndian(20) > 0 ? Bitmap.Decoded(BigEndian(16), BigEndian(20), name) : null;
+            return BigEndian(16) > 0 && BigEndian(20) > 0 ? Bitmap.Decoded(BigEndian(16), BigEndian(20)) : null;
         }
     }
 }

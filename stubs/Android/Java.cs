@@ -4,18 +4,14 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace Java.Lang
 {
-    /// <summary>Base of every bound Java object. Dispose only drops the handle; the data stays.</summary>
+    /// <summary>Base of every bound Java object. Dispose does nothing here; the data stays.</summary>
     public partial class Object : IDisposable
     {
-        static long last;
-        long handle = Interlocked.Increment(ref last);
-        public IntPtr Handle => (IntPtr)Interlocked.Read(ref handle);
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
-        protected virtual void Dispose(bool disposing) => Interlocked.Exchange(ref handle, 0);
+        protected virtual void Dispose(bool disposing) { }
     }
 
     public sealed class String : Object
@@ -62,19 +58,15 @@ namespace Java.Net
 {
     public class MalformedURLException : Java.IO.IOException { public MalformedURLException(string message) : base(message) { } }
 
-    /// <summary>java.net.URL: only protocols with a built-in handler are accepted.</summary>
+    /// <summary>java.net.URL: a spec without a protocol is refused.</summary>
     public class URL : Java.Lang.Object
     {
         readonly string spec;
         public URL(string spec)
         {
-            var m = Regex.Match(spec ?? "", @"^\s*([A-Za-z][A-Za-z0-9+.-]*):");
-            if (!m.Success) throw new MalformedURLException("no protocol: " + spec);
-            Protocol = m.Groups[1].Value.ToLowerInvariant();
-            if (!new[] { "http", "https", "ftp", "file", "jar", "mailto" }.Contains(Protocol)) throw new MalformedURLException("unknown protocol: " + Protocol);
+            if (!Regex.IsMatch(spec ?? "", @"^\s*[A-Za-z][A-Za-z0-9+.-]*:")) throw new MalformedURLException("no protocol: " + spec);
             this.spec = spec.Trim();
         }
-        public string Protocol { get; }
         public override string ToString() => spec;
     }
 }
@@ -85,19 +77,14 @@ namespace Java.Util
     public sealed class Locale : Java.Lang.Object
     {
         static Locale current;
-        public Locale(string language, string country = "")
+        Locale(string language, string country)
         {
-            language = (language ?? "").ToLowerInvariant();
-            Language = language switch { "he" => "iw", "yi" => "ji", "id" => "in", _ => language };   // Java keeps the old ISO codes
+            Language = language.ToLowerInvariant();
             Country = (country ?? "").ToUpperInvariant();
         }
         public string Language { get; }
         public string Country { get; }
-        public static Locale Default
-        {
-            get => current ??= FromCulture(CultureInfo.CurrentCulture);
-            set => current = value ?? throw new Java.Lang.NullPointerException();
-        }
+        public static Locale Default => current ??= FromCulture(CultureInfo.CurrentCulture);
         internal static void ResetDefault() => current = null;
         static Locale FromCulture(CultureInfo ci)
         {

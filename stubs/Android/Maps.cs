@@ -20,8 +20,8 @@ public static class MapsInitializer
     internal static volatile bool Initialized;
     public static int Initialize(Context context)
     {
-        Initialized = Device.PlayServicesResult == 0;
-        return Device.PlayServicesResult;
+        Initialized = true;
+        return Android.Gms.Common.ConnectionResult.Success;
     }
     internal static void Post(Action a) => Looper.MainLooper?.Post(a);
 }
@@ -47,7 +47,7 @@ public sealed class Projection : Java.Lang.Object
 /// <summary>A map's state. Every call must come from the main thread, as with the real SDK.</summary>
 public sealed class GoogleMap : Java.Lang.Object
 {
-    public const int MapTypeNone = 0, MapTypeNormal = 1, MapTypeSatellite = 2, MapTypeTerrain = 3, MapTypeHybrid = 4;
+    public const int MapTypeNormal = 1, MapTypeHybrid = 4;
 
     public interface IInfoWindowAdapter
     {

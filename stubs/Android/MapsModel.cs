@@ -117,22 +117,17 @@ public sealed class Marker : Java.Lang.Object
 public sealed class PolygonOptions : Java.Lang.Object
 {
     internal readonly List<LatLng> points = new List<LatLng>();
-    internal int fill, stroke = unchecked((int)0xFF000000);
-    internal float width = 10f;
     public PolygonOptions Add(LatLng point) { points.Add(point ?? throw new Java.Lang.NullPointerException()); return this; }
-    public PolygonOptions InvokeFillColor(int color) { fill = color; return this; }
-    public PolygonOptions InvokeStrokeColor(int color) { stroke = color; return this; }
-    public PolygonOptions InvokeStrokeWidth(float width) { this.width = width; return this; }
+    public PolygonOptions InvokeFillColor(int color) => this;
+    public PolygonOptions InvokeStrokeColor(int color) => this;
+    public PolygonOptions InvokeStrokeWidth(float width) => this;
 }
 
 public sealed class Polygon : Java.Lang.Object
 {
     readonly GoogleMap map;
-    internal Polygon(GoogleMap map, PolygonOptions o) { this.map = map; Points = o.points.ToList(); FillColor = o.fill; StrokeColor = o.stroke; StrokeWidth = o.width; }
+    internal Polygon(GoogleMap map, PolygonOptions o) { this.map = map; Points = o.points.ToList(); }
     public IList<LatLng> Points { get; set; }
-    public int FillColor { get; set; }
-    public int StrokeColor { get; set; }
-    public float StrokeWidth { get; set; }
     public void Remove() { GoogleMap.CheckMain(); map.Remove(this); }
 }
 
@@ -144,9 +139,8 @@ public abstract class UrlTileProvider : Java.Lang.Object
 
 public sealed class StreetViewPanoramaLocation : Java.Lang.Object
 {
-    internal StreetViewPanoramaLocation(LatLng position) { Position = position; PanoId = FormattableString.Invariant($"pano_{position.Latitude:F6}_{position.Longitude:F6}"); }
+    internal StreetViewPanoramaLocation(LatLng position) => Position = position;
     public LatLng Position { get; }
-    public string PanoId { get; }
 }
 
 public sealed class StreetViewPanoramaCamera : Java.Lang.Object

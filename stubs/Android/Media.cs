@@ -1,6 +1,6 @@
 // Stand-in for the Android host: Android.Media. MediaPlayer plays WAV data silently in real time
-// (state machine, position, completion); AudioRecord delivers 16-bit PCM from
-// Device.MicrophoneFile or a 440 Hz tone, paced like a real microphone.
+// (state machine, position, completion); AudioRecord delivers 16-bit PCM of a 440 Hz tone, paced
+// like a real microphone.
 using System;
 using System.IO;
 using System.Threading;
@@ -10,11 +10,10 @@ using Android.Util;
 
 namespace Android.Media;
 
-/// <summary>A RIFF/WAVE file with 8/16-bit PCM or 32-bit float data; the data length is clamped to the bytes present.</summary>
+/// <summary>A RIFF/WAVE file with 16-bit mono PCM data; the data length is clamped to the bytes present.</summary>
 internal sealed class Wav
 {
-    public int Format, Channels, Rate, Bits, DataOffset, DataLength;
-    public int BlockAlign => Channels * Bits / 8;
+    public int Rate, DataLength;
 
     public static Wav Parse(byte[] d)
     {
@@ -25,25 +24,15 @@ internal sealed class Wav
         {
             int at = (int)p, len = BitConverter.ToInt32(d, at + 4);
             if (Tag(at) == "fmt " && at + 24 <= d.Length)
-                w = new Wav { Format = BitConverter.ToUInt16(d, at + 8), Channels = BitConverter.ToUInt16(d, at + 10), Rate = BitConverter.ToInt32(d, at + 12), Bits = BitConverter.ToUInt16(d, at + 22) };
+                w = BitConverter.ToUInt16(d, at + 8) == 1 && BitConverter.ToUInt16(d, at + 10) == 1 && BitConverter.ToUInt16(d, at + 22) == 16
+                    ? new Wav { Rate = BitConverter.ToInt32(d, at + 12) } : null;
             else if (Tag(at) == "data" && w != null)
             {
-                w.DataOffset = at + 8;
-                w.DataLength = (int)Math.Min((uint)len, (uint)(d.Length - w.DataOffset));
-                bool ok = w.Format == 1 && (w.Bits == 8 || w.Bits == 16) || w.Format == 3 && w.Bits == 32;
-                return ok && w.Channels > 0 && w.Rate > 0 ? w : null;
+                w.DataLength = (int)Math.Min((uint)len, (uint)(d.Length - at - 8));
+                return w.Rate > 0 ? w : null;
             }
         }
         return null;
-    }
-
-    /// <summary>Frame i mixed to mono, -1..1.</summary>
-    public float Sample(byte[] d, long frame)
-    {
-        float sum = 0;
-        for (int c = 0, at = DataOffset + (int)(frame * BlockAlign); c < Channels; c++, at += Bits / 8)
-            sum += Bits == 8 ? (d[at] - 128) / 128f : Bits == 16 ? BitConverter.ToInt16(d, at) / 32768f : BitConverter.ToSingle(d, at);
-        return sum / Channels;
     }
 }
 
@@ -55,7 +44,7 @@ public abstract class MediaDataSource : Java.Lang.Object
 }
 
 /// <summary>
-/// Android's MediaPlayer state machine over WAV data; nothing is heard. Prepared and Completion are
+/// Android's MediaPlayer state machine over WAV data; nothing is heard. Prepared is
 /// raised on the looper of the thread that made the player (else the main looper). A call in a
 /// wrong state throws Java.Lang.IllegalStateException, as on Android.
 /// </summary>
@@ -71,7 +60,7 @@ public class MediaPlayer : Java.Lang.Object
     int duration = -1, generation;
     long position, startedAt;
 
-    public event EventHandler Prepared, Completion;
+    public event EventHandler Prepared;
 
     public MediaPlayer()
     {
@@ -109,7 +98,7 @@ public class MediaPlayer : Java.Lang.Object
                 if (state != St.Preparing) return;
                 var wav = Wav.Parse(data);
                 if (wav == null) { state = St.Error; Log.Error("MediaPlayer", "error (1, -1010): unsupported or malformed media"); return; }
-                duration = (int)(wav.DataLength * 1000L / ((long)wav.BlockAlign * wav.Rate));
+                duration = (int)(wav.DataLength * 1000L / (2L * wav.Rate));
                 position = 0;
                 state = St.Prepared;
             }
@@ -154,7 +143,6 @@ public class MediaPlayer : Java.Lang.Object
             state = St.Completed;
             position = duration;
         }
-        Completion?.Invoke(this, EventArgs.Empty);
     }
 
     public void Pause()
@@ -200,7 +188,7 @@ public class MediaPlayer : Java.Lang.Object
             old = source; source = null; data = null; generation++;
             state = St.End;
         }
-        Prepared = null; Completion = null;
+        Prepared = null;
         old?.Close();
     }
 
@@ -230,7 +218,6 @@ public class AudioRecord : Java.Lang.Object
     readonly object gate = new object();
     readonly int channels;
     long startedAt, delivered;
-    Func<long, short> microphone;
 
     static int ChannelsOf(ChannelIn c) => c switch { ChannelIn.Default or ChannelIn.Mono => 1, ChannelIn.Stereo => 2, _ => 0 };
     static bool Supported(int rate, ChannelIn c, Encoding e) => rate >= 4000 && rate <= 192000 && ChannelsOf(c) > 0 && e is Encoding.Pcm16bit or Encoding.Default;
@@ -261,21 +248,10 @@ public class AudioRecord : Java.Lang.Object
         lock (gate)
         {
             if (RecordingState == RecordState.Recording) return;
-            microphone = Microphone(SampleRate);
             startedAt = Looper.Now;
             delivered = 0;
             RecordingState = RecordState.Recording;
         }
-    }
-
-    /// <summary>Device.MicrophoneFile resampled and mixed to mono (silence after its end), else a 440 Hz tone.</summary>
-    static Func<long, short> Microphone(int rate)
-    {
-        if (string.IsNullOrEmpty(Device.MicrophoneFile)) return n => (short)(Math.Sin(2 * Math.PI * 440 * n / rate) * 0.3 * 32767);
-        var bytes = File.ReadAllBytes(Device.MicrophoneFile);
-        var wav = Wav.Parse(bytes) ?? throw new InvalidDataException("Device.MicrophoneFile is not a PCM WAV file");
-        long frames = wav.DataLength / wav.BlockAlign;
-        return n => n * wav.Rate / rate is var i && i < frames ? (short)Math.Clamp(wav.Sample(bytes, i) * 32767f, -32768f, 32767f) : (short)0;
     }
 
     /// <summary>Blocks until sizeInBytes of audio has been heard (less if stopped meanwhile); ErrorInvalidOperation when not recording.</summary>
@@ -284,7 +260,6 @@ public class AudioRecord : Java.Lang.Object
         if (audioData == null || offsetInBytes < 0 || sizeInBytes < 0 || offsetInBytes + sizeInBytes > audioData.Length) return ErrorBadValue;
         int frames = sizeInBytes / (2 * channels);
         long first;
-        Func<long, short> mic;
         lock (gate)
         {
             if (State != State.Initialized || RecordingState != RecordState.Recording) return ErrorInvalidOperation;
@@ -294,11 +269,10 @@ public class AudioRecord : Java.Lang.Object
             frames = (int)Math.Max(0, Math.Min(frames, heard));
             first = delivered;
             delivered += frames;
-            mic = microphone;
         }
         for (long f = first, at = offsetInBytes; f < first + frames; f++)
         {
-            short s = mic(f);
+            var s = (short)(Math.Sin(2 * Math.PI * 440 * f / SampleRate) * 0.3 * 32767);
             for (int c = 0; c < channels; c++) { audioData[at++] = (byte)s; audioData[at++] = (byte)(s >> 8); }
         }
         return frames * 2 * channels;

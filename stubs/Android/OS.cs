@@ -130,8 +130,7 @@ public sealed class Bundle : Java.Lang.Object
 
 public enum BuildVersionCodes
 {
-    Kitkat = 19, Lollipop = 21, LollipopMr1 = 22, M = 23, N = 24, NMr1 = 25, O = 26, OMr1 = 27, P = 28,
-    Q = 29, R = 30, S = 31, SV2 = 32, Tiramisu = 33, UpsideDownCake = 34, VanillaIceCream = 35,
+    Lollipop = 21, O = 26,
 }
 
 public static class Build
@@ -140,11 +139,7 @@ public static class Build
     public static class VERSION
     {
         public static BuildVersionCodes SdkInt => (BuildVersionCodes)Device.SdkInt;
-        public static string Release => Device.SdkInt switch
-        {
-            <= 20 => "4.4", 21 => "5.0", 22 => "5.1", 23 => "6.0", 24 => "7.0", 25 => "7.1", 26 => "8.0.0", 27 => "8.1.0",
-            <= 31 and var n => (n - 19).ToString(), 32 => "12", var n => (n - 20).ToString(),
-        };
+        public static string Release => (Device.SdkInt - 20).ToString();
     }
 }
 
@@ -162,7 +157,7 @@ public static class Process
 
 public static class Environment
 {
-    public const string DirectoryPictures = "Pictures", DirectoryDownloads = "Download", DirectoryDcim = "DCIM";
+    public const string DirectoryPictures = "Pictures";
 
     /// <summary>&lt;Device.StorageRoot&gt;/&lt;type&gt;, created.</summary>
     public static Java.IO.File GetExternalStoragePublicDirectory(string type)

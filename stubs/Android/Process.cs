@@ -47,7 +47,7 @@ internal sealed class AppPackage
             MinSdk = Int(root.Element("uses-sdk"), "minSdkVersion", 1);
             TargetSdk = Int(root.Element("uses-sdk"), "targetSdkVersion", MinSdk);
             foreach (var p in root.Elements("uses-permission"))
-                if (Device.SdkInt <= Int(p, "maxSdkVersion", int.MaxValue)) Permissions.Add((string)p.Attribute(a + "name"));
+                Permissions.Add((string)p.Attribute(a + "name"));
         }
         resourceClass = Types.FirstOrDefault(t => t.Name == "Resource" && !t.IsNested && t.GetNestedTypes().Length > 0);
     }
@@ -141,7 +141,6 @@ internal sealed class AppProcess
         lock (stack) stack.Clear();
         lock (services) services.Clear();
         Looper.Quit();
-        Device.OnProcessKilled();
         Dead.Set();
     }
 
@@ -164,7 +163,7 @@ internal sealed class AppProcess
         var list = Activities;
         var top = list.LastOrDefault();
         var doomed = new List<Activity>();   // bottom first
-        int i = (flags & ActivityFlags.ClearTop) != 0 ? list.FindLastIndex(a => a.GetType() == type && !a.IsFinishing) : -1;
+        int i = (flags & ActivityFlags.ClearTop) != 0 ? list.FindLastIndex(a => a.GetType() == type) : -1;
         if (i >= 0) doomed.AddRange(list.Skip(i));
 
         if (top?.LifeState == Activity.State.Resumed && !Do(top.PerformPause)) return;
@@ -173,7 +172,6 @@ internal sealed class AppProcess
         act.Declaration = AppPackage.ActivityOf(type);
         lock (stack) stack.Add(act);
         if (!Do(act.PerformCreate)) return;
-        if (act.IsFinishing) { Destroy(act); if (top != null && !doomed.Contains(top)) BringBack(top); End(doomed); return; }
         if (!Do(act.PerformStart) || !Do(act.PerformResume)) return;
         if (top != null && !doomed.Contains(top))
         {
@@ -184,13 +182,6 @@ internal sealed class AppProcess
     }
 
     bool Do(Action step) { step(); return !Killed; }
-
-    void BringBack(Activity a)
-    {
-        if (Killed) return;
-        if (a.LifeState == Activity.State.Stopped && (!Do(a.PerformRestart) || !Do(a.PerformStart))) return;
-        if (a.LifeState != Activity.State.Resumed) a.PerformResume();
-    }
 
     void End(List<Activity> doomed)
     {
@@ -208,16 +199,6 @@ internal sealed class AppProcess
         if (a.IsDestroyed) return;
         a.PerformDestroy();
         lock (stack) stack.Remove(a);
-    }
-
-    /// <summary>After Activity.Finish(): it pauses, the one below resumes, it stops and is destroyed.</summary>
-    public void FinishActivity(Activity a)
-    {
-        var list = Activities;
-        if (Killed || !list.Contains(a)) return;
-        if (a.LifeState == Activity.State.Resumed && !Do(a.PerformPause)) return;
-        if (list.Last() == a && list.Count > 1) BringBack(list[list.Count - 2]);
-        End(new List<Activity> { a });
     }
 
     public ComponentName StartService(Intent intent)

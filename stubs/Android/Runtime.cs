@@ -1,7 +1,6 @@
 // Stand-in for the Android host: Android.Runtime attributes, Android.Util (logcat, display
 // metrics, runtime exceptions) and the Android.Manifest permission names.
 using System;
-using Android.StandIn;
 
 namespace Android.Runtime
 {
@@ -13,10 +12,9 @@ namespace Android.Runtime
 
 namespace Android.Util
 {
-    /// <summary>Logcat: "D/tag: msg" lines, printed (Device.EchoLog) and kept in Device.Logcat.</summary>
+    /// <summary>Logcat: "D/tag: msg" lines, printed.</summary>
     public static class Log
     {
-        public static int Verbose(string tag, string msg) => Write('V', tag, msg);
         public static int Debug(string tag, string msg) => Write('D', tag, msg);
         public static int Info(string tag, string msg) => Write('I', tag, msg);
         public static int Warn(string tag, string msg) => Write('W', tag, msg);
@@ -26,21 +24,17 @@ namespace Android.Util
         {
             var prefix = $"{level}/{tag}: ";
             var text = prefix + (msg ?? "null").Replace("\r", "").Replace("\n", "\n" + prefix);
-            Device.AppendLog(text);
+            Console.Out.WriteLine(text);
             return text.Length;
         }
     }
-
-    public enum DisplayMetricsDensity { Medium = 160, High = 240, Xhigh = 320, D420 = 420, Xxhigh = 480 }
 
     /// <summary>A 1080 x 1920 phone screen at 420 dpi.</summary>
     public class DisplayMetrics : Java.Lang.Object
     {
         public int WidthPixels { get; set; } = 1080;
         public int HeightPixels { get; set; } = 1920;
-        public DisplayMetricsDensity DensityDpi { get; set; } = DisplayMetricsDensity.D420;
         public float Density { get; set; } = 2.625f;
-        public float ScaledDensity { get; set; } = 2.625f;
         public float Xdpi { get; set; } = 420f;
         public float Ydpi { get; set; } = 420f;
     }

@@ -1,4 +1,4 @@
-// Stand-in for the Android host: Android.Views (view tree, measure/layout, LayoutInflater reading
+// Stand-in for the Android host: Android.Views (view tree, layout, LayoutInflater reading
 // Resources/layout/*.xml) and the Android.Widget views the app's layouts use. Nothing is drawn.
 using System.Collections.Generic;
 using System.Linq;
@@ -7,10 +7,10 @@ using Android.Content;
 
 namespace Android.Views
 {
-    public partial class ContextThemeWrapper : ContextWrapper { public ContextThemeWrapper() : base(null) { } }
+    public partial class ContextThemeWrapper : ContextWrapper { }
 
     public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
-    public enum MeasureSpecMode { Unspecified = 0, Exactly = 1073741824, AtMost = -2147483648 }
+    public enum MeasureSpecMode { Exactly = 1073741824 }
 
     public partial class View : Java.Lang.Object
     {
@@ -20,8 +20,6 @@ namespace Android.Views
         {
             const int Mask = 3 << 30;
             public static int MakeMeasureSpec(int size, MeasureSpecMode mode) => (size & ~Mask) | ((int)mode & Mask);
-            public static int GetSize(int measureSpec) => measureSpec & ~Mask;
-            public static MeasureSpecMode GetMode(int measureSpec) => (MeasureSpecMode)(measureSpec & Mask);
         }
 
         public View(Context context) => Context = context;
@@ -36,13 +34,9 @@ namespace Android.Views
         public int Bottom { get; private set; }
         public int Width => Right - Left;
         public int Height => Bottom - Top;
-        public int MeasuredWidth { get; private set; }
-        public int MeasuredHeight { get; private set; }
 
-        public void Measure(int widthMeasureSpec, int heightMeasureSpec) => OnMeasure(widthMeasureSpec, heightMeasureSpec);
-        protected virtual void OnMeasure(int widthMeasureSpec, int heightMeasureSpec) =>
-            SetMeasuredDimension(MeasureSpec.GetSize(widthMeasureSpec), MeasureSpec.GetSize(heightMeasureSpec));
-        protected void SetMeasuredDimension(int width, int height) { MeasuredWidth = width; MeasuredHeight = height; }
+        /// <summary>Nothing is measured here: Layout alone sizes a view.</summary>
+        public void Measure(int widthMeasureSpec, int heightMeasureSpec) { }
 
         public void Layout(int l, int t, int r, int b)
         {
@@ -66,26 +60,12 @@ namespace Android.Views
         readonly List<View> children = new List<View>();
         public ViewGroup(Context context) : base(context) { }
 
-        public int ChildCount => children.Count;
-        public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
-
         public virtual void AddView(View child)
         {
             if (child == null) throw new Java.Lang.IllegalArgumentException("Cannot add a null child view to a ViewGroup");
             if (child.Parent != null) throw new Java.Lang.IllegalStateException("The specified child already has a parent. You must call removeView() on the child's parent first.");
             children.Add(child);
             child.Parent = this;
-        }
-
-        public virtual void RemoveView(View view)
-        {
-            if (view != null && children.Remove(view)) view.Parent = null;
-        }
-
-        protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec)
-        {
-            base.OnMeasure(widthMeasureSpec, heightMeasureSpec);
-            foreach (var c in children.ToList()) c.Measure(widthMeasureSpec, heightMeasureSpec);
         }
 
         protected override void OnLayout(bool changed, int l, int t, int r, int b)
@@ -122,18 +102,14 @@ namespace Android.Views
             var tag = e.Name.LocalName;
             View view = tag switch
             {
-                "TextView" or "Button" or "EditText" => new Android.Widget.TextView(context),
+                "TextView" => new Android.Widget.TextView(context),
                 "LinearLayout" => new Android.Widget.LinearLayout(context),
                 "FrameLayout" => new Android.Widget.FrameLayout(context),
-                "RelativeLayout" => new Android.Widget.RelativeLayout(context),
                 "com.google.android.gms.maps.StreetViewPanoramaView" => new Android.Gms.Maps.StreetViewPanoramaView(context),
-                "com.google.android.gms.maps.MapView" => new Android.Gms.Maps.MapView(context),
-                _ => e.HasElements || tag.EndsWith("Layout") ? new ViewGroup(context) : new View(context),
+                _ => new View(context),
             };
             if ((string)e.Attribute(A + "id") is string id)
                 view.Id = context.Resources.Package.ResourceId("Id", id.Substring(id.IndexOf('/') + 1)) is var v && v != 0 ? v : View.NoId;
-            view.Visibility = (string)e.Attribute(A + "visibility") switch { "gone" => ViewStates.Gone, "invisible" => ViewStates.Invisible, _ => ViewStates.Visible };
-            if (view is Android.Widget.TextView tv) tv.Text = (string)e.Attribute(A + "text");
             if (view is ViewGroup group) foreach (var child in e.Elements()) group.AddView(Build(child));
             return view;
         }
@@ -153,5 +129,4 @@ namespace Android.Widget
 
     public partial class FrameLayout : ViewGroup { public FrameLayout(Context context) : base(context) { } }
     public partial class LinearLayout : ViewGroup { public LinearLayout(Context context) : base(context) { } }
-    public partial class RelativeLayout : ViewGroup { public RelativeLayout(Context context) : base(context) { } }
 }

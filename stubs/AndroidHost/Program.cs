@@ -43,7 +43,8 @@ namespace AndroidHost
             for (int i = 0; i < 300 && !Device.NotificationChannels.Any(); i++)
                 Thread.Sleep(100);
             var before = Device.Notifications.Count;
-            if (!Device.DeliverPush(new Firebase.Messaging.RemoteMessage("host", data, title, body)) || Device.Notifications.Count == before)
+            Device.DeliverPush(new Firebase.Messaging.RemoteMessage("host", data, title, body));
+            if (Device.Notifications.Count == before)
                 return false;
             Device.TapNotification(Device.Notifications.Last());
             return true;

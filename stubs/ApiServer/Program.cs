@@ -303,12 +303,11 @@ app.MapGet("Communicator/GetGroups/{username}", object (HttpContext c, string us
     : MyGroups(c).Where(g => Has(g.Name, regfilter) || g.Members.Any(m => m.User is null && (Has(S.MemberName(m), regfilter) || Has(S.VehicleById(m.Vehicle)?.Registration, regfilter))))
         .Select(g => new { MemberID = g.Members.First(m => Eq.Equals(m.User, Me(c).Username)).ID, g.ID, g.Name, g.GroupType }).ToList());
 
-// Oldest first. A message counts as removed once any member marked it removed; a body that also
-// names "memberID" leaves out only the messages that member removed.
+// Oldest first. A message counts as removed once any member marked it removed.
 app.MapPost("Communicator/GetMessagesByGroupID", object (HttpContext c, MessagesBody b) => MyGroup(c, b.id) is not Group g ? NF : new
 {
     HasMore = false,
-    Messages = S.Messages.Where(m => m.Group == g.ID && (b.memberID is long mid ? !m.RemovedBy.Contains(mid) : m.RemovedBy.Count == 0))
+    Messages = S.Messages.Where(m => m.Group == g.ID && m.RemovedBy.Count == 0)
         .OrderBy(m => m.At).ThenBy(m => m.ID).Select(m => S.MessageView(m, b.includeData, Off(c))).ToList(),
 });
 
@@ -401,7 +400,7 @@ app.Run();
 record LoginBody(string? userName, string? password);
 record PasswordBody(string? username, string? currentPassword, string? newPassword1, string? newPassword2);
 record SettingsBody(int vehicleID, int showTripScore, int showBusinessButton);
-record MessagesBody(long id, bool includeData, long? memberID);
+record MessagesBody(long id, bool includeData);
 record StatusesBody(long[]? commsDataIDs);
 record AudioBody(string? audio, long senderCommsGroupMemberID, long commsGroupID);
 record CommsBody(long senderMember_ID, long recipientMember_ID);

@@ -258,7 +258,6 @@ public class State
     };
 
     // ---- communicator
-    public Group? GroupOf(Member m) => Groups.FirstOrDefault(g => g.Members.Contains(m));
     public Member? MemberById(long id) => Groups.SelectMany(g => g.Members).FirstOrDefault(m => m.ID == id);
     public Vehicle? VehicleById(int id) => Vehicles.FirstOrDefault(v => v.ID == id);
     public string MemberName(Member m) => m.User is not null ? UserByName(m.User)?.Name ?? m.User : VehicleById(m.Vehicle)?.RegFleet() ?? $"Communicator {m.Communicator}";

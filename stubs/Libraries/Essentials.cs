@@ -11,7 +11,7 @@ using Android.OS;
 
 namespace Xamarin.Essentials
 {
-    public enum PermissionStatus { Unknown, Denied, Disabled, Granted, Restricted }
+    public enum PermissionStatus { Denied, Granted }
 
     public static class Platform
     {
@@ -76,9 +76,9 @@ namespace Xamarin.Essentials
     public static class DeviceDisplay
     {
         /// <summary>
-        /// Whether the current activity keeps the screen on.
+        /// The stand-in device has no screen to keep on, so nothing is kept.
         /// </summary>
-        public static bool KeepScreenOn { get; set; }
+        public static bool KeepScreenOn { set { } }
     }
 
     public static class Permissions

@@ -1,17 +1,14 @@
 // Stand-ins for Plugin.MediaManager (MediaManager) and Xamarin.Forms.Maps, with the members the
-// app calls. The media manager holds an empty queue: Play has nothing to play and Stop ends any
-// playback. The map is a plain Xamarin.Forms view that a platform renderer draws.
+// app calls. The media manager holds an empty queue: Play has nothing to play and Stop has
+// nothing to end. The map is a plain Xamarin.Forms view that a platform renderer draws.
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
 namespace MediaManager
 {
-    public enum MediaPlayerState { Stopped, Playing }
-
     public interface IMediaManager
     {
-        MediaPlayerState State { get; }
         Task Play();
         Task Stop();
     }
@@ -22,18 +19,12 @@ namespace MediaManager
 
         class QueueMediaManager : IMediaManager
         {
-            public MediaPlayerState State { get; private set; }
-
             /// <summary>
             /// Plays the queue; with nothing queued there is nothing to start.
             /// </summary>
             public Task Play() => Task.CompletedTask;
 
-            public Task Stop()
-            {
-                State = MediaPlayerState.Stopped;
-                return Task.CompletedTask;
-            }
+            public Task Stop() => Task.CompletedTask;
         }
     }
 }

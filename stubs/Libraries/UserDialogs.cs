@@ -37,8 +37,7 @@ namespace Acr.UserDialogs
     {
         public string Text { get; set; }
         public Action Action { get; set; }
-        public string ItemIcon { get; set; }
-        public ActionSheetOption(string text, Action action = null, string icon = null) { Text = text; Action = action; ItemIcon = icon; }
+        public ActionSheetOption(string text, Action action = null) { Text = text; Action = action; }
     }
 
     public class ActionSheetConfig
@@ -49,13 +48,13 @@ namespace Acr.UserDialogs
 
         public ActionSheetConfig SetCancel(string text = null, Action action = null, string icon = null)
         {
-            Cancel = new ActionSheetOption(text ?? "Cancel", action, icon);
+            Cancel = new ActionSheetOption(text ?? "Cancel", action);
             return this;
         }
 
         public ActionSheetConfig Add(string text, Action action = null, string icon = null)
         {
-            Options.Add(new ActionSheetOption(text, action, icon));
+            Options.Add(new ActionSheetOption(text, action));
             return this;
         }
     }

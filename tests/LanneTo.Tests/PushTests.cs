@@ -74,7 +74,7 @@ namespace LanneTo.Tests
             SignedIn();
             WaitFor(() => Device.NotificationChannels.Any(), "the channel");
 
-            Assert.True(Device.DeliverPush(new RemoteMessage("server", new Dictionary<string, string> { ["vehicleid"] = "1001" })));
+            Device.DeliverPush(new RemoteMessage("server", new Dictionary<string, string> { ["vehicleid"] = "1001" }));
             Assert.Empty(Device.Notifications);
             Device.DeliverPush(new RemoteMessage("server", new Dictionary<string, string> { ["vehicleid"] = "1001" }, "Harsh braking", "GP 101-ABC"));
             var posted = Assert.Single(Device.Notifications).Notification;

@@ -4,6 +4,7 @@ using LanneTo.Models;
 using LanneTo.Models.ViewModels;
 using LanneTo.Resx;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace LanneTo.Pages
 {
@@ -11,6 +12,7 @@ namespace LanneTo.Pages
     /// Sends the password change to the server and shows its answer; a successful change goes
     /// back to the settings page.
     /// </summary>
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ChangePasswordPage : ContentPage
     {
         readonly ChangePasswordViewModel changePasswordViewModel = new ChangePasswordViewModel();

@@ -3,12 +3,14 @@ using LanneTo.Helper;
 using LanneTo.Models;
 using LanneTo.Models.ViewModels;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace LanneTo.Pages
 {
     /// <summary>
     /// Shows one vehicle's settings as the server holds them; Save stores them and raises OnClose.
     /// </summary>
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class VehicleSettingsPage : ContentPage
     {
         readonly VehicleViewModel vehicle;
