@@ -55,7 +55,7 @@ namespace LanneTo
             else
             {
                 // Range mode passes the converted start date rather than the raw start value.
-                GetInfoRange(productID, vehicleID, scoreViewModel.tripStartDT, end.Value, isNotification);
+                GetInfoRange(productID, vehicleID, scoreViewModel.TripStartDT, end.Value, isNotification);
             }
         }
 

@@ -514,8 +514,12 @@ namespace LanneTo
                                     {
                                         try
                                         {
-                                            Navigation.RemovePage(x);
-                                            await Navigation.PopAsync();
+                                            // The page on top is popped; one beneath it is
+                                            // removed, so no other page goes with it.
+                                            if (x == Navigation.NavigationStack.Last())
+                                                await Navigation.PopAsync();
+                                            else
+                                                Navigation.RemovePage(x);
                                         }
                                         catch (Exception e)
                                         {
@@ -552,7 +556,10 @@ namespace LanneTo
                                                     message.NotifType,
                                                     message.ProductID);
 
-                        mapPage.ShowAlertOnMap(alert);
+                        await mapPage.ShowAlertOnMap(alert).ConfigureAwait(true);
+                        // Pages pushed over the map are closed without reopening the menu.
+                        showMenuAfterPopped = false;
+                        await NavigationPopToRootAsync();
                         vehiclePage.ShowAlerts();
 
                     }

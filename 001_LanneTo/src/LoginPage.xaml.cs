@@ -180,6 +180,11 @@ namespace LanneTo
                 MainController.HideLoading();
                 DisplayAlert("Failed", "Username or password was incorrect", AppResources.OK);
             }
+            else
+            {
+                // The request failed and ApiHelper has said why; the form lets the user try again.
+                scrollView.IsVisible = true;
+            }
             MainController.HideLoading();
         }
 

@@ -387,6 +387,8 @@ namespace LanneTo
             catch (Exception ex)
             {
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                // A failed fetch leaves the root ready for another tap.
+                rootMenuItem.Loading = false;
             }
         }
 
@@ -402,7 +404,16 @@ namespace LanneTo
                 List<VehicleMenuViewModel> vehicleMenuViewModels = null;
                 var regfilter = searchBar.Text;
                 _GetVehiclesAsyncLastRegFilter = regfilter;
-                List<VehicleViewModel> vehicles = await ApiHelper.Current.GetVehiclesAsync(departmentViewModel.DepartmentID, null, regfilter, cxToken);
+                List<VehicleViewModel> vehicles = null;
+                try
+                {
+                    vehicles = await ApiHelper.Current.GetVehiclesAsync(departmentViewModel.DepartmentID, null, regfilter, cxToken);
+                }
+                catch (Exception ex)
+                {
+                    // A failed fetch counts as no vehicles, so the department stops loading.
+                    Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                }
                 // Same stale-filter guard as for departments. Loading is left true on this path,
                 // and the newer call is expected to replace the node.
                 if (_GetVehiclesAsyncLastRegFilter != regfilter)
@@ -488,13 +499,21 @@ namespace LanneTo
             else
             {
                 vehicleViewModel.Loading = true;
-                List<TripViewModel> trips = await ApiHelper.Current.GetTripsAsync(vehicleViewModel.Vehicle.VehicleID, vehicleViewModel.Vehicle.Registration);
+                List<TripViewModel> trips = null;
+                try
+                {
+                    trips = await ApiHelper.Current.GetTripsAsync(vehicleViewModel.Vehicle.VehicleID, vehicleViewModel.Vehicle.Registration);
+                }
+                catch (Exception ex)
+                {
+                    Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                }
 
                 bool showTripScore = User.Current.CanShowTripScore;
 
-                // A null result from the trips call throws here. This method is async void, so the
-                // exception escapes with no catch.
-                List<TripMenuViewModel> tripMenuViewModels = trips.Select(trip => new TripMenuViewModel(vehiclePageViewModel, vehicleViewModel.Vehicle, trip, showTripScore, true)).ToList();
+                // A failed or null result from the trips call gives no trip rows, so the vehicle
+                // stops loading and a later tap asks again.
+                List<TripMenuViewModel> tripMenuViewModels = (trips ?? new List<TripViewModel>()).Select(trip => new TripMenuViewModel(vehiclePageViewModel, vehicleViewModel.Vehicle, trip, showTripScore, true)).ToList();
                 // The index is taken after the await, so rows added above during the fetch still
                 // land just under this vehicle.
                 int insertLocation = vehiclePageViewModel.MenuItems.IndexOf(vehicleViewModel) + 1;

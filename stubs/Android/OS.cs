@@ -11,7 +11,7 @@ namespace Android.OS;
 
 /// <summary>
 /// A thread running a message queue; messages run in (due time, post order). An exception thrown
-/// by one is logged like a crash and the loop goes on. The main looper's thread has a
+/// by one is a crash, as on Android: it is logged and the app process dies. The main looper's thread has a
 /// SynchronizationContext that posts back to it, so awaits there resume on the main thread.
 /// </summary>
 public sealed class Looper : Java.Lang.Object
@@ -91,7 +91,11 @@ public sealed class Looper : Java.Lang.Object
         }
     }
 
-    internal static void Crash(string thread, Exception e) => Android.Util.Log.Error("AndroidRuntime", $"FATAL EXCEPTION: {thread}\n{e}");
+    internal static void Crash(string thread, Exception e)
+    {
+        Android.Util.Log.Error("AndroidRuntime", $"FATAL EXCEPTION: {thread}\n{e}");
+        AppProcess.Current?.Kill();
+    }
 }
 
 sealed class LooperContext : SynchronizationContext

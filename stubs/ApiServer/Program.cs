@@ -22,9 +22,10 @@ var gate = new SemaphoreSlim(1);
 var NF = Results.NotFound();
 var BadTz = Results.BadRequest(new { error = "unknown time zone code" });
 var Eq = StringComparer.OrdinalIgnoreCase;
+var faults = new List<(string Path, int? Status)>();
 
 // One request at a time; time-driven changes are applied first. Every route but login, forgot
-// password and the test-only state dump needs "Authorization: Basic base64(productID:token)".
+// password and the test-only routes needs "Authorization: Basic base64(productID:token)".
 app.UseResponseCompression();
 app.Use(async (c, next) =>
 {
@@ -35,8 +36,17 @@ app.Use(async (c, next) =>
     {
         S.Tick(DateTime.UtcNow);
         var p = c.Request.Path.Value!.TrimEnd('/').ToLowerInvariant();
+        var fault = faults.FirstOrDefault(f => p.StartsWith(f.Path));
+        if (fault.Path is not null)
+        {
+            faults.Remove(fault);
+            c.Response.StatusCode = fault.Status ?? 200;
+            c.Response.ContentType = "text/html";
+            await c.Response.WriteAsync("<html><body>Service unavailable</body></html>");
+            return;
+        }
         c.Items["off"] = Offset(c.Request.Headers["TimeZone"]) ?? 0;
-        if (!(p == "/user/login" || p.StartsWith("/user/forgotpassword/") || p == "/standin/state"))
+        if (!(p == "/user/login" || p.StartsWith("/user/forgotpassword/") || p.StartsWith("/standin/")))
         {
             var (u, prod) = Basic(c.Request.Headers.Authorization);
             if (u is null) { c.Response.StatusCode = 401; c.Response.Headers.WWWAuthenticate = "Basic realm=\"sellalialive\""; return; }
@@ -394,6 +404,11 @@ app.MapGet("Communicator/GetGroupMembers/{groupID:long}", object (HttpContext c,
 
 // ---- test only: the whole current state
 app.MapGet("StandIn/State", () => Results.Json(S, State.Json));
+
+// ---- test only: the next request whose path starts with `path` fails as a broken server answers:
+// with `status`, or else with 200 and a page that is not JSON. GET tells how many are still to come.
+app.MapPost("StandIn/Fail", (string path, int? status) => faults.Add((path.TrimEnd('/').ToLowerInvariant(), status)));
+app.MapGet("StandIn/Fail", () => faults.Count);
 
 app.Run();
 

@@ -38,6 +38,17 @@ namespace LanneTo.Tests
             return Page<CameraPage>();
         }
 
+        /// <summary>
+        /// The bytes that one load of the image reads.
+        /// </summary>
+        static byte[] Load(Xamarin.Forms.ImageSource source)
+        {
+            using var stream = ((Xamarin.Forms.StreamImageSource)source).Stream(System.Threading.CancellationToken.None).Result;
+            using var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
+
         [Fact]
         public void EachCameraHasATabWithItsStatusAndLastFrame()
         {
@@ -50,6 +61,45 @@ namespace LanneTo.Tests
             var front = Camera(page, "Front road camera");
             Assert.Equal(("Status: Online", "Image date: " + Tools.DateTimeDisplay(latest.DateTime)), (front.CameraStatus, front.CameraImageDateTime));
             Assert.StartsWith("Status: Offline since ", Camera(page, "Cabin camera (rear)").CameraStatus);
+            // The image can be loaded again, as a tab shown anew does.
+            Assert.Equal(Convert.FromBase64String(latest.ImageData), Load(front.ImageSource));
+            Assert.Equal(Convert.FromBase64String(latest.ImageData), Load(front.ImageSource));
+        }
+
+        [Fact]
+        public void ACameraListThatCannotBeReadShowsNoTabAndTheNextTryWorks()
+        {
+            SignedIn();
+            FailNext("/camera/getcameras");
+            var failed = OpenCameras(1001);
+            WaitForFailures();
+            Main(() => App.MainController.MapPage.Navigation.PopAsync());
+            WaitFor(() => Page<CameraPage>() == null, "the way back");
+
+            var page = OpenCameras(1001);
+            WaitFor(() => page.Children.Count == 2, "both tabs");
+            Assert.Empty(failed.Cameras);
+        }
+
+        [Fact]
+        public void TheViewOfAMomentShowsEachCamerasFrameInItsOwnSection()
+        {
+            SignedIn();
+            WaitForVehicles(3);
+            var moment = ApiHelper.Current.GetLastStoredCameraFrameAsync(502).Result.Frames.Single().DateTime;
+            var page = Main(() => new CameraViewPage(Vehicle(1001).Vehicle, moment));
+
+            // A section holds the name, the offline text, the frame and the indicator.
+            var sections = Main(() => ((Xamarin.Forms.StackLayout)page.FindByName("stack")).Children);
+            WaitFor(() => sections.Count == 2 && sections.All(s => ((Xamarin.Forms.StackLayout)((Xamarin.Forms.StackLayout)s).Children[2]).Children.FirstOrDefault() is Xamarin.Forms.FlexLayout), "a frame in each section");
+        }
+
+        [Fact]
+        public void TheTabbedSelectionTitlesEachTabByItsCamera()
+        {
+            Start();
+            var page = Main(() => new CameraTabbedSelection(new VehicleViewModel()));
+            Assert.Equal(new[] { "One", "Two", "Three" }, Main(() => page.Children.Select(c => c.Title).ToArray()));
         }
 
         [Fact]

@@ -138,6 +138,15 @@ namespace LanneTo.Tests
 
             Main(() => ((IButtonController)play).SendClicked());
             Assert.False(post.isPlaying);
+
+            // A row made afresh for the message paused past the first second keeps its place.
+            Main(() => post.SliderValue = 3);
+            Assert.Equal((3.0, 3.0), Main(() =>
+            {
+                var cell = (ViewCell)List(page).ItemTemplate.CreateContent();
+                cell.BindingContext = post;
+                return (((Grid)((SwipeView)((Frame)cell.View).Content).Content).Children.OfType<Slider>().Single().Value, post.SliderValue);
+            }));
             var slider = Main(() => row.Children.OfType<Slider>().Single());
             Main(() => { slider.Value = 3; ((ISliderController)slider).SendDragCompleted(); });
             Assert.Equal((true, "0:03"), (post.isPlaying, post.TimerText));

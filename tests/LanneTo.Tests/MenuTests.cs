@@ -37,6 +37,36 @@ namespace LanneTo.Tests
         }
 
         [Fact]
+        public void ARowWhoseFetchFailsStopsLoadingAndLoadsOnTheNextTap()
+        {
+            SignedIn();
+            WaitForVehicles(3);
+            var department = Assert.Single(Rows<DepartmentMenuViewModel>());
+
+            FailNext("/vehicle/gettrips");
+            TapRow(Vehicle(1001));
+            WaitFor(() => !Vehicle(1001).Loading, "the failed trips");
+            TapRow(Vehicle(1001));
+            WaitFor(() => Rows<TripMenuViewModel>().Count == 3, "the trips");
+
+            TapRow(department);
+            WaitForVehicles(0);
+            FailNext("/vehicle/getvehicles");
+            TapRow(department);
+            WaitFor(() => !department.Loading, "the failed vehicles");
+            TapRow(department);
+            WaitForVehicles(3);
+
+            TapRow(Root("Vehicles"));
+            WaitFor(() => !Rows<DepartmentMenuViewModel>().Any(), "the vehicles to close");
+            FailNext("/vehicle/getdepartments");
+            TapRow(Root("Vehicles"));
+            WaitFor(() => !Root("Vehicles").Loading, "the failed departments");
+            TapRow(Root("Vehicles"));
+            WaitForVehicles(3);
+        }
+
+        [Fact]
         public void ASingleVehicleIsLocatedAtFirstLoadAndAProductMayForbidArming()
         {
             SignedIn("solo", "solo123");

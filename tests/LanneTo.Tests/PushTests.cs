@@ -104,11 +104,16 @@ namespace LanneTo.Tests
         public void AnyOtherPushShowsTheAlertOnTheMapWithTheAlertList()
         {
             var controller = SignedIn();
+            WaitForVehicles(3);
+            Main(() => Vehicle(1001).MoreCommand.Execute(null));
+            WaitFor(() => Page<VehicleMorePage>() != null, "the more page");
             var alert = Helper.ApiHelper.Current.GetAlertsAsync("demo").Result.First(a => a.ExceptionType == 2);
             Main(() => controller.HandleNotification(new NotificationPayload("60", 1001, "Max speed", "GP 101-ABC", 2, alert.ExceptionID, alert.TripID, 0, 0, 0, null)));
 
             WaitFor(() => Map.CustomPins.Any(p => p.Exceptions.Contains("Max speed exceeded")), "the alert on the map");
             WaitFor(() => Root("Alerts").Expanded, "the alert list");
+            // The page that was open is closed, so the map shows.
+            WaitFor(() => controller.MapPage.Navigation.NavigationStack.Count == 1, "the map on top");
         }
 
         [Fact]

@@ -87,6 +87,31 @@ namespace LanneTo.Tests
 
             // A header made from the read format describes the same data.
             Assert.Equal(wav.Take(44), header.ToBytes(samples.Length / 2).Select(b => b));
+
+            // Written over the first 44 bytes of a file, the header describes the bytes after them.
+            var file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllBytes(file, new byte[44].Concat(samples).ToArray());
+            WaveHeader.WriteWaveHeaderToAudio(file, 8000, 16, 1);
+            Assert.Equal(wav, System.IO.File.ReadAllBytes(file));
+            System.IO.File.Delete(file);
+        }
+
+        [Fact]
+        public void JsonDatesAreGregorianWithColonsWhateverTheCulture()
+        {
+            var before = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                foreach (var culture in new[] { "th-TH", "fi-FI" })
+                {
+                    System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(culture);
+                    Assert.Equal("2026-12-02T15:30:00", new DateTime(2026, 12, 2, 15, 30, 0).ToJsonDateTime());
+                }
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = before;
+            }
         }
     }
 }

@@ -94,6 +94,22 @@ namespace LanneTo.Tests
         }
 
         [Fact]
+        public void AStoredLanguageIsTheCultureOfTheTextsFromTheNextStartOn()
+        {
+            Start();
+            Main(() => Settings.LanguageCode = "de");
+            Start(keepSettings: true);
+            try
+            {
+                Assert.Equal("de", LanneTo.Resx.AppResources.Culture.Name);
+            }
+            finally
+            {
+                Settings.LanguageCode = "en";
+            }
+        }
+
+        [Fact]
         public void LogoutAsksThenForgetsTheTokenAndShowsTheLoginPage()
         {
             var settings = OpenSettings();

@@ -74,6 +74,11 @@ namespace LanneTo.Tests
             Start(keepSettings: true);
             WaitFor(() => App.MainController != null && Screen.VisiblePages.Contains(App.MainController.MasterPage), "the main page after a restart");
             Assert.Equal("demo", User.Current.UserName);
+
+            // When the server fails that sign-in, the form comes back for another try.
+            FailNext("/user/login", 503);
+            Start(keepSettings: true);
+            WaitFor(() => ((ScrollView)Page<LoginPage>().FindByName("scrollView")).IsVisible, "the form after a failed sign-in");
         }
 
         [Fact]

@@ -153,6 +153,19 @@ namespace LanneTo.Tests
         }
 
         /// <summary>
+        /// The API stand-in answers the next request whose path starts with this one as a broken
+        /// server does: with that status, or else with 200 and a page that is not JSON.
+        /// </summary>
+        public static void FailNext(string path, int? status = null) =>
+            new System.Net.Http.HttpClient().PostAsync("https://api.sellalialive.example/StandIn/Fail?path=" + path + (status == null ? "" : "&status=" + status), null).Result.EnsureSuccessStatusCode();
+
+        /// <summary>
+        /// Waits until every failure that FailNext set up has been answered.
+        /// </summary>
+        public static void WaitForFailures() =>
+            Eventually(() => new System.Net.Http.HttpClient().GetStringAsync("https://api.sellalialive.example/StandIn/Fail").Result == "0", "the failed answers");
+
+        /// <summary>
         /// Waits for the alert with this message and answers it.
         /// </summary>
         public static void AnswerAlert(string message, bool accept = true)

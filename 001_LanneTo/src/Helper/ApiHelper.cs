@@ -158,12 +158,12 @@ namespace LanneTo.Helper
                     }
                 }
             }
-            catch (TaskCanceledException tx)
+            catch (TaskCanceledException)
             {
                 // When the caller's token was cancelled, the cancellation was deliberate and no
                 // toast is shown. Otherwise the cancellation comes from the 30-second client
                 // timeout.
-                if (!tx.CancellationToken.IsCancellationRequested)
+                if (!cxToken.IsCancellationRequested)
                 {
                     Dialog.ShowToast(Resx.AppResources.ConnectionTimeout, Dialog.MessageType.Warning, 5000);
                 }
@@ -340,9 +340,9 @@ namespace LanneTo.Helper
         public async Task<List<Department>> GetDepartmentsAsync(string regfilter = "", CancellationToken cxToken = default)
         {
             var departments = new List<Department>();
-            // A departmentID of -1 asks for all departments. The filter is inserted into the query
-            // without encoding.
-            var response = await APIRequest($"/Vehicle/GetDepartments/-1?regfilter={regfilter}", null, true, cxToken);
+            // A departmentID of -1 asks for all departments. The filter is URL-encoded so that
+            // characters like "&", "#" or "+" stay part of it.
+            var response = await APIRequest($"/Vehicle/GetDepartments/-1?regfilter={WebUtility.UrlEncode(regfilter)}", null, true, cxToken);
             if (response?.IsSuccessStatusCode == true)
             {
                 departments = await DecompressResult<List<Department>>(response);

@@ -6,8 +6,9 @@ namespace LanneTo.Helpers
     {
         public static string ToJsonDateTime(this DateTime dateTime)
         {
-            // No zone or offset suffix is written and fractional seconds are dropped.
-            return dateTime.ToString("yyyy-MM-ddTHH:mm:ss");
+            // No zone or offset suffix is written and fractional seconds are dropped. The invariant
+            // culture keeps the Gregorian year and the colon whatever the device's culture.
+            return dateTime.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
         public static double Clamp(this double self, double min, double max)
         {

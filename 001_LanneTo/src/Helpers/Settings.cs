@@ -58,7 +58,8 @@ namespace LanneTo.Helpers
 
         public static void SetupCulture()
         {
-            LanneTo.Resx.AppResources.Culture = new CultureInfo("en");
+            // English until a language code has been stored.
+            LanneTo.Resx.AppResources.Culture = new CultureInfo(LanguageCode ?? "en");
         }
 
         public static void ForceDecimalSeparator()

@@ -41,9 +41,9 @@ namespace LanneTo.Helpers
                     writer.Seek(0, SeekOrigin.Begin);
                     //RIFF header
                     writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-                    // 36 is the 44-byte header minus the 8 bytes of the "RIFF" tag and this size
-                    // field.
-                    writer.Write(BitConverter.GetBytes((int)(fs.Length + 36)), 0, 4);  //Chunk Size = file size + (44 bytes - 8 bytes)
+                    // The header takes the place of the file's first 44 bytes, so the chunk is the
+                    // whole file less the 8 bytes of the "RIFF" tag and this size field.
+                    writer.Write(BitConverter.GetBytes((int)(fs.Length - 8)), 0, 4);  //Chunk Size = file size - 8 bytes
 
                     writer.Write(Encoding.ASCII.GetBytes("WAVE"));
 
@@ -72,8 +72,8 @@ namespace LanneTo.Helpers
 
                     writer.Write(Encoding.ASCII.GetBytes("data"));
 
-                    // The data size written is the whole current file length.
-                    writer.Write(BitConverter.GetBytes((int)fs.Length), 0, 4);
+                    // The data is what follows the 44 header bytes.
+                    writer.Write(BitConverter.GetBytes((int)(fs.Length - 44)), 0, 4);
                 }
             }
 

@@ -53,8 +53,9 @@ namespace LanneTo.Pages
                 }
                  );
                             
-                var imageStream = new MemoryStream(Convert.FromBase64String(frame.ImageData));
-                camera.ImageSource = ImageSource.FromStream(() => imageStream);
+                // Each load of the image reads its own stream of the frame's bytes.
+                var imageBytes = Convert.FromBase64String(frame.ImageData);
+                camera.ImageSource = ImageSource.FromStream(() => new MemoryStream(imageBytes));
                                 
             }
             catch (Exception ex)
@@ -102,7 +103,16 @@ namespace LanneTo.Pages
 
         private async void GetVehicleCameras(VehicleViewModel vehicle, DateTime? dateTime = null)
         {
-            var cameras = await ApiHelper.Current.GetVehicleCamerasAsync(vehicle.VehicleID, dateTime).ConfigureAwait(true);
+            System.Collections.Generic.List<CameraViewModel> cameras;
+            try
+            {
+                cameras = await ApiHelper.Current.GetVehicleCamerasAsync(vehicle.VehicleID, dateTime).ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                Crashes.TrackError(ex);
+                return;
+            }
 
 
             foreach (var camera in cameras)

@@ -17,6 +17,8 @@ namespace LanneTo.Pages
 
         public CameraTabbedSelection(VehicleViewModel vehicle)
         {
+            InitializeComponent();
+
             this.Cameras.Add(new CameraViewModel { CameraName = "One" });
             this.Cameras.Add(new CameraViewModel { CameraName = "Two" });
             this.Cameras.Add(new CameraViewModel { CameraName = "Three" });

@@ -92,9 +92,9 @@ namespace LanneTo.Pages
                     // gets its own handler on its new Image.
                     tappedImageFrame.Tapped += (s, e) => { OnShowCameraImageFullscreen?.Invoke(this, new ShowCameraImageFullscreenArgs(vehicle, cameraFrame)); };
                     imgCameraFrame.GestureRecognizers.Add(tappedImageFrame);
-                    var imageStream = new MemoryStream(Convert.FromBase64String(cameraFrame.ImageData));
-                    // The factory returns the same stream instance every time it is called.
-                    imgCameraFrame.Source = ImageSource.FromStream(() => { return imageStream; });
+                    var imageBytes = Convert.FromBase64String(cameraFrame.ImageData);
+                    // The factory returns a new stream of the frame's bytes every time it is called.
+                    imgCameraFrame.Source = ImageSource.FromStream(() => { return new MemoryStream(imageBytes); });
                     imgCameraFrame.HorizontalOptions = LayoutOptions.FillAndExpand;
                     imgCameraFrame.VerticalOptions = LayoutOptions.FillAndExpand;
                     imgCameraFrame.Margin = 0;
@@ -161,7 +161,16 @@ namespace LanneTo.Pages
         private async void GetCameras(VehicleViewModel vehicle, DateTime dateTime)
         {
             MainController.ShowLoading();
-            foreach (var camera in await ApiHelper.Current.GetVehicleCamerasAsync(vehicle.VehicleID, dateTime))
+            var cameras = new System.Collections.Generic.List<CameraViewModel>();
+            try
+            {
+                cameras = await ApiHelper.Current.GetVehicleCamerasAsync(vehicle.VehicleID, dateTime);
+            }
+            catch (Exception ex)
+            {
+                Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+            }
+            foreach (var camera in cameras)
             {
                 // Not awaited, so every camera's section is added and loaded at the same time.
                 // HideLoading below can run before those loads finish.
@@ -173,9 +182,9 @@ namespace LanneTo.Pages
         private async void GetPositionFootage(VehicleViewModel vehicle, CameraViewModel camera, DateTime dateTime)
         {
             MainController.ShowLoading();
-            // Each camera gets its own control and stack section. The field keeps only the control
-            // created most recently.
-            cameraImageControl = new CameraImageControl(vehicle, camera);
+            // Each camera gets its own control and stack section, kept here until its frames
+            // arrive.
+            var cameraImageControl = new CameraImageControl(vehicle, camera);
             cameraImageControl.OnShowCameraImageFullscreen += (s, e) => { OnShowCameraImageFullscreen?.Invoke(s, e); };
             cameraImageControl.SaveSuccessful += CameraImageControl_SaveSuccessful;
             stack.Children.Add(cameraImageControl.Stack);
@@ -239,6 +248,12 @@ namespace LanneTo.Pages
         {
             cameraImageControl.ShowIndictor(true);
             var cameraRequest = await ApiHelper.Current.CreateLatestRequestAsync(cameraImageControl.camera.ID);
+            // A failed request has been reported by ApiHelper; there is nothing to wait for.
+            if (cameraRequest == null)
+            {
+                cameraImageControl.ShowIndictor(false);
+                return;
+            }
             CameraRequestViewModel cameraRequestReply = null;
             var start = DateTime.Now;
             // Polls every 3 seconds until a reply arrives whose status is no longer Pending. A
@@ -249,10 +264,12 @@ namespace LanneTo.Pages
                 cameraRequestReply = await ApiHelper.Current.GetCameraRequestAsync(cameraRequest.ID);
                 var diff = DateTime.Now.Subtract(start);
                 // 60 * 3 = 180 seconds, which is about 60 polls at 3 seconds each before giving
-                // up.
+                // up with a message.
                 if (diff.TotalSeconds > (60 * 3)) // 3 mins
                 {
-                    throw new Exception("Camera not responding");
+                    DisplayAlert("Error", "Camera not responding", AppResources.OK);
+                    cameraImageControl.ShowIndictor(false);
+                    return;
                 }
             }
             // Any final status other than Successful, and a successful request with no frames,

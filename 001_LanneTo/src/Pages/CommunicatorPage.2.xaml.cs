@@ -120,12 +120,14 @@ namespace LanneTo.Pages
             slider.SetBinding(Slider.ThumbImageSourceProperty, "SliderImage");
             slider.ValueChanged += Slider_ValueChanged;
             Grid.SetColumn(slider, 1);
+            // Maximum is bound before Value, so an item's position above 1 is not clamped to the
+            // default maximum and written back to the item.
+            slider.SetBinding(Slider.MaximumProperty, "SliderMax");
             slider.SetBinding(Slider.ValueProperty, "SliderValue");
             slider.ThumbColor = Color.White;
             // Minimum is fixed at 0, so "SliderMax" has to stay above 0 for the slider's range to
             // be valid.
             slider.Minimum = 0;
-            slider.SetBinding(Slider.MaximumProperty, "SliderMax");
             grid.Children.Add(slider);
 
             var timerLabel = new Label();

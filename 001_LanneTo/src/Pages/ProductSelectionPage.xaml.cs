@@ -25,8 +25,8 @@ namespace LanneTo.Pages
 					// Drops everything up to the first comma, such as a "data:image/png;base64,"
 					// prefix. With no comma, IndexOf returns -1, so the whole string is decoded.
 					var imageBytes = Convert.FromBase64String(product.ButtonLogoData.Substring(product.ButtonLogoData.IndexOf(',') + 1));
-					MemoryStream imageStream = new MemoryStream(imageBytes);
-					var image = ImageSource.FromStream(() => (imageStream));
+					// Each load of the logo reads its own stream of the bytes.
+					var image = ImageSource.FromStream(() => (new MemoryStream(imageBytes)));
 					if (image != null)
 					{
 						Image ProductImage = new Image { Source = image, Aspect = Aspect.AspectFit };

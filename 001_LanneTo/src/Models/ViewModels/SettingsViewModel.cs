@@ -58,7 +58,23 @@ namespace LanneTo.Models.ViewModels
 
         #region Properties
 
-        public bool IsBusy { get; set; }
+        bool isBusy;
+
+        /// <summary>
+        /// Each change asks the commands again whether they can run.
+        /// </summary>
+        public bool IsBusy
+        {
+            get { return isBusy; }
+            set
+            {
+                isBusy = value;
+                LogoutCommand.ChangeCanExecute();
+                ChangePasswordCommand.ChangeCanExecute();
+                HelpCommand.ChangeCanExecute();
+                ChangeProductCommand.ChangeCanExecute();
+            }
+        }
 
         public string LatestVersion
         {
@@ -102,8 +118,7 @@ namespace LanneTo.Models.ViewModels
                     // "data:image/png;base64,". With no comma, IndexOf gives -1 and the whole
                     // string is decoded.
                     byte[] imageBytes = Convert.FromBase64String(product.ButtonLogoData.Substring(product.ButtonLogoData.IndexOf(',') + 1));
-                    System.IO.MemoryStream imageStream = new System.IO.MemoryStream(imageBytes);
-                    SelectedProductImage = ImageSource.FromStream(() => { return imageStream; });
+                    SelectedProductImage = ImageSource.FromStream(() => { return new System.IO.MemoryStream(imageBytes); });
                 }
 
                 return selectedProductImage;

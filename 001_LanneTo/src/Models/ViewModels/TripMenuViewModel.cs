@@ -136,8 +136,9 @@ namespace LanneTo.Models.ViewModels
 
         public TripMenuViewModel(VehiclePageViewModel vehiclePageViewModel, VehicleViewModel vehicle, TripViewModel trip, bool showTripScore, bool showBusinessPrivate = true)
         {
-            // Copies MultiSelectMode on every page property change, whatever its name, and only
-            // after the first change, so it starts at its default.
+            // Starts with the page's MultiSelectMode and copies it on every page property change,
+            // whatever its name.
+            MultiSelectMode = vehiclePageViewModel.MultiSelectMode;
             vehiclePageViewModel.PropertyChanged += (s, e) =>
             {
                 MultiSelectMode = vehiclePageViewModel.MultiSelectMode;
