@@ -77,9 +77,9 @@ namespace LanneTo.Droid
                     {
                         CreateNotificationChannel();
 
-                        // Result blocks this worker thread until Firebase returns the token. Any
+                        // Await blocks this worker thread until Firebase returns the token. Any
                         // failure is caught below and logged.
-                        var token = FirebaseMessaging.Instance.GetToken().Result.ToString();
+                        var token = Android.Gms.Tasks.TasksClass.Await(FirebaseMessaging.Instance.GetToken()).ToString();
                         if (!string.IsNullOrEmpty(token) && !string.IsNullOrEmpty(Models.User.Current.UserName))
                         {
                             // The username sent comes from the intent extra, while the check above

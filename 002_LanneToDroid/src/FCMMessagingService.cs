@@ -48,7 +48,9 @@ namespace LanneTo.Droid
             // A random request code gives every notification its own PendingIntent and id, so new
             // messages neither replace nor reuse earlier ones.
             var requestCode = new Random().Next();
-            var flags = Android.App.PendingIntentFlags.OneShot;
+            // Immutable: nothing fills in the intent later, and from API 31 one of the mutability
+            // flags must be given.
+            var flags = Android.App.PendingIntentFlags.OneShot | Android.App.PendingIntentFlags.Immutable;
             var pendingIntent = PendingIntent.GetActivity(this, requestCode, intent, flags);
 
             // This channel id must match the one created in FCMIntentService, or the notification
@@ -63,7 +65,7 @@ namespace LanneTo.Droid
             if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 notificationBuilder.SetSmallIcon(Resource.Drawable.icon_notification_torviria_secondary);
-                notificationBuilder.SetColor(Resource.Color.notification_color);
+                notificationBuilder.SetColor(AndroidX.Core.Content.ContextCompat.GetColor(this, Resource.Color.notification_color));
             }
             else
             {

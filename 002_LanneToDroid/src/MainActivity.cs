@@ -78,9 +78,11 @@ namespace LanneTo.Droid
 
         protected override void OnDestroy()
         {
-            // Ends the whole process when the activity is destroyed, so the next launch starts
-            // with fresh static state.
-            global::Android.OS.Process.KillProcess(global::Android.OS.Process.MyPid());
+            base.OnDestroy();
+            // Ends the whole process when the activity is destroyed for good, so the next launch
+            // starts with fresh static state; one recreated for a configuration change goes on.
+            if (!IsChangingConfigurations)
+                global::Android.OS.Process.KillProcess(global::Android.OS.Process.MyPid());
         }
     }
 }

@@ -103,6 +103,20 @@ namespace LanneTo.Droid
 
 
         /// <summary>
+        /// When the page goes, the panorama stops telling this renderer of changes and its view is
+        /// destroyed, so neither keeps the other alive.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                streetPanorama?.SetOnStreetViewPanoramaChangeListener(null);
+                streetViewPanoramaView?.OnDestroy();
+            }
+            base.Dispose(disposing);
+        }
+
+        /// <summary>
         /// PageRenderer does not lay out the inflated child itself, so it is measured and placed to
         /// fill the renderer exactly.
         /// </summary>

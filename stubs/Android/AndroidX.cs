@@ -1,4 +1,9 @@
-// Stand-in for the Android host: the AndroidX pieces (AppCompatActivity, NotificationCompat).
+// Stand-in for the Android host: the AndroidX pieces (AppCompatActivity, NotificationCompat,
+// ContextCompat).
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Android.App;
 using Android.Content;
 
@@ -41,5 +46,24 @@ namespace AndroidX.Core.App
         NotificationManagerCompat(NotificationManager manager) => this.manager = manager;
         public static NotificationManagerCompat From(Context context) => new NotificationManagerCompat((NotificationManager)context.GetSystemService(Context.NotificationService));
         public void Notify(int id, Notification notification) => manager.Notify(id, notification);
+    }
+}
+
+namespace AndroidX.Core.Content
+{
+    public static class ContextCompat
+    {
+        /// <summary>The ARGB value of the &lt;color&gt; in Resources/values*/*.xml named by the app's Resource.Color id.</summary>
+        public static int GetColor(Context context, int id)
+        {
+            var package = context.Resources.Package;
+            var name = package.ResourceName("Color", id);
+            var value = (Directory.Exists(package.ResourcesDir) ? Directory.GetDirectories(package.ResourcesDir, "values*") : new string[0])
+                .OrderBy(d => d.Length).SelectMany(d => Directory.GetFiles(d, "*.xml"))
+                .SelectMany(f => XDocument.Load(f).Root.Elements("color")).FirstOrDefault(c => (string)c.Attribute("name") == name)?.Value.Trim()
+                ?? throw new Android.Content.Res.Resources.NotFoundException($"Resource ID #0x{id:x} (color {name ?? "?"}) not found");
+            var argb = Convert.ToUInt32(value.TrimStart('#'), 16);
+            return (int)(value.Length == 7 ? argb | 0xFF000000 : argb);
+        }
     }
 }

@@ -54,6 +54,8 @@ public partial class Activity : Android.Views.ContextThemeWrapper
 
     public Intent Intent { get; set; }
     public bool IsDestroyed => LifeState == State.Destroyed;
+    /// <summary>True while the activity is destroyed to be created afresh for a configuration change.</summary>
+    public bool IsChangingConfigurations { get; internal set; }
     public bool IsResumed => LifeState == State.Resumed;
     public Android.Views.LayoutInflater LayoutInflater => inflater ??= new Android.Views.LayoutInflater(this);
 
@@ -200,7 +202,7 @@ public sealed class PendingIntent : Java.Lang.Object
     public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
     {
         if (Device.SdkInt >= 31 && context.Proc.Package.TargetSdk >= 31 && (flags & (PendingIntentFlags.Immutable | PendingIntentFlags.Mutable)) == 0)
-            Log.Warn("PendingIntent", "Targeting S+ (version 31 and above) requires that one of FLAG_IMMUTABLE or FLAG_MUTABLE be specified: a real device throws IllegalArgumentException here.");
+            throw new Java.Lang.IllegalArgumentException("Targeting S+ (version 31 and above) requires that one of FLAG_IMMUTABLE or FLAG_MUTABLE be specified when creating a PendingIntent.");
         return new PendingIntent(new Intent(intent ?? throw new Java.Lang.NullPointerException()), flags);
     }
 

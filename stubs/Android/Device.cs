@@ -102,6 +102,15 @@ public static class Device
         if (!p.Looper.IsCurrentThread) RunOnMain(() => { });
     }
 
+    /// <summary>The user changes a device setting (dark mode, language, ...): activities that do not declare
+    /// the change are created afresh, as on Android. From a host thread it returns once that is done.</summary>
+    public static void ChangeConfiguration(Android.Content.PM.ConfigChanges change)
+    {
+        var p = IsRunning ? AppProcess.Current : throw new InvalidOperationException("The app process is not running.");
+        p.ChangeConfiguration(change);
+        if (!p.Looper.IsCurrentThread) RunOnMain(() => { });
+    }
+
     public static bool WaitForProcessEnd(int timeoutMs = Timeout.Infinite) => AppProcess.Current?.Dead.Wait(timeoutMs) ?? true;
 
     /// <summary>Waits until the main looper has nothing due and no IntentService work is pending.</summary>

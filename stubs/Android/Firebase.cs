@@ -10,11 +10,24 @@ using Android.StandIn;
 
 namespace Android.Gms.Tasks
 {
-    /// <summary>A Play services task; the stand-in's are complete when returned.</summary>
+    /// <summary>A Play services task: complete when returned, or when its work ends.</summary>
     public sealed class Task : Java.Lang.Object
     {
-        internal Task(Java.Lang.Object result) => Result = result;
-        public Java.Lang.Object Result { get; }
+        readonly System.Threading.Tasks.Task<Java.Lang.Object> work;
+        internal Task(System.Threading.Tasks.Task<Java.Lang.Object> work) => this.work = work;
+        internal Task(Java.Lang.Object result) : this(System.Threading.Tasks.Task.FromResult(result)) { }
+        public Java.Lang.Object Result => work.IsCompleted ? work.Result : throw new Java.Lang.IllegalStateException("Task is not yet complete");
+        internal Java.Lang.Object Wait() => work.Result;
+    }
+
+    public static class TasksClass
+    {
+        /// <summary>Blocks until the task is complete and gives its result; not on the main thread.</summary>
+        public static Java.Lang.Object Await(Task task)
+        {
+            if (Android.OS.Looper.MainLooper?.IsCurrentThread == true) throw new Java.Lang.IllegalStateException("Must not be called on the main application thread");
+            return task.Wait();
+        }
     }
 }
 
@@ -95,8 +108,9 @@ namespace Firebase.Messaging
         FirebaseMessaging() { }
         public static FirebaseMessaging Instance { get; } = new FirebaseMessaging();
 
-        /// <summary>A finished task whose Result's ToString() is the registration token.</summary>
-        public Task GetToken() => new Task(new Java.Lang.String(Device.FcmToken));
+        /// <summary>A task whose Result's ToString() is the registration token; like Play services, it
+        /// completes a moment after it is asked for.</summary>
+        public Task GetToken() => new Task(System.Threading.Tasks.Task.Delay(50).ContinueWith(_ => (Java.Lang.Object)new Java.Lang.String(Device.FcmToken)));
 
         public Task SubscribeToTopic(string topic)
         {
@@ -104,7 +118,7 @@ namespace Firebase.Messaging
             if (topic == null || !Regex.IsMatch(topic, "^[a-zA-Z0-9-_.~%]{1,900}$"))
                 throw new Java.Lang.IllegalArgumentException($"Invalid topic name: {topic} does not match the allowed format [a-zA-Z0-9-_.~%]{{1,900}}.");
             Device.Subscribe(topic);
-            return new Task(null);
+            return new Task((Java.Lang.Object)null);
         }
     }
 }

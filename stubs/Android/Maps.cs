@@ -222,6 +222,8 @@ public class StreetViewPanoramaView : FrameLayout
         waiting.Clear();
     }
 
+    public void OnDestroy() => panorama = null;
+
     public void GetStreetViewPanoramaAsync(IOnStreetViewPanoramaReadyCallback callback)
     {
         if (panorama == null) waiting.Add(callback); else Deliver(callback);

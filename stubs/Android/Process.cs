@@ -183,6 +183,29 @@ internal sealed class AppProcess
 
     bool Do(Action step) { step(); return !Killed; }
 
+    /// <summary>On the main looper: an activity that declares the change gets OnConfigurationChanged; any
+    /// other is destroyed (IsChangingConfigurations) and a new instance takes its place and state.</summary>
+    public void ChangeConfiguration(ConfigChanges change) => Looper.Post(() =>
+    {
+        foreach (var old in Activities)
+        {
+            if (Killed) return;
+            if (((old.Declaration?.ConfigurationChanges ?? 0) & change) == change) { old.OnConfigurationChanged(Resources.Configuration); continue; }
+            var was = old.LifeState;
+            if (was == Activity.State.Resumed && !Do(old.PerformPause)) return;
+            if (was is Activity.State.Resumed or Activity.State.Started or Activity.State.Paused && !Do(old.PerformStop)) return;
+            old.IsChangingConfigurations = true;
+            if (!Do(old.PerformDestroy)) return;
+            var act = (Activity)Activator.CreateInstance(old.GetType(), true);
+            act.Intent = old.Intent;
+            act.Declaration = old.Declaration;
+            lock (stack) stack[stack.IndexOf(old)] = act;
+            if (!Do(act.PerformCreate)) return;
+            if (was is Activity.State.Resumed or Activity.State.Started or Activity.State.Paused && !Do(act.PerformStart)) return;
+            if (was == Activity.State.Resumed && !Do(act.PerformResume)) return;
+        }
+    });
+
     void End(List<Activity> doomed)
     {
         for (int i = doomed.Count - 1; i >= 0 && !Killed; i--)

@@ -159,6 +159,37 @@ namespace LanneTo.Tests
         }
 
         [Fact]
+        public void ThePlayerReportsEachSecondOnceHoweverOftenPlaybackStarts()
+        {
+            Start();
+            var player = Main(() => DependencyService.Get<LanneTo.Dependencies.IAudioPlayer>(DependencyFetchTarget.NewInstance));
+            var reports = new System.Collections.Concurrent.ConcurrentQueue<DateTime>();
+            player.PositionChanged += (s, e) => reports.Enqueue(DateTime.UtcNow);
+
+            Main(() => player.PlayAudioFile(WaveHeader.WriteWaveHeaderToStream(new byte[4 * 16000], 8000, 16, 1)));
+            WaitFor(() => player.Isplaying(), "the playback");
+            Main(() => { player.Pause(); player.ResumePlay(); });
+            Thread.Sleep(2500);
+            Main(() => player.Stop());
+
+            var times = reports.ToArray();
+            Assert.True(times.Length >= 2);
+            Assert.All(times.Skip(1).Zip(times, (later, earlier) => later - earlier), gap => Assert.True(gap.TotalMilliseconds > 500, "two reports in one tick"));
+        }
+
+        [Fact]
+        public void AMicrophoneThatCannotBeUsedRecordsNothingAndStopsCleanly()
+        {
+            Start();
+            Assert.DoesNotContain("android.permission.RECORD_AUDIO", Device.GrantedPermissions);
+            var recorder = Main(() => DependencyService.Get<LanneTo.Dependencies.IAudioRecorder>(DependencyFetchTarget.NewInstance));
+
+            Main(() => recorder.RecordAudio());
+            Assert.False(Main(() => recorder.IsRecording()));
+            Assert.Null(Main(() => recorder.StopRecording()));
+        }
+
+        [Fact]
         public void SavingWritesTheAudioAndDeletingRemovesAMessage()
         {
             var page = OpenGroup();

@@ -21,6 +21,18 @@ namespace LanneTo.Tests
         }
 
         [Fact]
+        public void ASettingChangeTheAppDoesNotHandleCreatesItsScreenAfresh()
+        {
+            TestApp.SignedIn();
+            var before = Assert.Single(Device.Activities);
+
+            Device.ChangeConfiguration(Android.Content.PM.ConfigChanges.UiMode);
+            Assert.True(before.IsDestroyed);
+            Assert.IsType<MainActivity>(Device.CurrentActivity);
+            TestApp.WaitFor(() => TestApp.Page<LoginPage>() != null, "the app started afresh");
+        }
+
+        [Fact]
         public void NotificationExtrasGivenToSplashActivityAreStoredAsThePayload()
         {
             TestApp.Start(new Dictionary<string, string>

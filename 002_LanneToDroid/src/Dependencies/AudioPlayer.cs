@@ -39,8 +39,9 @@ namespace LanneTo.Droid.Dependencies
                 currentPlayer.Prepared += (sender, e) => {
 
                     currentPlayer.Start();
-                    // Each call adds another Elapsed handler to the same timer, so position events
-                    // can repeat after several plays, resumes or seeks.
+                    // The handler is taken off before it is added, so however often playback
+                    // starts, each tick raises one position event.
+                    myTimer.Elapsed -= CurrentPosition;
                     myTimer.Elapsed += new ElapsedEventHandler(CurrentPosition);
                     myTimer.Interval = 1000; // 1000 ms is one second
                     myTimer.Start();
@@ -56,6 +57,7 @@ namespace LanneTo.Droid.Dependencies
             {
                 if (currentPlayer == null) { return; }
                 currentPlayer.Start();
+                myTimer.Elapsed -= CurrentPosition;
                 myTimer.Elapsed += new ElapsedEventHandler(CurrentPosition);
                 myTimer.Interval = 1000; // 1000 ms is one second
                 myTimer.Start();
@@ -64,13 +66,19 @@ namespace LanneTo.Droid.Dependencies
             { }
         }
 
+        /// <summary>
+        /// Takes turns with the timer's callback, so that never reads a released player.
+        /// </summary>
         public void Stop()
         {
-            if (currentPlayer == null) { return; }
-            currentPlayer.Stop();
-            currentPlayer.Release();
-            currentPlayer.Dispose();
-            currentPlayer = null;
+            lock (myTimer)
+            {
+                if (currentPlayer == null) { return; }
+                currentPlayer.Stop();
+                currentPlayer.Release();
+                currentPlayer.Dispose();
+                currentPlayer = null;
+            }
         }
         public void SeekTo(int s)
         {
@@ -83,23 +91,26 @@ namespace LanneTo.Droid.Dependencies
         /// </summary>
         private void CurrentPosition(object source, ElapsedEventArgs e)
         {
-            if (currentPlayer != null)
+            lock (myTimer)
             {
-                if (currentPlayer.IsPlaying)
+                if (currentPlayer != null)
                 {
-                    // Method to be called when timer expires
-                    PositionChanged?.Invoke(this, new PositionChangedEventArgs(currentPlayer.CurrentPosition));
+                    if (currentPlayer.IsPlaying)
+                    {
+                        // Method to be called when timer expires
+                        PositionChanged?.Invoke(this, new PositionChangedEventArgs(currentPlayer.CurrentPosition));
 
+                    }
+                    else
+                    {
+                        // A position of -1 signals that playback has stopped or paused, and the timer
+                        // stops until restarted.
+                        PositionChanged?.Invoke(this, new PositionChangedEventArgs(-1));
+                        myTimer.Stop();
+                    }
                 }
-                else
-                {
-                    // A position of -1 signals that playback has stopped or paused, and the timer
-                    // stops until restarted.
-                    PositionChanged?.Invoke(this, new PositionChangedEventArgs(-1));
-                    myTimer.Stop();
-                }
+                else { myTimer.Stop(); }
             }
-            else { myTimer.Stop(); }
 
         }
       
@@ -120,6 +131,7 @@ namespace LanneTo.Droid.Dependencies
             currentPlayer.SeekTo(mseconds);
             if (!currentPlayer.IsPlaying)
             {
+                myTimer.Elapsed -= CurrentPosition;
                 myTimer.Elapsed += new ElapsedEventHandler(CurrentPosition);
                 myTimer.Interval = 1000; // 1000 ms is one second
                 myTimer.Start();
@@ -163,8 +175,10 @@ namespace LanneTo.Droid.Dependencies
 
         public override int ReadAt(long position, byte[] buffer, int offset, int size)
         {
+            // At or past the end, -1 tells the player that the stream has ended.
+            if (position >= data.Length) { return -1; }
             data.Seek(position, SeekOrigin.Begin);
-            // Returns the byte count read, which is 0 at the end of the stream.
+            // Returns the byte count read.
             return data.Read(buffer, offset, size);
         }
 

@@ -12,7 +12,8 @@ namespace LanneTo.Droid.Dependencies
     public class AudioRecorder : IAudioRecorder
     {
         Thread recordingThread;
-        bool isRecording = false;
+        // Written by the caller's thread and read by the recording thread.
+        volatile bool isRecording = false;
         public void RecordAudio()
         {
             var myAudioSource = AudioSource.Mic;
@@ -25,7 +26,15 @@ namespace LanneTo.Droid.Dependencies
             if (bufferSizeInBytes < 1) return;
             AudioData = null;
             _recorder = new AudioRecord(myAudioSource, myRecordingSampleRate, myChannelCount, myAudioEncoding, bufferSizeInBytes);
-            if (_recorder.State == State.Initialized) _recorder.StartRecording();
+            // A recorder that could not be set up, for example because the microphone is busy or
+            // not allowed, is released and nothing is recorded.
+            if (_recorder.State != State.Initialized)
+            {
+                _recorder.Release();
+                _recorder = null;
+                return;
+            }
+            _recorder.StartRecording();
             isRecording = true;
             recordingThread = new Thread(new ThreadStart(WriteAudioDataToFile));
             recordingThread.Start();
@@ -62,14 +71,15 @@ namespace LanneTo.Droid.Dependencies
         }
 
         /// <summary>
-        /// Returns raw PCM with no header, or null if nothing was read. Throws if no recording is
-        /// active.
+        /// Returns raw PCM with no header, or null if nothing was read, as when the microphone
+        /// could not be used. The recording thread's last read is waited for, so it is included.
         /// </summary>
         public byte[] StopRecording()
         {
             isRecording = false;
-            _recorder.Stop();
-            _recorder.Release();
+            recordingThread?.Join();
+            _recorder?.Stop();
+            _recorder?.Release();
             _recorder = null;
             recordingThread = null;
             return AudioData;
@@ -80,6 +90,7 @@ namespace LanneTo.Droid.Dependencies
             if (_recorder != null)
             {
                 isRecording = false;
+                recordingThread?.Join();
                 _recorder.Stop();
                 _recorder.Release();
                 _recorder = null;
