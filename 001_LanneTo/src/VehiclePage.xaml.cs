@@ -599,12 +599,12 @@ namespace LanneTo
                 // The root entry is appended only the first time groups come back for it, and in
                 // that case the groups are not inserted, so the Communicator root stays collapsed
                 // until it is tapped again. When the root is already present the groups go in
-                // under it, even if the list is empty.
+                // under it, even if the list is empty; an absent root with no groups stays as it is.
                 if (groups.Count > 0 && !vehiclePageViewModel.MenuItems.Where(x => x is RootMenuItem).Any(x => ((RootMenuItem)x).NameResx.ToLower() == "Communicator".ToLower()))
                 {
                     vehiclePageViewModel.MenuItems.AddRange(new List<RootMenuItem> { rootCommunicator });
                 }
-                else
+                else if (vehiclePageViewModel.MenuItems.Contains(rootMenuItem))
                 {
                     int insertLocation = vehiclePageViewModel.MenuItems.IndexOf(rootMenuItem) + 1;
 

@@ -355,8 +355,9 @@ namespace LanneTo.Helper
         {
             var vehicles = new List<VehicleViewModel>();
             // The "true" segment and legacy=false pick the response shape that VehicleViewModel
-            // maps. The vehicleID filter is appended only when one is given.
-            var url = $"/Vehicle/GetVehicles/{departmentID}/true?legacy=false&regfilter={regfilter}";
+            // maps. The vehicleID filter is appended only when one is given. The registration filter
+            // is URL-encoded so that reserved characters stay part of it.
+            var url = $"/Vehicle/GetVehicles/{departmentID}/true?legacy=false&regfilter={WebUtility.UrlEncode(regfilter)}";
             if (vehicleID != null)
             {
                 url += $"&vehicleID={vehicleID.Value}";
@@ -550,7 +551,7 @@ namespace LanneTo.Helper
         {
             var alerts = new List<AlertViewModel>();
 
-            var response = await APIRequest("/Vehicle/GetAlerts?regfilter=" + regfilter, null, true);
+            var response = await APIRequest("/Vehicle/GetAlerts?regfilter=" + WebUtility.UrlEncode(regfilter), null, true);
             if (response?.IsSuccessStatusCode == true)
             {
                 alerts = await DecompressResult<List<AlertViewModel>>(response);
@@ -585,11 +586,11 @@ namespace LanneTo.Helper
             // Every other platform and older build keeps the original route.
             if (Plugin.DeviceInfo.CrossDeviceInfo.Current.Platform.ToString() == "iOS" && appVersion > 592)
             {                
-                await APIRequest($"/Mobile/RegisterDeviceV2/?username={userName}&type={type}&messagingid={messagingID}&appVersion={appVersion}", null);
+                await APIRequest($"/Mobile/RegisterDeviceV2/?username={WebUtility.UrlEncode(userName)}&type={type}&messagingid={messagingID}&appVersion={appVersion}", null);
             }
             else
             {                
-                await APIRequest("/Mobile/RegisterDevice/?username=" + userName + "&type=" + type + "&messagingid=" + messagingID, null);
+                await APIRequest("/Mobile/RegisterDevice/?username=" + WebUtility.UrlEncode(userName) + "&type=" + type + "&messagingid=" + messagingID, null);
             }                       
         }
 
@@ -794,7 +795,9 @@ namespace LanneTo.Helper
         {
             var groups = new List<GroupModel>();
 
-            var response = await APIRequest("/Communicator/GetGroups/" + username+ "/?regfilter=" + regfilter, null, true);
+            // The user name and the filter are URL-encoded, so characters like "/", "?" or "&" keep
+            // the route and the query as they are.
+            var response = await APIRequest("/Communicator/GetGroups/" + WebUtility.UrlEncode(username)+ "/?regfilter=" + WebUtility.UrlEncode(regfilter), null, true);
             if (response?.IsSuccessStatusCode == true)
             {
                 groups = await DecompressResult<List<GroupModel>>(response);
@@ -989,7 +992,7 @@ namespace LanneTo.Helper
 
             // The platform name from DeviceInfo is used as a path segment so the server can answer
             // per store.
-            var response = await APIRequest($"/Mobile/GetLatestAppVersion/" + userName + "/" + devicePlatform, null, true);
+            var response = await APIRequest($"/Mobile/GetLatestAppVersion/" + WebUtility.UrlEncode(userName) + "/" + devicePlatform, null, true);
             if (response?.IsSuccessStatusCode == true)
             {
                 latest = await DecompressResult<string>(response);

@@ -30,11 +30,11 @@ namespace LanneTo.Helpers
             }
             else if (type == MessageType.Warning)
             {
-                toast.SetBackgroundColor(Color.DarkRed);
+                toast.SetBackgroundColor(Color.Orange);
             }
             else if (type == MessageType.Error)
             {
-                toast.SetBackgroundColor(Color.Orange);
+                toast.SetBackgroundColor(Color.DarkRed);
             }
             // The text is white whatever background the type picked.
             toast.SetMessageTextColor(Color.White);

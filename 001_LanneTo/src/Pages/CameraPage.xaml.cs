@@ -211,14 +211,20 @@ namespace LanneTo.Pages
 
                 var ccf = await ApiHelper.Current.GetLatestCameraFrameAsync(cameraRequest.ID).ConfigureAwait(true);
 
-                if (ccf?.Frames != null)
+                if (ccf?.Frames?.Count > 0)
                 {
                     camera.ShowImage = true;
                     UpdateCameraImage(vehicle, camera, ccf.Frames[0]);
                 }
+                else
+                {
+                    DisplayAlert("Error", "The camera sent no image, please try again later", Resx.AppResources.OK);
+                }
             }
             catch (Exception ex)
             {
+                // The camera did not answer in time or the request failed.
+                DisplayAlert("Error", "The latest image could not be fetched, please try again later", Resx.AppResources.OK);
                 Crashes.TrackError(ex);
             }
 

@@ -36,13 +36,13 @@ namespace LanneTo.Pages
             {
                 var storedFrame = await Helper.ApiHelper.Current.GetLastStoredCameraFrameAsync(camera.ID, 99999);
                 // A camera with no stored frame still gets a tab, just without an image.
-                if (storedFrame != null)
+                if (storedFrame != null && storedFrame.Frames.Count > 0)
                 {
                     var frame = storedFrame.Frames.First();
-                    // ImageData arrives as Base64 text, so it is decoded to raw bytes before being
-                    // wrapped in a stream.
-                    MemoryStream imageStream = new MemoryStream(Convert.FromBase64String(frame.ImageData));
-                    camera.ImageSource = ImageSource.FromStream(() => imageStream);
+                    // ImageData arrives as Base64 text, so it is decoded to raw bytes, and each load
+                    // of the image reads them from a new stream.
+                    var imageBytes = Convert.FromBase64String(frame.ImageData);
+                    camera.ImageSource = ImageSource.FromStream(() => new MemoryStream(imageBytes));
                 }
 
                 // Cameras is the page's ItemsSource and an observable collection, so each add here

@@ -109,7 +109,7 @@ namespace LanneTo.Models.ViewModels
         public bool Trip
         {
             get { return trip; }
-            set { trip = value; OnPropertyChanged(nameof(Trip)); }
+            set { trip = value; OnPropertyChanged(nameof(Trip)); OnPropertyChanged(nameof(TripDisplay)); }
         }
 
         public string TripDisplay
@@ -129,7 +129,7 @@ namespace LanneTo.Models.ViewModels
         public string Driver
         {
             get { return driver; }
-            set { driver = value; OnPropertyChanged(nameof(Driver)); }
+            set { driver = value; OnPropertyChanged(nameof(Driver)); OnPropertyChanged(nameof(ShowDriver)); }
         }
 
         public bool ShowDriver

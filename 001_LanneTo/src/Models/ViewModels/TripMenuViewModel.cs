@@ -59,13 +59,15 @@ namespace LanneTo.Models.ViewModels
         public int Business
         {
             get { return business; }
-            // The setter raises change only for the derived text and image, not for Business
-            // itself or BusinessFontSize.
+            // The setter raises change for Business and for the text, image and font size derived
+            // from it.
             set
             {
                 business = value;
+                OnPropertyChanged(nameof(Business));
                 OnPropertyChanged(nameof(BusinessText));
                 OnPropertyChanged(nameof(BusinessImage));
+                OnPropertyChanged(nameof(BusinessFontSize));
             }
         }
         public string BusinessText
