@@ -92,6 +92,9 @@ namespace LanneTo.Tests
             // A section holds the name, the offline text, the frame and the indicator.
             var sections = Main(() => ((Xamarin.Forms.StackLayout)page.FindByName("stack")).Children);
             WaitFor(() => sections.Count == 2 && sections.All(s => ((Xamarin.Forms.StackLayout)((Xamarin.Forms.StackLayout)s).Children[2]).Children.FirstOrDefault() is Xamarin.Forms.FlexLayout), "a frame in each section");
+            // The frame can be loaded again, as a relayout does.
+            var image = Main(() => (Xamarin.Forms.Image)((Xamarin.Forms.FlexLayout)((Xamarin.Forms.StackLayout)((Xamarin.Forms.StackLayout)sections[0]).Children[2]).Children[0]).Children[0]);
+            Assert.Equal(Load(image.Source), Load(image.Source));
         }
 
         [Fact]
