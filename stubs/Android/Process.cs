@@ -192,14 +192,14 @@ internal sealed class AppProcess
             if (Killed) return;
             if (((old.Declaration?.ConfigurationChanges ?? 0) & change) == change) { old.OnConfigurationChanged(Resources.Configuration); continue; }
             var was = old.LifeState;
-            if (was == Activity.State.Resumed && !Do(old.PerformPause)) return;
-            if (was is Activity.State.Resumed or Activity.State.Started or Activity.State.Paused && !Do(old.PerformStop)) return;
+            int at = Activities.IndexOf(old);
             old.IsChangingConfigurations = true;
-            if (!Do(old.PerformDestroy)) return;
+            End(new List<Activity> { old });
+            if (Killed) return;
             var act = (Activity)Activator.CreateInstance(old.GetType(), true);
             act.Intent = old.Intent;
             act.Declaration = old.Declaration;
-            lock (stack) stack[stack.IndexOf(old)] = act;
+            lock (stack) stack.Insert(at, act);
             if (!Do(act.PerformCreate)) return;
             if (was is Activity.State.Resumed or Activity.State.Started or Activity.State.Paused && !Do(act.PerformStart)) return;
             if (was == Activity.State.Resumed && !Do(act.PerformResume)) return;
