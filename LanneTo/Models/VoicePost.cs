@@ -6,10 +6,5 @@ namespace LanneTo.Models
     public class VoicePost : MessageDetails
     {
         public bool isPlaying { get; set; }
-
-        /// <summary>
-        /// The stored clip's id on the server.
-        /// </summary>
-        public long speech_file_id => dataID;
     }
 }

@@ -195,8 +195,8 @@ namespace LanneTo.Pages
                 var start = DateTime.Now;
 
                 // cr starts null, so the loop always polls at least once, waiting 3 s before each
-                // poll, until the request leaves the Requested state.
-                while (cr == null || cr.Status == CameraRequestStatusType.Requested)
+                // poll, until the request leaves the Pending state.
+                while (cr == null || cr.Status == CameraRequestStatus.Pending)
                 {
                     await Task.Delay(3000).ConfigureAwait(true);
                     cr = await ApiHelper.Current.GetCameraRequestAsync(cameraRequest.ID).ConfigureAwait(true);

@@ -224,11 +224,11 @@ namespace LanneTo.Pages
                 // inactive communication) sends the stop.
                 if (currentCommunication.status == "active" && currentCommunication.user_id == user?.ProfileInformation.user_id)
                 {
-                    await APIRequestHelper.UpdateCommunication("listening-now", "stop", currentCommunication.communication_id);
+                    await ApiHelper.Current.UpdateCommunication("listening-now", "stop", currentCommunication.communication_id);
                 }
                 else if (currentCommunication.status != "active" && currentCommunication.recipient_user_id == user?.ProfileInformation.user_id)
                 {
-                    await APIRequestHelper.UpdateCommunication("listening-now", "stop", currentCommunication.communication_id);
+                    await ApiHelper.Current.UpdateCommunication("listening-now", "stop", currentCommunication.communication_id);
                 }
             }
             // Cleared after the server call, so a failed request leaves the post still marked as
@@ -236,7 +236,7 @@ namespace LanneTo.Pages
             if (playingVoicePost?.isPlaying == true )
             {
                 
-                await APIRequestHelper.UpdateVoicePost("play", "stop", playingVoicePost.speech_file_id);
+                await ApiHelper.Current.UpdateVoicePost("play", "stop", playingVoicePost.dataID);
                 playingVoicePost.isPlaying = false;
             }
         }
@@ -396,7 +396,7 @@ namespace LanneTo.Pages
                 currentCommunication.status = "stopped";
                 currentCommunication.user_id = 0;
                 listenBackgroundColor = Color.FromHex("#4472C4");
-                await APIRequestHelper.UpdateCommunication("listening-now", "stop", communicationID);
+                await ApiHelper.Current.UpdateCommunication("listening-now", "stop", communicationID);
             }
         }
 

@@ -9,12 +9,4 @@ namespace LanneTo.Models.ViewModels
         public const int Successful = 2;
         public const int Failed = 3;
     }
-
-    /// <summary>
-    /// The same states under the name the camera page uses.
-    /// </summary>
-    public static class CameraRequestStatusType
-    {
-        public const int Requested = CameraRequestStatus.Pending;
-    }
 }
