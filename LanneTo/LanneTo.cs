@@ -238,12 +238,12 @@ namespace LanneTo
 
         void VehiclePage_OnSetBusinessPrivate(object sender, TripEventArgs e)
         {
-            var settingsPage = new BusinessPrivatePage(e.TripViewModel);
-            settingsPage.OnClose += async (object s2, EventArgs e2) =>
+            var businessPrivatePage = new BusinessPrivatePage(e.TripViewModel);
+            businessPrivatePage.OnClose += async (object s2, EventArgs e2) =>
             {
                 await NavigationPopToRootAsync().ConfigureAwait(true);
             };
-            NavigatePushAsync(settingsPage);
+            NavigatePushAsync(businessPrivatePage);
         }
 
         void MapPage_OnShowPopupMenu(object sender, ShowPopupMenuArgs e)
@@ -656,17 +656,17 @@ namespace LanneTo
         public void SetIsPresented(bool isPresented)
         {
  
-            var reversed = false;
+            var isLandscape = false;
             
             if (Application.Current.MainPage != null)
             {
                 var width = Application.Current.MainPage.Width;
                 var height = Application.Current.MainPage.Height;
 
-                reversed = width > height;
+                isLandscape = width > height;
             }
 
-            if (!reversed)
+            if (!isLandscape)
                 MasterPage.IsPresented = isPresented;
         }
     }

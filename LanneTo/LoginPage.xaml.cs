@@ -162,7 +162,7 @@ namespace LanneTo
                     {
                         var productPage = new ProductSelectionPage
                         {
-                            IsModel = true
+                            IsModal = true
                         };
                         productPage.Disappearing += new EventHandler(delegate
                         {

@@ -8,14 +8,14 @@ namespace LanneTo.Dependencies
     public interface IAudioPlayer
     {
         event EventHandler<PositionChangedEventArgs> PositionChanged;
-        void PlayAudioFile(byte[] Audio);
+        void PlayAudioFile(byte[] audio);
         void ResumePlay();
         void Stop();
-        void SeekTo(int s);
+        void SeekTo(int milliseconds);
         int GetCurrentPosition();
         void Pause();
-        TimeSpan GetInfo();
-        bool Isplaying();
+        TimeSpan GetDuration();
+        bool IsPlaying();
     }
 
     /// <summary>

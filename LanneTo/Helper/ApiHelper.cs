@@ -822,10 +822,10 @@ namespace LanneTo.Helper
             return message;
         }
 
-        public async Task<Dictionary<long, List<RecipientModel>>> GetMessageStatuses(long[] CommsdataID)
+        public async Task<Dictionary<long, List<RecipientModel>>> GetMessageStatuses(long[] commsDataIDs)
         {
             var message = new Dictionary<long, List<RecipientModel>>();
-            var content = new StringContent(JsonConvert.SerializeObject(new { @commsDataIDs = CommsdataID }), Encoding.UTF8, "application/json");
+            var content = new StringContent(JsonConvert.SerializeObject(new { @commsDataIDs = commsDataIDs }), Encoding.UTF8, "application/json");
             var response = await APIRequest("/Communicator/GetMessageStatuses", content, false);
             if (response?.IsSuccessStatusCode == true)
             {

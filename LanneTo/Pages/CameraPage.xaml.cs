@@ -139,7 +139,7 @@ namespace LanneTo.Pages
                             // If no frame exists at exactly that time, this falls back to the
                             // stored frame lookup, passing the time as an OLE Automation day count
                             // (noon on 1 Jan 2020 is 43831.5).
-                            cameraFrames = await ApiHelper.Current.GetLastStoredCameraFrameAsync(camera.ID, dateTime?.ToOADate() ?? 99999).ConfigureAwait(true);
+                            cameraFrames = await ApiHelper.Current.GetLastStoredCameraFrameAsync(camera.ID, dt.ToOADate()).ConfigureAwait(true);
                         }
                     }
                     else
@@ -190,16 +190,16 @@ namespace LanneTo.Pages
             try
             {
                 var cameraRequest = await ApiHelper.Current.CreateLatestRequestAsync(camera.ID).ConfigureAwait(true);
-                CameraRequestViewModel cr = null;
+                CameraRequestViewModel cameraRequestReply = null;
 
                 var start = DateTime.Now;
 
-                // cr starts null, so the loop always polls at least once, waiting 3 s before each
-                // poll, until the request leaves the Pending state.
-                while (cr == null || cr.Status == CameraRequestStatus.Pending)
+                // cameraRequestReply starts null, so the loop always polls at least once, waiting
+                // 3 s before each poll, until the request leaves the Pending state.
+                while (cameraRequestReply == null || cameraRequestReply.Status == CameraRequestStatus.Pending)
                 {
                     await Task.Delay(3000).ConfigureAwait(true);
-                    cr = await ApiHelper.Current.GetCameraRequestAsync(cameraRequest.ID).ConfigureAwait(true);
+                    cameraRequestReply = await ApiHelper.Current.GetCameraRequestAsync(cameraRequest.ID).ConfigureAwait(true);
 
                     // The timeout is checked only after a poll, so about 60 polls run before
                     // giving up.
@@ -209,12 +209,12 @@ namespace LanneTo.Pages
                     }
                 }
 
-                var ccf = await ApiHelper.Current.GetLatestCameraFrameAsync(cameraRequest.ID).ConfigureAwait(true);
+                var latestFrames = await ApiHelper.Current.GetLatestCameraFrameAsync(cameraRequest.ID).ConfigureAwait(true);
 
-                if (ccf?.Frames?.Count > 0)
+                if (latestFrames?.Frames?.Count > 0)
                 {
                     camera.ShowImage = true;
-                    UpdateCameraImage(vehicle, camera, ccf.Frames[0]);
+                    UpdateCameraImage(vehicle, camera, latestFrames.Frames[0]);
                 }
                 else
                 {

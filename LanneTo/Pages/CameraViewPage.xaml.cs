@@ -56,7 +56,7 @@ namespace LanneTo.Pages
             /// <summary>
             /// With no argument, the indicator is hidden.
             /// </summary>
-            public void ShowIndictor(bool isVisible = false)
+            public void ShowIndicator(bool isVisible = false)
             {
                 activityIndicator.IsVisible = isVisible;
             }
@@ -246,12 +246,12 @@ namespace LanneTo.Pages
 
         private async void RequestLatestCameraImage()
         {
-            cameraImageControl.ShowIndictor(true);
+            cameraImageControl.ShowIndicator(true);
             var cameraRequest = await ApiHelper.Current.CreateLatestRequestAsync(cameraImageControl.camera.ID);
             // A failed request has been reported by ApiHelper; there is nothing to wait for.
             if (cameraRequest == null)
             {
-                cameraImageControl.ShowIndictor(false);
+                cameraImageControl.ShowIndicator(false);
                 return;
             }
             CameraRequestViewModel cameraRequestReply = null;
@@ -268,7 +268,7 @@ namespace LanneTo.Pages
                 if (diff.TotalSeconds > (60 * 3)) // 3 mins
                 {
                     DisplayAlert("Error", "Camera not responding", AppResources.OK);
-                    cameraImageControl.ShowIndictor(false);
+                    cameraImageControl.ShowIndicator(false);
                     return;
                 }
             }
@@ -286,19 +286,19 @@ namespace LanneTo.Pages
             else
                 cameraImageControl.SetImageFrame(null);
 
-            cameraImageControl.ShowIndictor(false);
+            cameraImageControl.ShowIndicator(false);
         }
 
         private async void GetLastStoredCameraFrame()
         {
-            cameraImageControl.ShowIndictor(true);
+            cameraImageControl.ShowIndicator(true);
             var lastFrames = await ApiHelper.Current.GetLastStoredCameraFrameAsync(cameraImageControl.camera.ID, 99999d);
             if (lastFrames != null)
             {
                 var cameraFrame = lastFrames.Frames.FirstOrDefault();
                 cameraImageControl.SetImageFrame(cameraFrame);
             }
-            cameraImageControl.ShowIndictor(false);
+            cameraImageControl.ShowIndicator(false);
         }
     }
 }

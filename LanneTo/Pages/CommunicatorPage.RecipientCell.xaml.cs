@@ -4,9 +4,9 @@ namespace LanneTo.Pages
 {
 	public partial class CommunicatorPage : ContentPage, System.ComponentModel.INotifyPropertyChanged
 	{
-		static DataTemplate CreateGroupHeaderTemplate()
+		static DataTemplate CreateRecipientTemplate()
 		{
-			// Builds the header cell for a grouped list. Each group object must expose Name and
+			// Builds a row of the recipients' status popup. Each recipient must expose Name and
 			// Status properties, because the bindings look them up by string.
 			return new DataTemplate(() =>
 			{

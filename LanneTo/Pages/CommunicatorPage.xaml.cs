@@ -371,7 +371,7 @@ namespace LanneTo.Pages
 
         object LoadRecipientItemTemplate()
         {
-            return CreateGroupHeaderTemplate().CreateContent();
+            return CreateRecipientTemplate().CreateContent();
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace LanneTo.Pages
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ProductSelectionPage : ContentPage
 	{
-		public bool IsModel { get; set; }
+		public bool IsModal { get; set; }
 
 		public ProductSelectionPage()
 		{
@@ -43,8 +43,8 @@ namespace LanneTo.Pages
 							User.Current.Product = User.Current.Products.Where(x => x.ProdLstID == product.ProdLstID).SingleOrDefault();
 							User.UpdateStoredUser();
 
-							// IsModel must match how this page was shown: modal or pushed.
-							if (IsModel)
+							// IsModal must match how this page was shown: modal or pushed.
+							if (IsModal)
 								Navigation.PopModalAsync(false);
 							else
 								Navigation.PopAsync(false);

@@ -20,7 +20,7 @@ namespace LanneTo.Droid.Dependencies
 
         public event EventHandler<PositionChangedEventArgs> PositionChanged;
 
-        public void PlayAudioFile(byte[] Audio)
+        public void PlayAudioFile(byte[] audio)
         {
             try
             {
@@ -32,7 +32,7 @@ namespace LanneTo.Droid.Dependencies
                     currentPlayer = null;
                 }
                 currentPlayer = new MediaPlayer();
-                currentPlayer.SetDataSource(new StreamMediaDataSource(new MemoryStream(Audio)));
+                currentPlayer.SetDataSource(new StreamMediaDataSource(new MemoryStream(audio)));
 
                 // Start and the timer run only after async preparation finishes; calling Start
                 // earlier would fail.
@@ -80,9 +80,9 @@ namespace LanneTo.Droid.Dependencies
                 currentPlayer = null;
             }
         }
-        public void SeekTo(int s)
+        public void SeekTo(int milliseconds)
         {
-            seekTo(s);
+            seekTo(milliseconds);
         }
 
         /// <summary>
@@ -143,12 +143,12 @@ namespace LanneTo.Droid.Dependencies
             if (currentPlayer == null) { return; }
             currentPlayer.Pause();
         }
-        public TimeSpan GetInfo()
+        public TimeSpan GetDuration()
         {
             // Throws if no player exists; the duration is in milliseconds.
             return TimeSpan.FromMilliseconds(currentPlayer.Duration);
         }
-        public bool Isplaying()
+        public bool IsPlaying()
         {
             if (currentPlayer == null) { return false; }
             return currentPlayer.IsPlaying;

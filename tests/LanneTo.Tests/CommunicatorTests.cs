@@ -167,7 +167,7 @@ namespace LanneTo.Tests
             player.PositionChanged += (s, e) => reports.Enqueue(DateTime.UtcNow);
 
             Main(() => player.PlayAudioFile(WaveHeader.WriteWaveHeaderToStream(new byte[4 * 16000], 8000, 16, 1)));
-            WaitFor(() => player.Isplaying(), "the playback");
+            WaitFor(() => player.IsPlaying(), "the playback");
             Main(() => { player.Pause(); player.ResumePlay(); });
             Thread.Sleep(2500);
             Main(() => player.Stop());

@@ -42,7 +42,7 @@ namespace LanneTo.Models.ViewModels
             IsBusy = false;
             // The fetch starts here and is not awaited. LatestVersion stays null until the reply
             // arrives, then raises its change.
-            GetlatestAppVersion();
+            GetLatestAppVersion();
         }
 
         #endregion
@@ -194,7 +194,7 @@ namespace LanneTo.Models.ViewModels
             IsBusy = false;
         }
 
-        private async void GetlatestAppVersion()
+        private async void GetLatestAppVersion()
         {
             LatestVersion = await ApiHelper.Current.GetLatestAppVersion();
         }

@@ -13,21 +13,21 @@ namespace LanneTo.Models.ViewModels
     public class VehiclePageViewModel : System.ComponentModel.INotifyPropertyChanged
     {
         //Variables
-        private bool multiSelectmode;
+        private bool multiSelectMode;
         #region Properties
         
         public bool MultiSelectMode
         {
-            get { return multiSelectmode; }
+            get { return multiSelectMode; }
             // NotMultiSelectMode and MultiLocateText are derived from this flag, so their changes
             // are raised here too. Without that, bound views would keep stale values.
-            set { multiSelectmode = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("MultiSelectMode"));
+            set { multiSelectMode = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("MultiSelectMode"));
                 PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("NotMultiSelectMode"));
                 PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("MultiLocateText"));
             }
         }
 
-        public bool NotMultiSelectMode => !multiSelectmode;
+        public bool NotMultiSelectMode => !multiSelectMode;
 
         public Xamarin.Forms.Color SearchBar_TextColor { get; set; } = Xamarin.Forms.Color.White;
 
