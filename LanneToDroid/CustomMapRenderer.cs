@@ -193,12 +193,12 @@ namespace LanneTo.Droid
                 int i = 0;
                 foreach (var customPin in customMap.CustomPins)
                 {
-                    var marker = new MarkerOptions();
-                    marker.SetPosition(new LatLng(customPin.Pin.Position.Latitude, customPin.Pin.Position.Longitude));
+                    var markerOptions = new MarkerOptions();
+                    markerOptions.SetPosition(new LatLng(customPin.Pin.Position.Latitude, customPin.Pin.Position.Longitude));
                     // The info window only opens for a marker with a title, so any non-null title
                     // is needed for GetInfoContents to be called.
-                    marker.SetTitle("placeholder"); //NB - title must be != null to reduce exceptions
-                    marker.SetSnippet(customPin.Pin.Address);
+                    markerOptions.SetTitle("placeholder"); //NB - title must be != null to reduce exceptions
+                    markerOptions.SetSnippet(customPin.Pin.Address);
 
                     // An unmatched pin type leaves resource id 0, so the decoded bitmap would be
                     // null.
@@ -216,28 +216,28 @@ namespace LanneTo.Droid
                     {
                         using (var bmDescriptor = BitmapDescriptorFactory.FromBitmap(image))
                         {
-                            marker.SetIcon(bmDescriptor);
+                            markerOptions.SetIcon(bmDescriptor);
                         }
                     }
 
-                    marker.Anchor(0.5f, 0.5f);
-                    marker.InfoWindowAnchor(0.5f, 0.5f);
+                    markerOptions.Anchor(0.5f, 0.5f);
+                    markerOptions.InfoWindowAnchor(0.5f, 0.5f);
                     // Depot and standing pins stay upright on screen. Moving pins lie flat so
                     // their rotation follows the map bearing.
-                    marker.Flat((customPin.PinType == CustomPinType.Depot || customPin.PinType == CustomPinType.Standing) ? false : true);
-                    var mkx = googleMap.AddMarker(marker);
-                    mkx.Alpha = 0.5f;
+                    markerOptions.Flat((customPin.PinType == CustomPinType.Depot || customPin.PinType == CustomPinType.Standing) ? false : true);
+                    var marker = googleMap.AddMarker(markerOptions);
+                    marker.Alpha = 0.5f;
                     // Heading is in degrees clockwise from north, which matches how marker
                     // rotation is measured.
-                    mkx.Rotation = (float)customPin.VehiclePosition.Heading;
+                    marker.Rotation = (float)customPin.VehiclePosition.Heading;
                     // Maps the marker id to the pin's position in CustomPins. This stays valid
                     // only while that list is unchanged.
-                    customPinIndex.Add(mkx.Id, i++);
+                    customPinIndex.Add(marker.Id, i++);
 
                     // With exactly one pin, its popup opens at once.
                     if (customMap.CustomPins.Count == 1)
                     {
-                        mkx.ShowInfoWindow();
+                        marker.ShowInfoWindow();
                     }
                 }
             }
@@ -305,8 +305,8 @@ namespace LanneTo.Droid
                 Xamarin.Forms.Point pt = area.Points[i];
                 builder.Include(new LatLng(pt.Y, pt.X));
             }
-            LatLngBounds centroid = builder.Build();
-            return centroid.Center;
+            LatLngBounds bounds = builder.Build();
+            return bounds.Center;
         }
 
         /// <summary>
@@ -402,24 +402,24 @@ namespace LanneTo.Droid
     /// </summary>
     public class CustomTileProvider : UrlTileProvider
     {
-        /// <summary>
-        /// Fills the {z}, {x} and {y} tokens of the template. An invalid resulting URL makes the
-        /// Java URL constructor throw.
-        /// </summary>
         string urlTemplate;
 
-        public CustomTileProvider(int x, int y, string urlTemplate) : base(x, y)
+        public CustomTileProvider(int width, int height, string urlTemplate) : base(width, height)
         {
             this.urlTemplate = urlTemplate;
         }
 
+        /// <summary>
+        /// Fills the {z}, {x} and {y} tokens of the template. An invalid resulting URL makes the
+        /// Java URL constructor throw.
+        /// </summary>
         public override URL GetTileUrl(int x, int y, int z)
         {
-            string u = urlTemplate
+            string tileUrl = urlTemplate
                 .Replace("{z}", z.ToString())
                 .Replace("{x}", x.ToString())
                 .Replace("{y}", y.ToString());
-            var url = new URL(u);
+            var url = new URL(tileUrl);
             return url;
         }
     }

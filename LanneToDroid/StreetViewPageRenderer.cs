@@ -124,10 +124,10 @@ namespace LanneTo.Droid
         {
             base.OnLayout(changed, l, t, r, b);
 
-            var msw = MeasureSpec.MakeMeasureSpec(r - l, MeasureSpecMode.Exactly);
-            var msh = MeasureSpec.MakeMeasureSpec(b - t, MeasureSpecMode.Exactly);
+            var widthSpec = MeasureSpec.MakeMeasureSpec(r - l, MeasureSpecMode.Exactly);
+            var heightSpec = MeasureSpec.MakeMeasureSpec(b - t, MeasureSpecMode.Exactly);
 
-            view.Measure(msw, msh);
+            view.Measure(widthSpec, heightSpec);
             view.Layout(0, 0, r - l, b - t);
         }
     }

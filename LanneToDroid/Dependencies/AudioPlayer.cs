@@ -41,8 +41,8 @@ namespace LanneTo.Droid.Dependencies
                     currentPlayer.Start();
                     // The handler is taken off before it is added, so however often playback
                     // starts, each tick raises one position event.
-                    myTimer.Elapsed -= CurrentPosition;
-                    myTimer.Elapsed += new ElapsedEventHandler(CurrentPosition);
+                    myTimer.Elapsed -= ReportPosition;
+                    myTimer.Elapsed += new ElapsedEventHandler(ReportPosition);
                     myTimer.Interval = 1000; // 1000 ms is one second
                     myTimer.Start();
                 };
@@ -57,8 +57,8 @@ namespace LanneTo.Droid.Dependencies
             {
                 if (currentPlayer == null) { return; }
                 currentPlayer.Start();
-                myTimer.Elapsed -= CurrentPosition;
-                myTimer.Elapsed += new ElapsedEventHandler(CurrentPosition);
+                myTimer.Elapsed -= ReportPosition;
+                myTimer.Elapsed += new ElapsedEventHandler(ReportPosition);
                 myTimer.Interval = 1000; // 1000 ms is one second
                 myTimer.Start();
             }
@@ -89,7 +89,7 @@ namespace LanneTo.Droid.Dependencies
         /// Runs on a timer thread, not the UI thread, so subscribers must marshal UI updates
         /// themselves.
         /// </summary>
-        private void CurrentPosition(object source, ElapsedEventArgs e)
+        private void ReportPosition(object source, ElapsedEventArgs e)
         {
             lock (myTimer)
             {
@@ -131,8 +131,8 @@ namespace LanneTo.Droid.Dependencies
             currentPlayer.SeekTo(mseconds);
             if (!currentPlayer.IsPlaying)
             {
-                myTimer.Elapsed -= CurrentPosition;
-                myTimer.Elapsed += new ElapsedEventHandler(CurrentPosition);
+                myTimer.Elapsed -= ReportPosition;
+                myTimer.Elapsed += new ElapsedEventHandler(ReportPosition);
                 myTimer.Interval = 1000; // 1000 ms is one second
                 myTimer.Start();
             }
@@ -163,9 +163,9 @@ namespace LanneTo.Droid.Dependencies
     {
         private Stream data;
 
-        public StreamMediaDataSource(Stream Data)
+        public StreamMediaDataSource(Stream data)
         {
-            data = Data;
+            this.data = data;
         }
 
         public override long Size

@@ -18,14 +18,14 @@ namespace LanneTo.Droid.Dependencies
         {
             var myAudioSource = AudioSource.Mic;
             var myRecordingSampleRate = 8000;
-            var myChannelCount = ChannelIn.Mono;
+            var myChannelConfig = ChannelIn.Mono;
             var myAudioEncoding = Android.Media.Encoding.Pcm16bit;
-            bufferSizeInBytes = AudioRecord.GetMinBufferSize(myRecordingSampleRate, myChannelCount, myAudioEncoding);
+            bufferSizeInBytes = AudioRecord.GetMinBufferSize(myRecordingSampleRate, myChannelConfig, myAudioEncoding);
             // A zero or negative minimum buffer size means the device does not support this
             // configuration, so recording is not started.
             if (bufferSizeInBytes < 1) return;
             AudioData = null;
-            _recorder = new AudioRecord(myAudioSource, myRecordingSampleRate, myChannelCount, myAudioEncoding, bufferSizeInBytes);
+            _recorder = new AudioRecord(myAudioSource, myRecordingSampleRate, myChannelConfig, myAudioEncoding, bufferSizeInBytes);
             // A recorder that could not be set up, for example because the microphone is busy or
             // not allowed, is released and nothing is recorded.
             if (_recorder.State != State.Initialized)
@@ -36,12 +36,12 @@ namespace LanneTo.Droid.Dependencies
             }
             _recorder.StartRecording();
             isRecording = true;
-            recordingThread = new Thread(new ThreadStart(WriteAudioDataToFile));
+            recordingThread = new Thread(new ThreadStart(CollectAudioData));
             recordingThread.Start();
 
         }
 
-        void WriteAudioDataToFile()
+        void CollectAudioData()
         {
 
             byte[] myBuffer = new byte[bufferSizeInBytes];
