@@ -41,7 +41,7 @@ namespace LanneTo
         {
             // The resource manager exists only on iOS and Android. On other platforms every key
             // comes back unchanged.
-            if (Device.RuntimePlatform == "iOS" || Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.iOS || Device.RuntimePlatform == Device.Android)
             {
                 // The culture is read once per instance, so a later language change does not
                 // affect markup already created.

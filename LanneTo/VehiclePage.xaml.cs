@@ -186,7 +186,7 @@ namespace LanneTo
         {
             // Only iOS needs the list refreshed so that rows re-measure when multi-select changes
             // their layout.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 vehiclePageViewModel.MenuItems.Refresh();
             }
@@ -198,7 +198,7 @@ namespace LanneTo
             {
                 // Only vehicle rows currently in the flat list count, so vehicles under a
                 // collapsed department are never located.
-                List<VehicleViewModel> selectedVehicles = vehiclePageViewModel.MenuItems.Where(x => x is VehicleMenuViewModel && ((VehicleMenuViewModel)x).Selected == true).Select(x => ((VehicleMenuViewModel)x).Vehicle).ToList();
+                List<VehicleViewModel> selectedVehicles = vehiclePageViewModel.MenuItems.Where(x => x is VehicleMenuViewModel && x.Selected).Select(x => ((VehicleMenuViewModel)x).Vehicle).ToList();
 
                 if (selectedVehicles.Count > 0)
                     OnLocateVehicles(this, new LocateVehiclesEventArgs(selectedVehicles));
@@ -447,10 +447,9 @@ namespace LanneTo
                 {
                     if (vehicleMenuViewModels?.Count == 1)
                     {
-                        List<VehicleViewModel> vehicles2 = new List<VehicleViewModel>() { vehicleMenuViewModels[0].Vehicle };
                         // Invoked without a null check, so a subscriber must be attached before
                         // showLocation is used.
-                        OnLocateVehicles(this, new LocateVehiclesEventArgs(vehicles2));
+                        OnLocateVehicles(this, new LocateVehiclesEventArgs(new List<VehicleViewModel>() { vehicleMenuViewModels[0].Vehicle }));
                     }
                     else
                         OnShowVehiclePage?.Invoke(this, new EventArgs());

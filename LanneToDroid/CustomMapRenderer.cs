@@ -59,8 +59,7 @@ namespace LanneTo.Droid
                 // control and only rewires the events.
                 if (Control == null)
                 {
-                    var xfMap = e.NewElement;
-                    customMap.CustomPins = xfMap.CustomPins;
+                    customMap.CustomPins = e.NewElement.CustomPins;
                     map = new MapView(Context);
 
                     Android.OS.Bundle mapBundle = new Android.OS.Bundle();
@@ -229,7 +228,7 @@ namespace LanneTo.Droid
                     marker.Alpha = 0.5f;
                     // Heading is in degrees clockwise from north, which matches how marker
                     // rotation is measured.
-                    marker.Rotation = (float)customPin.VehiclePosition.Heading;
+                    marker.Rotation = customPin.VehiclePosition.Heading;
                     // Maps the marker id to the pin's position in CustomPins. This stays valid
                     // only while that list is unchanged.
                     customPinIndex.Add(marker.Id, i++);
@@ -283,8 +282,7 @@ namespace LanneTo.Droid
                     //show area name if not the depot
                     var nameOptions = new MarkerOptions();
 
-                    int txtWidth = 0, txtHeight = 0;
-                    BitmapDescriptor txtIcon = BitmapDescriptorFactory.FromBitmap(TextAsBitmap(area.Name, 20, Android.Graphics.Color.Black , out txtWidth, out txtHeight));
+                    BitmapDescriptor txtIcon = BitmapDescriptorFactory.FromBitmap(TextAsBitmap(area.Name, 20, Android.Graphics.Color.Black , out _, out _));
                     nameOptions.SetIcon(txtIcon);
                     nameOptions.SetPosition(GetCentroid(area));
                     nativeAreaNames.Add(googleMap.AddMarker(nameOptions));
@@ -419,8 +417,7 @@ namespace LanneTo.Droid
                 .Replace("{z}", z.ToString())
                 .Replace("{x}", x.ToString())
                 .Replace("{y}", y.ToString());
-            var url = new URL(tileUrl);
-            return url;
+            return new URL(tileUrl);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace LanneTo.Droid
             DependencyService.Register<IGallery, Gallery>();
             DependencyService.Register<IKeepScreenOn, KeepScreenOn>();
 
-            Forms.SetFlags(new string[] { "CollectionView_Experimental" });
+            Forms.SetFlags("CollectionView_Experimental");
 
             // A zero DNS refresh timeout makes every request resolve the host again instead of
             // reusing a cached address.
@@ -54,7 +54,7 @@ namespace LanneTo.Droid
 
             // POST_NOTIFICATIONS is a runtime permission only from API 33. Earlier versions grant
             // notifications without asking.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt < 33)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu)
                 return;
 
             if (CheckSelfPermission(Android.Manifest.Permission.PostNotifications) != Android.Content.PM.Permission.Granted)

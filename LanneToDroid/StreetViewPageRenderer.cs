@@ -35,10 +35,8 @@ namespace LanneTo.Droid
                 return;
             }
             formsPage = Element as StreetViewPage;
-            double latitude = (formsPage.Latitude);
-            double longitude = (formsPage.Longitude);
             heading = formsPage.Heading;
-            latlng = new LatLng(latitude, longitude);
+            latlng = new LatLng(formsPage.Latitude, formsPage.Longitude);
             var activity = Context as Android.App.Activity;
             view = activity.LayoutInflater.Inflate(Resource.Layout.StreetViewLayout, this, false);
             streetViewPanoramaView = view.FindViewById<StreetViewPanoramaView>(Resource.Id.street_view_panorama);

@@ -214,8 +214,7 @@ namespace LanneTo.Helper
                 using (var reader = new StreamReader(decompressionStream))
                 using (var readerJson = new JsonTextReader(reader))
                 {
-                    var item = _serializer.Deserialize<T>(readerJson);
-                    return item;
+                    return _serializer.Deserialize<T>(readerJson);
                 }
             }
 
@@ -223,8 +222,7 @@ namespace LanneTo.Helper
             using (var reader = new StreamReader(stream))
             using (var readerJson = new JsonTextReader(reader))
             {
-                var item = _serializer.Deserialize<T>(readerJson);
-                return item;
+                return _serializer.Deserialize<T>(readerJson);
             }
         }
 
@@ -899,7 +897,6 @@ namespace LanneTo.Helper
         {
             try
             {
-                var message = new MessageModelList();
                 var content = new StringContent(JsonConvert.SerializeObject(new { senderMember_ID = senderMember_ID, recipientMember_ID = recipientMember_ID }), Encoding.UTF8, "application/json");
                 var response = await APIRequest("/Communicator/CreateCommsRequest", content, false);
                 if (response?.IsSuccessStatusCode == true)

@@ -20,7 +20,7 @@ namespace LanneTo.Helpers
             var toast = new ToastConfig(message);
             toast.SetDuration(duration);
             // UWP shows the notice at the bottom, every other platform at the top.
-            toast.Position = Xamarin.Forms.Device.RuntimePlatform == "UWP" ? ToastPosition.Bottom : ToastPosition.Top;
+            toast.Position = Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.UWP ? ToastPosition.Bottom : ToastPosition.Top;
             if (type == MessageType.Information)
             {
                 toast.SetBackgroundColor(Color.LightBlue);

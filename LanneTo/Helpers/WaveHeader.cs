@@ -51,21 +51,21 @@ namespace LanneTo.Helpers
                     writer.Write(Encoding.ASCII.GetBytes("fmt "));
 
                     //SubChunk1Size is 16
-                    writer.Write(BitConverter.GetBytes((int)16), 0, 4);
+                    writer.Write(BitConverter.GetBytes(16), 0, 4);
 
                     //Audio Format 1=PCM (accepts only PCM data)
-                    writer.Write(BitConverter.GetBytes((short)1), 0, 2);
+                    writer.Write(BitConverter.GetBytes((short)AudioFormat.PCM), 0, 2);
 
                     writer.Write(BitConverter.GetBytes(channels), 0, 2);
                     writer.Write(BitConverter.GetBytes(sampleRate)); //Sample Rate
 
                     // Example: 8000 Hz, 2 channels, 16 bits gives 8000 * 2 * 2 = 32000 bytes per
                     // second; bitsPerSample / 8 is integer division, so 12 bits counts as 1 byte.
-                    int byteRate = sampleRate * channels * ((int)(bitsPerSample / 8));
+                    int byteRate = sampleRate * channels * (bitsPerSample / 8);
                     writer.Write(BitConverter.GetBytes(byteRate), 0, 4);
 
                     // Example: 2 channels of 16 bits give a block of 4 bytes per sample frame.
-                    int blockAlign = (int)(channels * (bitsPerSample / 8));
+                    int blockAlign = channels * (bitsPerSample / 8);
                     writer.Write(BitConverter.GetBytes((short)blockAlign), 0, 2);
 
                     writer.Write(BitConverter.GetBytes(bitsPerSample), 0, 2);
@@ -102,15 +102,15 @@ namespace LanneTo.Helpers
             byteList.AddRange(BitConverter.GetBytes(16).Take(4));
 
             //Audio Format 1=PCM (accepts only PCM data)
-            byteList.AddRange(BitConverter.GetBytes((short)1).Take(2));
+            byteList.AddRange(BitConverter.GetBytes((short)AudioFormat.PCM).Take(2));
 
             byteList.AddRange(BitConverter.GetBytes(channels).Take(2));
             byteList.AddRange(BitConverter.GetBytes(sampleRate)); //Sample Rate
 
-            int byteRate = sampleRate * channels * ((int)(bitsPerSample / 8));
+            int byteRate = sampleRate * channels * (bitsPerSample / 8);
             byteList.AddRange(BitConverter.GetBytes(byteRate).Take(4));
 
-            int blockAlign = (int)(channels * (bitsPerSample / 8));
+            int blockAlign = channels * (bitsPerSample / 8);
             byteList.AddRange(BitConverter.GetBytes((short)blockAlign).Take(2));
 
             byteList.AddRange(BitConverter.GetBytes(bitsPerSample).Take(2));

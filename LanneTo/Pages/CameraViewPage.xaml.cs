@@ -82,7 +82,7 @@ namespace LanneTo.Pages
                         Text = AppResources.Save,
                         Image = "LanneTo.Images.Icons.save.png",
                         ImageStyle = Application.Current.Resources["imageStyleAction"] as Style,
-                        Command = SaveCommand as Command,
+                        Command = SaveCommand,
                         HorizontalOptions = LayoutOptions.End
                     });
 

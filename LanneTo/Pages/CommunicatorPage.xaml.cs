@@ -95,7 +95,7 @@ namespace LanneTo.Pages
             recordbutton = new Button()
             {
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                BackgroundColor = Color.FromHex("#4472C4"),
+                BackgroundColor = ActionButtonColor,
                 CornerRadius = 5,
                 HorizontalOptions = LayoutOptions.End,
                 TextColor = Color.White
@@ -265,7 +265,7 @@ namespace LanneTo.Pages
         string counterText = "Hold to Speak";
         public string CounterText { get { return counterText; } set { counterText = value; OnPropertyChanged(); } }
 
-        Color _listenBackgroundColor = Color.FromHex("#4472C4");
+        Color _listenBackgroundColor = ActionButtonColor;
         public Color listenBackgroundColor { get { return _listenBackgroundColor; } set { _listenBackgroundColor = value; OnPropertyChanged(); } }
 
         ImageSource _listenStatus = IconImage("speechicon");
@@ -395,7 +395,7 @@ namespace LanneTo.Pages
             {
                 currentCommunication.status = "stopped";
                 currentCommunication.user_id = 0;
-                listenBackgroundColor = Color.FromHex("#4472C4");
+                listenBackgroundColor = ActionButtonColor;
                 await ApiHelper.Current.UpdateCommunication("listening-now", "stop", communicationID);
             }
         }

@@ -42,13 +42,13 @@ namespace LanneTo.Droid.Dependencies
                     // The handler is taken off before it is added, so however often playback
                     // starts, each tick raises one position event.
                     myTimer.Elapsed -= ReportPosition;
-                    myTimer.Elapsed += new ElapsedEventHandler(ReportPosition);
+                    myTimer.Elapsed += ReportPosition;
                     myTimer.Interval = 1000; // 1000 ms is one second
                     myTimer.Start();
                 };
                 currentPlayer.PrepareAsync();
             }
-            catch (Exception s) { }
+            catch (Exception) { }
         }
 
         public void ResumePlay()
@@ -58,7 +58,7 @@ namespace LanneTo.Droid.Dependencies
                 if (currentPlayer == null) { return; }
                 currentPlayer.Start();
                 myTimer.Elapsed -= ReportPosition;
-                myTimer.Elapsed += new ElapsedEventHandler(ReportPosition);
+                myTimer.Elapsed += ReportPosition;
                 myTimer.Interval = 1000; // 1000 ms is one second
                 myTimer.Start();
             }
@@ -132,7 +132,7 @@ namespace LanneTo.Droid.Dependencies
             if (!currentPlayer.IsPlaying)
             {
                 myTimer.Elapsed -= ReportPosition;
-                myTimer.Elapsed += new ElapsedEventHandler(ReportPosition);
+                myTimer.Elapsed += ReportPosition;
                 myTimer.Interval = 1000; // 1000 ms is one second
                 myTimer.Start();
             }

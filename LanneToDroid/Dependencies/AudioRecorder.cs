@@ -36,7 +36,7 @@ namespace LanneTo.Droid.Dependencies
             }
             _recorder.StartRecording();
             isRecording = true;
-            recordingThread = new Thread(new ThreadStart(CollectAudioData));
+            recordingThread = new Thread(CollectAudioData);
             recordingThread.Start();
 
         }

@@ -13,8 +13,8 @@ namespace LanneTo.Droid.Helpers
         public static bool IsTabletDevice(Context context)
         {
             DisplayMetrics metrics = context.Resources.DisplayMetrics;
-            float widthInInches = (metrics.WidthPixels / (float)metrics.Xdpi);
-            float heightInInches = (metrics.HeightPixels / (float)metrics.Ydpi);
+            float widthInInches = (metrics.WidthPixels / metrics.Xdpi);
+            float heightInInches = (metrics.HeightPixels / metrics.Ydpi);
 
             return Math.Sqrt(
                        (Math.Pow(widthInInches, 2.0))

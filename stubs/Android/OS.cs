@@ -134,7 +134,7 @@ public sealed class Bundle : Java.Lang.Object
 
 public enum BuildVersionCodes
 {
-    Lollipop = 21, O = 26,
+    Lollipop = 21, O = 26, Tiramisu = 33,
 }
 
 public static class Build

@@ -37,7 +37,7 @@ namespace LanneTo.Models.ViewModels
         /// </summary>
         public bool ShowTripControls => TripEndDateTime.HasValue;
 
-        public string FullDisplay { get { return Tools.DateRangeDisplay(new DateTime?(TripStartDateTime), TripEndDateTime); } }
+        public string FullDisplay { get { return Tools.DateRangeDisplay(TripStartDateTime, TripEndDateTime); } }
         public string ScoreImage {
             get {
                 string rating;

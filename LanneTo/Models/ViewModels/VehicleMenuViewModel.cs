@@ -69,8 +69,7 @@ namespace LanneTo.Models.ViewModels
                         imgName += @"vehiclestopped.png";
                         break;
                 }
-                var img = ImageSource.FromResource(imgName);
-                return img;
+                return ImageSource.FromResource(imgName);
             }
         }
 
