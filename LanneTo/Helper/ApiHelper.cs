@@ -584,11 +584,11 @@ namespace LanneTo.Helper
             // Every other platform and older build keeps the original route.
             if (Plugin.DeviceInfo.CrossDeviceInfo.Current.Platform.ToString() == "iOS" && appVersion > 592)
             {                
-                await APIRequest($"/Mobile/RegisterDeviceV2/?username={WebUtility.UrlEncode(userName)}&type={type}&messagingid={messagingID}&appVersion={appVersion}", null);
+                await APIRequest($"/Mobile/RegisterDeviceV2/?username={userName}&type={type}&messagingid={messagingID}&appVersion={appVersion}", null);
             }
             else
             {                
-                await APIRequest("/Mobile/RegisterDevice/?username=" + WebUtility.UrlEncode(userName) + "&type=" + type + "&messagingid=" + messagingID, null);
+                await APIRequest("/Mobile/RegisterDevice/?username=" + userName + "&type=" + type + "&messagingid=" + messagingID, null);
             }                       
         }
 

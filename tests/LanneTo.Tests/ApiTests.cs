@@ -150,6 +150,11 @@ namespace LanneTo.Tests
 
             Assert.Contains(ServerState()["Devices"], d => d.ToString().Contains(token));
             Assert.Equal("1.4.2", await api.GetLatestAppVersion());
+
+            // A user name that URL encoding changes reaches the server as it is.
+            api = SignIn("desk@sellalialive.example", "desk123");
+            await api.SaveNotificationRegistrationTokenAsync(token, "desk@sellalialive.example", "10");
+            Assert.Contains(ServerState()["Devices"], d => d.ToString().Contains(token) && d.ToString().Contains("desk@"));
         }
 
         [Fact]
