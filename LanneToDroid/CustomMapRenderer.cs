@@ -59,7 +59,6 @@ namespace LanneTo.Droid
                 // control and only rewires the events.
                 if (Control == null)
                 {
-                    customMap.CustomPins = e.NewElement.CustomPins;
                     map = new MapView(Context);
 
                     Android.OS.Bundle mapBundle = new Android.OS.Bundle();
